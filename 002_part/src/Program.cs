@@ -10,6 +10,51 @@ static class Program
 
     sealed record Pending(string SourceFile, string TargetFile, string Version, string Sha256);
 
+    static int Main(string[] args)
+    {
+        var mods = Path.GetFullPath(AppContext.BaseDirectory);
+        var status = Path.Combine(mods, "GalriniaModUpdater.log");
+        try
+        {
+            var (pid, pendingFile) = Parse(args);
+            var pendingPath = Path.GetFullPath(pendingFile);
+            using var document = JsonDocument.Parse(File.ReadAllText(pendingPath));
+            var pending = new Pending(GetField(document.RootElement, "SourceFile"), GetField(document.RootElement, "TargetFile"),
+                                      GetField(document.RootElement, "Version"), GetField(document.RootElement, "Sha256"));
+            var target = Path.Combine(mods, "JalsaVel.dll");
+            Require(Same(pending.TargetFile, target), "Update-Ziel liegt nicht im Mods-Ordner.");
+            Require(Path.IsPathFullyQualified(pending.SourceFile) && File.Exists(pending.SourceFile), "Update-Datei fehlt.");
+            var source = Path.GetFullPath(pending.SourceFile);
+            var backup = target + ".bak";
+            NoReparse(mods, target, backup, source, pendingPath);
+            WaitForGame(pid, Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(mods)) ?? mods);
+            Require(string.Equals(Digest(source), pending.Sha256, StringComparison.OrdinalIgnoreCase),
+                    "SHA-256-Prüfung fehlgeschlagen. Die Mod bleibt unverändert.");
+            var hadTarget = File.Exists(target);
+            if (hadTarget) File.Copy(target, backup, true);
+            try
+            {
+                File.Copy(source, target, true);
+                Require(string.Equals(Digest(target), pending.Sha256, StringComparison.OrdinalIgnoreCase),
+                        "Installierte Datei ist beschädigt.");
+            }
+            catch
+            {
+                if (hadTarget) File.Copy(backup, target, true);
+                throw;
+            }
+            File.Delete(source);
+            File.Delete(pendingPath);
+            WriteStatus(status, $"OK · Version {pending.Version} installiert.");
+            return 0;
+        }
+        catch (Exception exception)
+        {
+            WriteStatus(status, "Fehler · " + exception.Message);
+            return 1;
+        }
+    }
+
     static string GetField(JsonElement source, string name)
     {
         foreach (var property in source.EnumerateObject())
