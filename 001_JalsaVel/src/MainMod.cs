@@ -80,6 +80,7 @@ public sealed class MainMod : MelonLoader.MelonMod
         FairgroundCollectiblesManager.Load();
         FairgroundSearchActionManager.Load();
         PlayerLeaderboardBoardManager.Initialize();
+        GlobalVideoBoardManager.Initialize();
         PlayerDecorationManager.Initialize();
         PersonalCaravanManager.Initialize();
         CaravanAssetManager.Initialize();
@@ -128,6 +129,7 @@ public sealed class MainMod : MelonLoader.MelonMod
         TravelPlaceManager.OnSceneLoaded(sceneName);
         FairgroundSearchActionManager.OnSceneLoaded(sceneName);
         PlayerLeaderboardBoardManager.OnSceneLoaded(sceneName);
+        GlobalVideoBoardManager.OnSceneLoaded(sceneName);
         PlayerDecorationManager.OnSceneLoaded(sceneName);
         PersonalCaravanManager.OnSceneLoaded(sceneName);
         PlayerAdBoardManager.OnSceneLoaded(sceneName);
@@ -195,6 +197,7 @@ public sealed class MainMod : MelonLoader.MelonMod
             FairgroundCollectiblesManager.Update();
             FairgroundSearchActionManager.Update();
             PlayerLeaderboardBoardManager.Update();
+            GlobalVideoBoardManager.Update();
             PlayerDecorationManager.Update();
             PersonalCaravanManager.Update();
             CaravanAssetManager.Update();

@@ -132,7 +132,7 @@ internal static class GastroPayManager
     private static void BindStands()
     {
         IReadOnlyList<FoodStandRegistry.FoodStandRecord> recorded = FoodStandRegistry.GetAll();
-        foreach (Store_Employee employee in Object.FindObjectsOfType<Store_Employee>(true))
+        foreach (Store_Employee employee in UnityEngine.Object.FindObjectsOfType<Store_Employee>(true))
         {
             if (!employee)
             {

@@ -73,7 +73,7 @@ namespace JalsaVel.Core
         private static bool balanceSyncPending;
         private static float balanceSyncAt;
 
-        private const string ModerationProjectUrl = "https://economy-backend.example";
+        private static string ModerationProjectUrl => BaseUrl;
         private static readonly HttpClient ModerationHttp = new HttpClient(new HttpClientHandler
         {
             AllowAutoRedirect = false
@@ -1342,7 +1342,7 @@ internal static decimal EffectiveChipValueEur =>
             ModLog.Warning($"{Prefix} LEGACY-REAUTH OK · neue Auth={ShortUserId(newId)} · {result.MovedRows} Datensätze übernommen" + (result.AdminRecovered ? " · ADMIN-ID sicher wiederhergestellt." : "."));
         }
 
-        private static string CreateLicenseHardwareShort()
+        internal static string CreateLicenseHardwareShort()
         {
             try
             {
@@ -1481,6 +1481,22 @@ internal static decimal EffectiveChipValueEur =>
             using var response = await ModerationHttp.SendAsync(request);
             if (!response.IsSuccessStatusCode) throw new InvalidOperationException("Admin-Anfrage nicht bestätigt.");
             return await response.Content.ReadAsStringAsync();
+        }
+
+        /// <summary>
+        /// Starts a server-wide event for all players. False when the request fails or the server
+        /// answers false.
+        /// </summary>
+        internal static Task<bool> StartEventAsync(string token, string title, int minutes, int visitorsPercent, int revenuePercent)
+            => SendEventModerationAsync(token, "admin_wm_start_event", new { p_title = title, p_minutes = minutes, p_visitor_bonus_percent = visitorsPercent, p_revenue_bonus_percent = revenuePercent });
+
+        internal static Task<bool> StopEventAsync(string token, long eventId)
+            => SendEventModerationAsync(token, "admin_wm_stop_event", new { p_event_id = eventId });
+
+        private static async Task<bool> SendEventModerationAsync(string token, string function, object payload)
+        {
+            try { return !string.Equals((await SendGameModerationAsync(token, function, payload)).Trim(), "false", StringComparison.OrdinalIgnoreCase); }
+            catch (Exception error) { ModLog.Warning($"{Prefix} {function}: {error.Message}"); return false; }
         }
 
         internal static void RefreshEventsSoon() => nextEventRefreshAt = 0;

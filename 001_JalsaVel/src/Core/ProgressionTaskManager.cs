@@ -532,7 +532,7 @@ internal static class ProgressionTaskManager
             {
                 levelRewardCheckQueued = false;
             }
-        }, status: "Level-Belohnungen werden geprüft …", ignoreClientCooldown: true);
+        }, "Level-Belohnungen werden geprüft …");
     }
 
     private static void QueueCommunityContribution()
@@ -638,7 +638,7 @@ internal static class ProgressionTaskManager
             // the list.
             lastCommunitySync = DateTime.MinValue;
             QueueCommunityRefresh();
-        }, status: "Gemeinschaftsbelohnung wird abgeholt …", ignoreClientCooldown: false);
+        }, "Gemeinschaftsbelohnung wird abgeholt …");
     }
 
 

@@ -93,6 +93,29 @@ namespace JalsaVel.Core
 
         internal static void Update()
         {
+            if (!sceneActive)
+            {
+                return;
+            }
+
+            // The scan armed in OnSceneLoaded runs once its delay has passed.
+            if (nextScan > 0f && Time.unscaledTime >= nextScan)
+            {
+                nextScan = 0f;
+                ScanMissingRides();
+            }
+
+            if (Time.unscaledTime < nextRefresh)
+            {
+                return;
+            }
+            nextRefresh = Time.unscaledTime + RefreshInterval;
+
+            // A ride closed by the safety inspection is shut down; reopening restores it.
+            foreach (RideCache cache in Caches.Values)
+            {
+                Apply(cache, RideInspectionManager.IsClosed(cache.RideName));
+            }
         }
 
         internal static void RefreshNow()

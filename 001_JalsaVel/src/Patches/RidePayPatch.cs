@@ -161,6 +161,12 @@ namespace JalsaVel.Patches
                     return;
                 }
 
+                if (!ModSettings.Current.EnableRidePayments)
+                {
+                    ModLog.Debug($"[RidePay] RidePay deaktiviert – keine Abbuchung für {rideName}.");
+                    return;
+                }
+
                 // Statistics are recorded only after a successful payment.
                 if (MoneyManager.TryPay(fare, rideName))
                 {

@@ -426,7 +426,7 @@ internal static partial class FairgroundManagerMenu
     /// </summary>
     private static async Task<ModerationAccount[]> LoadModerationPage(string token, string query, int offset)
     {
-        byte[] data = await OnlineManager.SendGameModerationAsync(token, "admin_wm_online_players_page",
+        string data = await OnlineManager.SendGameModerationAsync(token, "admin_wm_online_players_page",
             new { search = query, offset });
         return JsonSerializer.Deserialize<ModerationAccount[]>(data) ?? Array.Empty<ModerationAccount>();
     }

@@ -63,8 +63,6 @@ internal static partial class FairgroundManagerMenu
     private static bool adBoardDeleteConfirm;
     private static int dpShopCategoryIndex;
     private static int dpShopPage;
-    private static int tasksCommunityPage;
-    private static int tasksPersonalPage;
     private static int decoPlacementPage;
     private static int decoSelectedCatalogIndex;
     private static int developerDecoCatalogPage;
@@ -142,7 +140,7 @@ internal static partial class FairgroundManagerMenu
             Rect box = new(x, y, 132, 29);
             // ManualButton is called before the area check so the active tab's button is still
             // drawn. Clicking the tab that is already active changes nothing.
-            if (!moderationBusy && ManualButton(box, tab.Title) && moderationArea != tab.Area)
+            if (!moderationBusy && ManualButton(box, tab.Label) && moderationArea != tab.Area)
             { moderationArea = tab.Area; moderationSelection = null; moderationReason = ""; moderationFocusedField = ModerationField.None;
                 adminEventPreview = null; adminEventStopId = 0; adminVapeAction = AdminVapeAction.None;
                 // Entering Events always reloads the running state, so nothing acts on state from
@@ -239,7 +237,7 @@ internal static partial class FairgroundManagerMenu
             adminEventPreview = null; moderationFocusedField = ModerationField.None;
             // Switching to Vape refreshes the search state and reports errors. The other presets
             // load events only if they are not loaded yet.
-            if (preset == AdminEventPreset.Vape) FairgroundSearchActionManager.QueueRefresh(raiseError: true);
+            if (preset == AdminEventPreset.Vape) FairgroundSearchActionManager.QueueRefresh(silent: false);
             else if (!adminEventsLoaded) RequestAdminEvents();
         }
         if (adminEventPreset == preset) DrawAccentLine(new Rect(box.x + 2, box.y + box.height - 2, box.width - 4, 2));
@@ -381,7 +379,7 @@ internal static partial class FairgroundManagerMenu
     internal static void Initialize()
     {
         // Without a company profile the menu opens directly on the company tab.
-        activeTab = CompanyProfileManager.IsLocked ? Tab.Company : Tab.Rides;
+        activeTab = CompanyProfileManager.IsLocked ? Tab.Rides : Tab.Company;
         activeMenuGroup = GroupForTab(activeTab);
         ModLog.Debug("[ManagerUI] Wirtschaftsmodus von Galrinia v5.0.30 bereit – STRG+Q öffnet das zentrale Menü.");
     }

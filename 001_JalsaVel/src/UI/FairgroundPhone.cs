@@ -341,7 +341,7 @@ namespace JalsaVel.UI
             {
                 // These offsets must stay in step with DrawMusic's running y: its header start,
                 // three info cards, then the transport row.
-                float controlsY = 54f + 78f + 78f + 78f;
+                float controlsY = 54f + 72f + 72f + 72f;
                 float width = (body.width - 36f) / 3f;
                 var previous = new Rect(6f, controlsY, width, 44f);
                 if (previous.Contains(local)) { PhoneMusicManager.Previous(); return; }

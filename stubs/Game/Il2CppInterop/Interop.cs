@@ -2,11 +2,19 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace Il2CppInterop.Runtime.InteropTypes
 {
     public class Il2CppObjectBase
     {
+        private static readonly ConditionalWeakTable<Il2CppObjectBase, object> Pointers = new();
+        private static long lastPointer;
+
+        /// <summary>The object's native address: one of its own for each object, never zero.</summary>
+        public IntPtr Pointer => (IntPtr)Pointers.GetValue(this, _ => (IntPtr)Interlocked.Increment(ref lastPointer));
+
         public T TryCast<T>() where T : Il2CppObjectBase => this as T;
 
         public T Cast<T>() where T : Il2CppObjectBase =>

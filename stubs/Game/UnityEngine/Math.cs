@@ -71,6 +71,8 @@ namespace UnityEngine
             }
         }
 
+        public void Normalize() => this = normalized;
+
         public float this[int index]
         {
             get => index switch { 0 => x, 1 => y, 2 => z, _ => throw new IndexOutOfRangeException() };
@@ -313,6 +315,93 @@ namespace UnityEngine
         public override bool Equals(object obj) => obj is Rect other && this == other;
         public override int GetHashCode() => HashCode.Combine(x, y, width, height);
         public override string ToString() => $"(x:{x:0.#}, y:{y:0.#}, width:{width:0.#}, height:{height:0.#})";
+    }
+
+    /// <summary>A 4×4 matrix, fields named by row then column; the last column holds the translation (GUI.matrix uses it).</summary>
+    public struct Matrix4x4
+    {
+        public float m00, m01, m02, m03;
+        public float m10, m11, m12, m13;
+        public float m20, m21, m22, m23;
+        public float m30, m31, m32, m33;
+
+        public static Matrix4x4 identity => new() { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
+
+        public float this[int row, int column]
+        {
+            get => (row * 4 + column) switch
+            {
+                0 => m00, 1 => m01, 2 => m02, 3 => m03, 4 => m10, 5 => m11, 6 => m12, 7 => m13,
+                8 => m20, 9 => m21, 10 => m22, 11 => m23, 12 => m30, 13 => m31, 14 => m32, 15 => m33,
+                _ => throw new IndexOutOfRangeException()
+            };
+            set
+            {
+                switch (row * 4 + column)
+                {
+                    case 0: m00 = value; break; case 1: m01 = value; break; case 2: m02 = value; break; case 3: m03 = value; break;
+                    case 4: m10 = value; break; case 5: m11 = value; break; case 6: m12 = value; break; case 7: m13 = value; break;
+                    case 8: m20 = value; break; case 9: m21 = value; break; case 10: m22 = value; break; case 11: m23 = value; break;
+                    case 12: m30 = value; break; case 13: m31 = value; break; case 14: m32 = value; break; case 15: m33 = value; break;
+                    default: throw new IndexOutOfRangeException();
+                }
+            }
+        }
+
+        /// <summary>Scales, then rotates, then moves.</summary>
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            var x = q * new Vector3(s.x, 0f, 0f);
+            var y = q * new Vector3(0f, s.y, 0f);
+            var z = q * new Vector3(0f, 0f, s.z);
+            return new Matrix4x4
+            {
+                m00 = x.x, m01 = y.x, m02 = z.x, m03 = pos.x,
+                m10 = x.y, m11 = y.y, m12 = z.y, m13 = pos.y,
+                m20 = x.z, m21 = y.z, m22 = z.z, m23 = pos.z,
+                m33 = 1f
+            };
+        }
+
+        public Vector3 MultiplyPoint3x4(Vector3 point) => new(
+            m00 * point.x + m01 * point.y + m02 * point.z + m03,
+            m10 * point.x + m11 * point.y + m12 * point.z + m13,
+            m20 * point.x + m21 * point.y + m22 * point.z + m23);
+
+        /// <summary>The inverse of an affine matrix (bottom row 0 0 0 1); zero when it has none.</summary>
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                var inv = new Matrix4x4
+                {
+                    m00 = m11 * m22 - m12 * m21, m01 = m02 * m21 - m01 * m22, m02 = m01 * m12 - m02 * m11,
+                    m10 = m12 * m20 - m10 * m22, m11 = m00 * m22 - m02 * m20, m12 = m02 * m10 - m00 * m12,
+                    m20 = m10 * m21 - m11 * m20, m21 = m01 * m20 - m00 * m21, m22 = m00 * m11 - m01 * m10
+                };
+                var det = m00 * inv.m00 + m01 * inv.m10 + m02 * inv.m20;
+                if (det == 0f)
+                    return default;
+                for (var r = 0; r < 3; r++)
+                    for (var c = 0; c < 3; c++)
+                        inv[r, c] /= det;
+                var t = inv.MultiplyPoint3x4(new Vector3(m03, m13, m23));
+                inv.m03 = -t.x;
+                inv.m13 = -t.y;
+                inv.m23 = -t.z;
+                inv.m33 = 1f;
+                return inv;
+            }
+        }
+
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            var product = new Matrix4x4();
+            for (var r = 0; r < 4; r++)
+                for (var c = 0; c < 4; c++)
+                    product[r, c] = a[r, 0] * b[0, c] + a[r, 1] * b[1, c] + a[r, 2] * b[2, c] + a[r, 3] * b[3, c];
+            return product;
+        }
     }
 
     public static class Mathf
