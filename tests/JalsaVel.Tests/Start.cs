@@ -1,0 +1,121 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace JalsaVel.Tests;
+
+/// <summary>A fresh game directory that the start (the loader stand-in) runs the built mod in.</summary>
+internal sealed class Game : IDisposable
+{
+    private static readonly string StartDll = Path.Combine(Repo.Output("stubs/MelonLoader"), "MelonLoader.dll");
+    private static readonly string ModDll = Path.Combine(Repo.Output("001_JalsaVel"), "JalsaVel.dll");
+
+    internal string Dir { get; } = Directory.CreateTempSubdirectory("jalsavel-game-").FullName;
+
+    internal string UserData(string file = "") => Path.Combine(Dir, "UserData", file);
+
+    /// <summary>Writes a file under UserData, as a player or an earlier run would have left it.</summary>
+    internal void Write(string file, object content)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(UserData(file))!);
+        File.WriteAllText(UserData(file), content as string ?? JsonSerializer.Serialize(content));
+    }
+
+    internal JsonNode Read(string file) => JsonNode.Parse(File.ReadAllText(UserData(file)))!;
+
+    /// <summary>A founded (locked) company, so the economy jobs are open.</summary>
+    internal Game WithCompany(string manager = "Max", string company = "Testfirma", string park = "Testpark")
+    {
+        Write("company_profile.json", new { ManagerName = manager, CompanyName = company, ParkName = park, Locked = true, FoundedAt = DateTime.UtcNow });
+        return this;
+    }
+
+    /// <summary>Runs the start with the script (one command a line) and returns its log; the run must end cleanly.</summary>
+    internal string Run(string script)
+    {
+        var (exitCode, output) = Repo.Run(StartDll, ["--game-dir", Dir, "--mod", ModDll], stdin: script);
+        Assert.True(exitCode == 0, output);
+        return output;
+    }
+
+    public void Dispose()
+    {
+        try { Directory.Delete(Dir, true); } catch (IOException) { }
+    }
+}
+
+/// <summary>The backend stand-in on a free loopback port, with an owner account that seeds and reads its tables.</summary>
+public sealed class Backend : IDisposable
+{
+    internal const string OwnerEmail = "owner@test.local";
+    internal const string OwnerPassword = "owner-pass";
+    private readonly System.Diagnostics.Process process;
+    private readonly HttpClient http = new();
+    private string? ownerToken;
+
+    public Backend()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        var info = new System.Diagnostics.ProcessStartInfo("dotnet") { RedirectStandardOutput = true, RedirectStandardError = true };
+        foreach (var arg in new[] { Path.Combine(Repo.Output("stubs/Backend"), "Backend.dll"), "--urls", Url,
+                                    "--owner-email", OwnerEmail, "--owner-password", OwnerPassword })
+            info.ArgumentList.Add(arg);
+        process = System.Diagnostics.Process.Start(info)!;
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginErrorReadLine();
+        string? line;
+        while ((line = process.StandardOutput.ReadLine()) is not null && !line.Contains("Now listening")) { }
+        process.BeginOutputReadLine();
+    }
+
+    internal string Url { get; }
+
+    /// <summary>Points a game directory at this backend, with a locked online profile.</summary>
+    internal Game Connect(Game game, string player = "Max", string park = "Testpark")
+    {
+        game.Write("online_config.json", new { Enabled = true, SupabaseUrl = Url, PublishableKey = "test-key", PlayerName = player, ParkName = park, ProfileLocked = true });
+        return game;
+    }
+
+    /// <summary>A REST or RPC call as the owner (the administrator), e.g. to seed news or read what the mod wrote.</summary>
+    internal JsonNode? Call(HttpMethod method, string path, object? body = null, string? prefer = null)
+    {
+        ownerToken ??= SignIn();
+        using var request = new HttpRequestMessage(method, Url + path);
+        request.Headers.Add("apikey", "test-key");
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ownerToken);
+        if (prefer is not null) request.Headers.Add("Prefer", prefer);
+        if (body is not null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        using var response = http.Send(request);
+        var text = response.Content.ReadAsStringAsync().Result;
+        Assert.True(response.IsSuccessStatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");
+        return string.IsNullOrWhiteSpace(text) ? null : JsonNode.Parse(text);
+    }
+
+    internal JsonArray Rows(string table, string query = "select=*") => (JsonArray)Call(HttpMethod.Get, $"/rest/v1/{table}?{query}")!;
+
+    internal void Insert(string table, object row) => Call(HttpMethod.Post, $"/rest/v1/{table}", row, "return=minimal");
+
+    private string SignIn()
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Post, Url + "/auth/v1/token?grant_type=password");
+        request.Headers.Add("apikey", "test-key");
+        request.Content = new StringContent(JsonSerializer.Serialize(new { email = OwnerEmail, password = OwnerPassword }), Encoding.UTF8, "application/json");
+        using var response = http.Send(request);
+        return JsonNode.Parse(response.Content.ReadAsStringAsync().Result)!["access_token"]!.GetValue<string>();
+    }
+
+    public void Dispose()
+    {
+        try { process.Kill(true); } catch (InvalidOperationException) { }
+        process.Dispose();
+        http.Dispose();
+    }
+}
