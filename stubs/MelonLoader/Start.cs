@@ -168,12 +168,13 @@ namespace MelonLoader
                         Assign(spawned, word);
                     break;
                 case "set":
-                    var target = Existing(Word(words, 0));
+                    // The path "-" names no object: TYPE.member is a static member (a test's own setting).
+                    var target = Word(words, 0) == "-" ? null : Existing(Word(words, 0));
                     foreach (var word in words.Skip(1))
                         Assign(target, word);
                     break;
                 case "call":
-                    Call(Existing(Word(words, 0)), Word(words, 1), words.Skip(2).ToList());
+                    Call(Word(words, 0) == "-" ? null : Existing(Word(words, 0)), Word(words, 1), words.Skip(2).ToList());
                     break;
                 case "frames":
                     Frames(int.Parse(Word(words, 0), Invariant), FrameSeconds);
@@ -223,7 +224,7 @@ namespace MelonLoader
                 Frame(FrameSeconds);
                 return;
             }
-            var button = Object.FindObjectsOfType<UnityEngine.UI.Button>().LastOrDefault(b => b.isActiveAndEnabled
+            var button = Object.FindObjectsOfType<UnityEngine.UI.Button>().LastOrDefault(b => b.isActiveAndEnabled && b.interactable
                 && b.GetComponentsInChildren<UnityEngine.UI.Text>().Any(t => t.text?.Contains(text, StringComparison.OrdinalIgnoreCase) == true));
             if (button is null)
                 throw new CommandException($"nothing on the screen shows \"{text}\"");
@@ -303,7 +304,12 @@ namespace MelonLoader
         }
 
         private static object TargetOf(GameObject go, Type type) =>
-            type == typeof(GameObject) ? go : go.GetComponent(type) ?? throw new CommandException($"{PathOf(go)} has no {type.Name}");
+            go is null ? type : type == typeof(GameObject) ? go : go.GetComponent(type) ?? throw new CommandException($"{PathOf(go)} has no {type.Name}");
+
+        /// <summary>The instance a member is read or written on; null for a static member (its target is the type).</summary>
+        private static object Instance(object target) => target is Type ? null : target;
+
+        private static Type TypeOf(object target) => target as Type ?? target.GetType();
 
         private static MemberInfo FindMember(Type type, string name)
         {
@@ -329,22 +335,22 @@ namespace MelonLoader
             var target = dot >= 0
                 ? TargetOf(go, FindType(key[..dot]))
                 : new object[] { go }.Concat(go.GetComponents<Component>()).FirstOrDefault(o => FindMember(o.GetType(), name) is not null);
-            var member = target is null ? null : FindMember(target.GetType(), name);
+            var member = target is null ? null : FindMember(TypeOf(target), name);
             switch (member)
             {
                 case FieldInfo field:
-                    field.SetValue(target, Parse(text, field.FieldType));
+                    field.SetValue(Instance(target), Parse(text, field.FieldType));
                     break;
                 case PropertyInfo property when property.GetSetMethod(true) is not null:
-                    Invoke(() => property.SetValue(target, Parse(text, property.PropertyType)));
+                    Invoke(() => property.SetValue(Instance(target), Parse(text, property.PropertyType)));
                     break;
                 case PropertyInfo property:
                     var backing = property.DeclaringType.GetField($"<{name}>k__BackingField", AnyMember)
                         ?? throw new CommandException($"{key} cannot be set");
-                    backing.SetValue(target, Parse(text, property.PropertyType));
+                    backing.SetValue(Instance(target), Parse(text, property.PropertyType));
                     break;
                 default:
-                    throw new CommandException($"no member {key} on {PathOf(go)}");
+                    throw new CommandException($"no member {key} on {(go is null ? "-" : PathOf(go))}");
             }
         }
 
@@ -356,7 +362,7 @@ namespace MelonLoader
             var target = TargetOf(go, FindType(typeAndMethod[..dot]));
             var name = typeAndMethod[(dot + 1)..];
             var methods = new List<MethodInfo>();
-            for (var t = target.GetType(); t is not null; t = t.BaseType)
+            for (var t = TypeOf(target); t is not null; t = t.BaseType)
                 methods.AddRange(t.GetMethods(AnyMember).Where(m => m.Name == name && !m.ContainsGenericParameters));
             foreach (var method in methods)
             {
@@ -373,17 +379,17 @@ namespace MelonLoader
                     continue;
                 }
                 object result = null;
-                Invoke(() => result = method.Invoke(method.IsStatic ? null : target, values));
+                Invoke(() => result = method.Invoke(method.IsStatic ? null : Instance(target), values));
                 if (method.ReturnType != typeof(void))
                     Console.WriteLine("= " + Format(result));
                 return;
             }
             // Without a method of that name, a field or property is read.
-            var member = args.Count == 0 ? FindMember(target.GetType(), name) : null;
+            var member = args.Count == 0 ? FindMember(TypeOf(target), name) : null;
             if (member is FieldInfo or PropertyInfo)
             {
                 object value = null;
-                Invoke(() => value = member is FieldInfo field ? field.GetValue(target) : ((PropertyInfo)member).GetValue(target));
+                Invoke(() => value = member is FieldInfo field ? field.GetValue(Instance(target)) : ((PropertyInfo)member).GetValue(Instance(target)));
                 Console.WriteLine("= " + Format(value));
                 return;
             }
@@ -404,9 +410,27 @@ namespace MelonLoader
         }
 
         /// <summary>A value of the type: bool, numbers, strings, enums, Vector2/3 "x,y[,z]", Color "r,g,b[,a]",
-        /// null, or "@/path" (the GameObject there or its component of the type).</summary>
+        /// null, "@/path" (the GameObject there or its component of the type), a list "a,b,…" ("[]" is empty), or a
+        /// struct with a one-value constructor from that value.</summary>
         private static object Parse(string text, Type type)
         {
+            var element = type.IsArray ? type.GetElementType()
+                : type.IsGenericType && type.GetMethod("Add") is not null ? type.GetGenericArguments()[0] : null;
+            if (element is not null && type != typeof(string))
+            {
+                var items = text is "[]" or "" ? new List<object>() : text.Split(',').Select(p => Parse(p.Trim(), element)).ToList();
+                if (type.IsArray)
+                {
+                    var array = Array.CreateInstance(element, items.Count);
+                    for (var i = 0; i < items.Count; i++)
+                        array.SetValue(items[i], i);
+                    return array;
+                }
+                var list = Activator.CreateInstance(type);
+                foreach (var item in items)
+                    type.GetMethod("Add").Invoke(list, new[] { item });
+                return list;
+            }
             if (text.StartsWith('@'))
             {
                 var go = Existing(text[1..]);
@@ -437,6 +461,13 @@ namespace MelonLoader
             {
                 var c = Floats(text, 3, 4);
                 return new Color(c[0], c[1], c[2], c.Length > 3 ? c[3] : 1f);
+            }
+            if (type.IsValueType && !type.IsPrimitive && type != typeof(decimal))
+            {
+                var field = type.GetFields().Single();
+                var value = Activator.CreateInstance(type);
+                field.SetValue(value, Parse(text, field.FieldType));
+                return value;
             }
             return Convert.ChangeType(text, type, Invariant);
         }
