@@ -5,7 +5,7 @@ namespace Backend;
 
 internal static partial class Rpc
 {
-    // ---- auctions: bids are held from the bidder's server balance until the auction settles ------------------
+    // ---- auctions: a bid is held (its raise paid by the client, the rest from the server balance) until settled
 
     private static JsonNode? PlaceBid(Caller c, JsonObject a)
     {
@@ -16,10 +16,10 @@ internal static partial class Rpc
         string previous = auction.S("highest_bidder_user_id");
         if (previous.Length > 0 ? bid <= current : bid < current)
             throw Fail($"Das Gebot muss {(previous.Length > 0 ? "über" : "mindestens bei")} {current:0.00} € liegen.");
-        if (previous == c.Uid) ServerBalanceChange(c.Uid, current - bid);
-        else
+        // The client pays the raise over the current bid itself (AuctionManager.PlaceBid); the server takes the rest.
+        if (previous != c.Uid)
         {
-            ServerBalanceChange(c.Uid, -bid);
+            ServerBalanceChange(c.Uid, -current);
             if (previous.Length > 0) ServerBalanceChange(previous, current);
         }
         Db.Update("auctions", auction, new()

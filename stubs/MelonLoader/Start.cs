@@ -17,6 +17,7 @@ namespace MelonLoader
     {
         private const float FrameSeconds = 1f / 60f;
         private const float WaitFrameSeconds = 0.1f;
+        private const int WaitFrameRealMs = 5;
         private const BindingFlags AnyMember = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly;
         private static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
         private static MelonMod mod;
@@ -137,10 +138,13 @@ namespace MelonLoader
             EngineHost.EndFrame();
         }
 
-        private static void Frames(int count, float seconds)
+        private static void Frames(int count, float seconds, int realMs = 0)
         {
             for (var i = 0; i < count && !Application.isQuitting; i++)
+            {
                 Frame(seconds);
+                Thread.Sleep(realMs);
+            }
         }
 
         private static void Run(string command)
@@ -181,7 +185,9 @@ namespace MelonLoader
                     break;
                 case "wait":
                     var seconds = double.Parse(Word(words, 0), Invariant);
-                    Frames(Math.Max(1, (int)Math.Ceiling(seconds / WaitFrameSeconds - 1e-6)), WaitFrameSeconds);
+                    // Each wait frame also takes real time (as a game's render time does), so replies of the mod's
+                    // background work (network) land between frames rather than mid-update.
+                    Frames(Math.Max(1, (int)Math.Ceiling(seconds / WaitFrameSeconds - 1e-6)), WaitFrameSeconds, WaitFrameRealMs);
                     break;
                 case "key":
                     EngineHost.QueueKeyPress(words.ToArray());

@@ -72,7 +72,7 @@ public sealed class Backend : IDisposable
         process.BeginErrorReadLine();
         string? line;
         while ((line = process.StandardOutput.ReadLine()) is not null && !line.Contains("Now listening")) { }
-        process.BeginOutputReadLine();
+        _ = process.StandardOutput.ReadToEndAsync();
     }
 
     internal string Url { get; }
@@ -84,7 +84,7 @@ public sealed class Backend : IDisposable
         return game;
     }
 
-    /// <summary>A REST or RPC call as the owner (the administrator), e.g. to seed news or read what the mod wrote.</summary>
+    /// <summary>A REST or RPC call as the owner (the administrator), e.g. to seed news or read what the mod wrote; a byte[] body goes as is (a storage upload).</summary>
     internal JsonNode? Call(HttpMethod method, string path, object? body = null, string? prefer = null)
     {
         ownerToken ??= SignIn();
@@ -92,7 +92,7 @@ public sealed class Backend : IDisposable
         request.Headers.Add("apikey", "test-key");
         request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ownerToken);
         if (prefer is not null) request.Headers.Add("Prefer", prefer);
-        if (body is not null) request.Content = new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
+        if (body is not null) request.Content = body is byte[] bytes ? new ByteArrayContent(bytes) : new StringContent(JsonSerializer.Serialize(body), Encoding.UTF8, "application/json");
         using var response = http.Send(request);
         var text = response.Content.ReadAsStringAsync().Result;
         Assert.True(response.IsSuccessStatusCode, $"{method} {path}: {(int)response.StatusCode} {text}");

@@ -252,8 +252,8 @@ internal static class GastroPayManager
                 RecentCustomers[customer.GetInstanceID()] = now + 85f;
                 Release(stand);
                 stand.NextOffer = now + 2f;
-                // Income is booked only when stock was actually used up.
-                if (GastroInventoryManager.TryConsumeSale(stand.Record, out _))
+                // Income is booked only when stock was actually used up, and not while the player is AFK.
+                if (AfkActivityManager.AllowPassiveIncome(Price(stand.Record), "Gastro " + stand.Record.ObjectName) && GastroInventoryManager.TryConsumeSale(stand.Record, out _))
                 {
                     RideIncomeManager.RecordGastroSale(stand.Record.Id, Price(stand.Record));
                 }

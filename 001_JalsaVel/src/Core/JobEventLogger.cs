@@ -1,15 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using HarmonyLib;
 using Il2Cpp;
 using UnityEngine;
+using JalsaVel.UI;
 
 namespace JalsaVel.Core;
 
 /// <summary>
 /// Follows the local player's job logins (ride control, cashier and staff posts of the game's
 /// Ride_Rights_Manager) twice a second and logs each login and logout. The counts per job kind
-/// are printed once at quit.
+/// are printed once at quit. The player's own chip hand-ins (On_Clicked, not the AI's KI_Clicked)
+/// at rides he does not own pay the chip value while "Chip-Auszahlungen" is on.
 /// </summary>
 internal static class JobEventLogger
 {
@@ -27,6 +30,39 @@ internal static class JobEventLogger
         Held.Clear();
         Counts.Clear();
         nextCheck = 0f;
+        try
+        {
+            new Harmony("JalsaVel.JobEventLogger").Patch(
+                AccessTools.DeclaredMethod(typeof(Token_Controller), nameof(Token_Controller.On_Clicked), [typeof(Ride_Token)]),
+                new HarmonyMethod(typeof(JobEventLogger), nameof(ChipPrefix)), new HarmonyMethod(typeof(JobEventLogger), nameof(ChipPostfix)));
+        }
+        catch (Exception ex)
+        {
+            ModLog.Warning($"{Prefix} Chip-Auszahlung nicht geladen: {ex.GetBaseException().Message}");
+        }
+    }
+
+    private static void ChipPrefix(Token_Controller __instance, Ride_Token __0, out (int Count, bool Clickable) __state) =>
+        __state = (__instance.Collected_Tokens, __instance.Clickable_Tokens?.Contains(__0) == true);
+
+    /// <summary>
+    /// Pays only for a visitor's chip that the click collected (a higher count, or the chip left
+    /// the clickable list, as NativeRideOperations counts it), with the same authority as the ride
+    /// income (single player or lobby owner).
+    /// </summary>
+    private static void ChipPostfix(Token_Controller __instance, Ride_Token __0, (int Count, bool Clickable) __state)
+    {
+        bool collected = __instance.Collected_Tokens > __state.Count || (__state.Clickable && __instance.Clickable_Tokens?.Contains(__0) == false);
+        if (!collected || !__0 || !__0.peep || !ModSettings.Current.EnableChipRewards
+            || !NativeRideOperations.HasAuthority || NativeRideOperations.IsBusinessTokenController(__instance))
+            return;
+        var credited = MoneyManager.AddMoney(OnlineManager.EffectiveChipValueEur, "Besucherchip", RideLoginLockManager.ResolveName(__instance) ?? __instance.name, nameof(ChipPostfix));
+        if (credited > 0m)
+        {
+            EconomyStatistics.RecordIncome(IncomeKind.VisitorChip, credited);
+            Count("Chip-Auszahlung");
+            Hud.ShowMessage($"Besucherchip abgegeben: +{credited:N2} €", 3f);
+        }
     }
 
     /// <summary>

@@ -22,6 +22,7 @@ internal static class MainMenuMusicManager
     private static AudioSource? source;
     private static UnityWebRequest? loadRequest;
     private static AudioClip? clip;
+    private static string trackName = string.Empty;
 
     /// <summary>
     /// Also called when economy mode is switched back on, which may happen in the main menu itself.
@@ -53,6 +54,8 @@ internal static class MainMenuMusicManager
             clip = DownloadHandlerAudioClip.GetContent(loadRequest);
             if (clip == null)
                 throw new InvalidOperationException("Unity lieferte keinen AudioClip zurück.");
+            // A clip loaded by UnityWebRequest has no name; the log names the track.
+            clip.name = trackName;
             EnsureSource();
             source!.clip = clip;
             source.Play();
@@ -91,6 +94,7 @@ internal static class MainMenuMusicManager
             : null;
         if (track == null)
             return;
+        trackName = Path.GetFileNameWithoutExtension(track);
         try
         {
             // UnityWebRequest needs a file URI; Update picks the clip up once it is loaded.

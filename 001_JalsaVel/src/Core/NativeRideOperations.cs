@@ -26,7 +26,7 @@ internal static class NativeRideOperations {
     /// Only a single-player session or the lobby owner counts income, so clients never count it
     /// twice.
     /// </summary>
-    private static bool HasAuthority => sceneActive &&
+    internal static bool HasAuthority => sceneActive &&
         ModSettings.Current.EconomyModeEnabled && (Il2Cpp.Steam_Manager.Lobby is null || Il2Cpp.Steam_Manager.Is_Owner);
 
     internal static void Initialize() {

@@ -29,6 +29,7 @@ namespace JalsaVel.UI
         private static int seenEventCount;
         private static float toastUntil;
         private static bool cameraBusy;
+        private static int imguiClickFrame = -2;
         private static string lastScreenshot = string.Empty;
         private static readonly List<string> galleryFiles = new List<string>();
         private static int galleryIndex;
@@ -167,6 +168,8 @@ namespace JalsaVel.UI
                 GUI.Label(new Rect(inner.x + 28f, inner.y + 48f, inner.width - 56f, 22f), toast);
             }
 
+            // A click that an IMGUI button of the phone took is not handled again by the touch zones.
+            if (Event.current != null && Event.current.type == EventType.Used) imguiClickFrame = Time.frameCount;
             // Keyboard handling runs after the page has drawn, during the same OnGUI event, so it
             // reads the same Event.current.
             HandleKeyboardInput();
@@ -241,7 +244,7 @@ namespace JalsaVel.UI
         private static void HandlePointerInput()
         {
             var mouse = Mouse.current;
-            if (mouse == null || !mouse.leftButton.wasReleasedThisFrame)
+            if (mouse == null || !mouse.leftButton.wasReleasedThisFrame || imguiClickFrame >= Time.frameCount - 1)
             {
                 return;
             }
