@@ -12,7 +12,7 @@ public sealed class CaravanJobTests
     [Fact]
     public void CaravanIsBoughtPlacedAdjustedAndRespawnsStoredAndSoldAfterARestart()
     {
-        using var game = Caravan.Quiet(new Game().WithCompany());
+        using var game = new Game().WithCompany();
         var log = game.Run(Park + """
             spawn Player Camera tag=MainCamera
             key leftCtrl q
@@ -51,7 +51,7 @@ public sealed class CaravanJobTests
     [Fact]
     public void ENearThePlacedCaravanEntersItsMenuActsAndEscLeaves()
     {
-        using var game = Caravan.Placed(Caravan.WithSeedPack(Caravan.Quiet(new Game().WithCompany())));
+        using var game = Caravan.Placed(Caravan.WithSeedPack(new Game().WithCompany()));
         var log = game.Run(Park + """
             spawn Player Camera tag=MainCamera
             set Player Transform.position=0,0,2
@@ -84,7 +84,7 @@ public sealed class CaravanJobTests
     [Fact]
     public void NeedsFallWhileTimePassesAndShowInTheHud()
     {
-        using var game = Caravan.Quiet(new Game().WithCompany());
+        using var game = new Game().WithCompany();
         game.Write("personal_caravan.json", new { Owned = true });
         var log = game.Run("scene \"Altwalder_Kirmes 2\"\nwait 301\nscreen\nquit");
 
@@ -95,7 +95,7 @@ public sealed class CaravanJobTests
     [Fact]
     public void TheSeedPackInstallsAndTheInteriorLoaderReadsIt()
     {
-        using var game = Caravan.WithSeedPack(Caravan.Quiet(new Game().WithCompany()));
+        using var game = Caravan.WithSeedPack(new Game().WithCompany());
         var log = game.Run("scene Main_Menu_Scene\nframes 2\nquit");
 
         Assert.Contains("[CaravanAssets] Seed-Paket installiert", log);
@@ -108,15 +108,6 @@ public sealed class CaravanJobTests
 internal static class Caravan
 {
     internal const string SeedPackName = "GalriniaCaravanAssetPack_BSCENE_1_0_1.zip";
-
-    /// <summary>Online, update and asset checks off: a run reaches no fixed host, and online pages show their offline state.</summary>
-    internal static Game Quiet(Game game)
-    {
-        game.Write("online_config.json", new { Enabled = false });
-        game.Write("update_config.json", new { Enabled = false });
-        game.Write("caravan_assets.json", new { Enabled = false });
-        return game;
-    }
 
     internal static Game Placed(Game game)
     {

@@ -8,7 +8,7 @@ public sealed class PhoneJobTests
     [Fact]
     public void EveryPhonePageOpensAndItsButtonsActOnce()
     {
-        using var game = Caravan.Quiet(new Game().WithCompany());
+        using var game = new Game().WithCompany();
         Directory.CreateDirectory(game.UserData("Musik"));
         File.WriteAllBytes(game.UserData("Musik/Lied.wav"), Sound.Wav(2));
         (string App, string Title)[] pages = [("Neuigkeiten", "NEWS"), ("Events", "EVENTS"), ("Rangliste", "RANGLISTE"),
@@ -69,7 +69,7 @@ public sealed class PhoneJobTests
     [Fact]
     public void TheCameraWritesAPngThatTheGalleryShowsPagesAndDeletes()
     {
-        using var game = Caravan.Quiet(new Game().WithCompany());
+        using var game = new Game().WithCompany();
         var old = game.UserData("Bilder/Bild_alt.png");
         Directory.CreateDirectory(game.UserData("Bilder"));
         File.WriteAllBytes(old, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));

@@ -9,14 +9,11 @@ public sealed class RideEconomyTests(Backend backend) : IClassFixture<Backend>
     /// <summary>The park (Park.cs) with the player and the Break Dance, its ride started.</summary>
     private const string Ride = Park.Player + Park.Breakdance + "set /---Ride---/Breakdance/Ride_Controller Ride_Controller.Ride_Started=true\n";
 
-    /// <summary>A company that owns the Break Dance; update, asset and online checks are off unless a test connects.</summary>
+    /// <summary>A company that owns the Break Dance.</summary>
     private static Game OwnedRide()
     {
         var game = new Game().WithCompany();
         game.Write("ride_ownership.json", new { OwnedRides = new Dictionary<string, bool> { ["Break Dance"] = true } });
-        game.Write("update_config.json", new { Enabled = false });
-        game.Write("caravan_assets.json", new { Enabled = false });
-        game.Write("online_config.json", new { Enabled = false });
         return game;
     }
 

@@ -215,13 +215,7 @@ public sealed class RideJobTests(Backend backend) : IClassFixture<Backend>
         Assert.Contains("KI_Ride_Operator.enabled\n= True", log);
     }
 
-    /// <summary>A founded company with the online service switched off.</summary>
-    private static Game Offline()
-    {
-        var game = new Game().WithCompany();
-        game.Write("online_config.json", new { Enabled = false });
-        return game;
-    }
+    private static Game Offline() => new Game().WithCompany();
 
     private static decimal Money(string text) => decimal.Parse(text, NumberStyles.Number, CultureInfo.InvariantCulture);
 

@@ -16,6 +16,15 @@ internal sealed class Game : IDisposable
 
     internal string Dir { get; } = Directory.CreateTempSubdirectory("jalsavel-game-").FullName;
 
+    /// <summary>The online, update and caravan asset settings start switched off, so a run reaches none of the
+    /// code's fixed hosts; a test that needs one writes its own setting (Backend.Connect points online at the stand-in).</summary>
+    internal Game()
+    {
+        Write("online_config.json", new { Enabled = false });
+        Write("update_config.json", new { Enabled = false });
+        Write("caravan_assets.json", new { Enabled = false });
+    }
+
     internal string UserData(string file = "") => Path.Combine(Dir, "UserData", file);
 
     /// <summary>Writes a file under UserData, as a player or an earlier run would have left it.</summary>

@@ -9,7 +9,7 @@ public sealed class WorldJobTests
     [Fact]
     public void TheTimerAndTheButtonSwitchTheWeatherAndThePhoneShowsIt()
     {
-        using var game = Caravan.Quiet(new Game().WithCompany());
+        using var game = new Game().WithCompany();
         game.Write("settings.json", new { DynamicWeatherIntervalMinutes = 5 });
         var profiles = string.Join(",", Enumerable.Range(0, 6).Select(i => "@/Weather/Profiles/P" + i));
         var log = game.Run($"""
@@ -42,7 +42,7 @@ public sealed class WorldJobTests
     [Fact]
     public void AStormPlaysTheAnnouncementFileAndRepeatsItAfterTwentySeconds()
     {
-        using var game = Caravan.Quiet(new Game().WithCompany());
+        using var game = new Game().WithCompany();
         Directory.CreateDirectory(game.UserData("Audio"));
         File.WriteAllBytes(game.UserData("Audio/Unwetter.ogg"), Sound.Ogg(3));
         var log = game.Run("""
@@ -63,7 +63,7 @@ public sealed class WorldJobTests
     [Fact]
     public void TheAnnouncerPlaysTheRideFolderTestsAndRecordsThroughTheMicrophone()
     {
-        using var game = Caravan.Quiet(new Game().WithCompany());
+        using var game = new Game().WithCompany();
         game.Write("ride_ownership.json", new { OwnedRides = new Dictionary<string, bool> { ["Break Dance"] = true } });
         var folder = game.UserData("Rekommandeur/Break Dance");
         Directory.CreateDirectory(folder);
