@@ -52,8 +52,7 @@ public sealed class RideEconomyTests(Backend backend) : IClassFixture<Backend>
             key leftCtrl q
             frames 2
             screen
-            # No menu button repairs the condition; the mod's paid repair is called directly.
-            call - JalsaVel.Core.RideOperatingCostManager.Repair "Break Dance"
+            click Reparieren
             wait 20
             quit
             """);

@@ -137,6 +137,7 @@ public sealed class WorldOnlineJobTests(Backend backend) : IClassFixture<Backend
         var collection = after[after.LastIndexOf("> screen", StringComparison.Ordinal)..];
         Assert.Contains("] 🏅 Frühlingskirmes", collection);
         Assert.Contains("] 🏆 Erste Beschickung", collection);
+        Assert.Equal(1, game.Read("progression_tasks.json")["WeeklyTravel"]!.GetValue<int>());
     }
 
     /// <summary>A place with one ride slot for the Riesenrad (capacity, slot fee); returns its id.</summary>

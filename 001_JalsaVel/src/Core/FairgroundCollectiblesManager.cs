@@ -69,8 +69,13 @@ namespace JalsaVel.Core
                     changed |= Unlock("chip:" + place.Id + ":" + year, "Chip", "🎟 " + place.Name + " " + year, "Besucht: " + place.City + " · " + place.StartsAt.ToLocalTime().ToString("dd.MM.yyyy"));
 
                 // A pin needs an accepted booking and an event end that has already passed in UTC.
-                if (accepted && place.EndsAt.ToUniversalTime() < now)
-                    changed |= Unlock("pin:" + place.Id + ":" + year, "Pin", "🏅 " + place.Name + " " + year, "Mit eigenem Geschäft teilgenommen · " + place.City);
+                // A completed event with an own business is a completed travel for the weekly task.
+                if (accepted && place.EndsAt.ToUniversalTime() < now
+                    && Unlock("pin:" + place.Id + ":" + year, "Pin", "🏅 " + place.Name + " " + year, "Mit eigenem Geschäft teilgenommen · " + place.City))
+                {
+                    changed = true;
+                    ProgressionTaskManager.RecordTravel();
+                }
             }
 
             // Counted after the loop, so chips and pins from this pass already count toward

@@ -98,6 +98,13 @@ namespace JalsaVel.UI
                         RideIncomeManager.Collect(ride.Name);
                     }
 
+                    // The paid repair restores full condition, which reopens a ride the TÜV closed.
+                    decimal repairCost = RideOperatingCostManager.GetRepairCost(ride.Name);
+                    if (ManualButton(new Rect(innerX + 289f, y + 85f, 190f, 23f), $"Reparieren ({repairCost:N0} €)", repairCost > 0m))
+                    {
+                        RideOperatingCostManager.Repair(ride.Name);
+                    }
+
                     // A ride can only be sold once its till is empty, so the takings must be
                     // collected first.
                     if (ManualButton(
