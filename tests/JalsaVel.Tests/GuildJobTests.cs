@@ -17,9 +17,9 @@ public sealed class GuildJobTests(Backend backend) : IClassFixture<Backend>
         using var eva = backend.Connect(new Game().WithCompany("Eva", "Evafirma", "Evapark"), "Eva", "Evapark");
 
         var founded = max.Run("scene Main_Menu_Scene\nwait 20\n" + OpenGuild + "click Neuen Verband gründen\nframes 2\nclick Verband jetzt gründen\nwait 20\n"
-            + "click Chat\nframes 2\nkey h\nkey a\nkey l\nkey l\nkey o\nkey enter\nwait 10\nscreen\n"
-            + Treasury + "click 1,000 €\nframes 2\nclick 985 514\nwait 10\n"
-            + "click Lager\nframes 2\nclick 910 662\nframes 2\nclick 725 704\nwait 10\nscreen\nquit");
+            + "click Chat\nframes 2\nkey h\nkey a\nkey l\nkey l\nkey o\nkey enter\nwait 20\nscreen\n"
+            + Treasury + "click 1,000 €\nframes 2\nclick 985 514\nwait 20\n"
+            + "click Lager\nframes 2\nclick 910 662\nframes 2\nclick 725 704\nwait 20\nscreen\nquit");
         var guild = (JsonObject)Assert.Single(backend.Rows("guilds"))!;
         backend.Insert("guild_tasks", new { title = "Gemeinsam öffnen", metric = "active_seconds", target_value = 30, reward_xp = 200, reward_money = 500, reward_dp = 3 });
         backend.Insert("community_tasks", new { title = "Besucherflut", metric = "visitors", target_value = 10, reward_dp = 7, reward_money = 2500 });
@@ -27,11 +27,11 @@ public sealed class GuildJobTests(Backend backend) : IClassFixture<Backend>
         var code = string.Join("", guild["invite_code"]!.GetValue<string>().Select(c => char.IsDigit(c) ? $"key digit{c}\n" : $"key {char.ToLowerInvariant(c)}\n"));
 
         var joined = eva.Run("scene Altwalder_Kirmes 2\nwait 20\n" + OpenGuild + "click Mit Einladungscode beitreten\nframes 2\n" + code + "click Verband beitreten\nwait 20\n"
-            + "click Online\nframes 2\nclick COMMUNITY-ZIELE\nwait 10\nscreen\nclick Abholen\nwait 10\nscreen\nkey escape\nframes 2\n"
-            + "key leftCtrl c\nframes 2\nclick Verband\nwait 10\nclick Verlassen\nwait 10\nscreen\nkey leftCtrl c\nframes 2\n"
-            + "key leftCtrl q\nframes 2\nclick Verbände\nframes 2\nclick Öffentliche Verbände anzeigen\nwait 10\nclick Beitreten\nwait 20\nscreen\nquit");
-        var managed = max.Run("scene Main_Menu_Scene\nwait 40\n" + OpenGuild + Tasks + "click Abholen\nwait 10\nscreen\n"
-            + Members + "click Verwalten\nframes 2\nclick Schatzmeister\nwait 10\nscreen\nclick 1555 785\nwait 10\nscreen\nquit");
+            + "click Online\nframes 2\nclick COMMUNITY-ZIELE\nwait 20\nscreen\nclick Abholen\nwait 20\nscreen\nkey escape\nframes 2\n"
+            + "key leftCtrl c\nframes 2\nclick Verband\nwait 20\nclick Verlassen\nwait 20\nscreen\nkey leftCtrl c\nframes 2\n"
+            + "key leftCtrl q\nframes 2\nclick Verbände\nframes 2\nclick Öffentliche Verbände anzeigen\nwait 20\nclick Beitreten\nwait 20\nscreen\nquit");
+        var managed = max.Run("scene Main_Menu_Scene\nwait 40\n" + OpenGuild + Tasks + "click Abholen\nwait 20\nscreen\n"
+            + Members + "click Verwalten\nframes 2\nclick Schatzmeister\nwait 20\nscreen\nclick 1555 785\nwait 20\nscreen\nquit");
 
         var screens = founded.Split("> screen");
         Assert.Contains("] [MSV] Mein Schaustellerverband · Level 1", screens[1]);
