@@ -147,9 +147,8 @@ public sealed class BusinessRuleTests : IDisposable
     }
 
     [Theory]
-    [InlineData(0, 0.0)]
     [InlineData(25, 0.125)]
-    [InlineData(50, 0.25)]
+    [InlineData(100, 0.375)]
     [InlineData(225, 0.75)]
     [InlineData(350, 1.125)]
     [InlineData(700, 1.375)]

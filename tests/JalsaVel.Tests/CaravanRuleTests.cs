@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Security.Cryptography;
 using JalsaVel.Core;
 using Xunit;
+using static JalsaVel.Tests.Private;
 
 namespace JalsaVel.Tests;
 
@@ -13,12 +14,6 @@ namespace JalsaVel.Tests;
 public sealed class CaravanRuleTests
 {
     private static readonly Type Assets = typeof(CaravanAssetManager);
-
-    private static object? Invoke(Type type, string name, params object?[] args)
-    {
-        try { return type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args); }
-        catch (TargetInvocationException ex) { throw ex.InnerException!; }
-    }
 
     private static object Manifest(string version, string url, string sha256, string fileName = Caravan.SeedPackName)
     {

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Xunit;
 
 namespace JalsaVel.Tests;
@@ -21,15 +20,8 @@ public sealed class CompanyJobTests(Backend backend) : IClassFixture<Backend>
     private const string NewCompany = "click Statistik\nclick Neues Unternehmen\nclick Weiter\n";
 
     /// <summary>Clicks on the company wizard's on-screen keyboard (three rows centred in 720 px, keys 38 px high).</summary>
-    private static string Keys(string word) => string.Concat(word.Select(c =>
-    {
-        string[] rows = ["QWERTZUIOP", "ASDFGHJKL", "YXCVBNM"];
-        float[] widths = [1f, 0.91f, 0.73f];
-        var row = Array.FindIndex(rows, r => r.Contains(c));
-        float width = 720f * widths[row], key = (width - 6f * (rows[row].Length - 1)) / rows[row].Length;
-        var x = 769f + (720f - width) / 2f + rows[row].IndexOf(c) * (key + 6f) + key / 2f;
-        return string.Create(CultureInfo.InvariantCulture, $"click {x:0.#} {483 + row * 44}\n");
-    }));
+    private static string Keys(string word) =>
+        OnScreenKeyboard.Type(word, ["QWERTZUIOP", "ASDFGHJKL", "YXCVBNM"], [1f, 0.91f, 0.73f], 769, 720, 6, 483, 44);
 
     private static byte[] Png(byte red) => Convert.FromBase64String(red == 0
         ? "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8z8DwHwAFBQIAX8jx0gAAAABJRU5ErkJggg=="

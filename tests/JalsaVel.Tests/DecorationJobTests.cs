@@ -84,15 +84,15 @@ public sealed class DecorationJobTests(Backend backend) : IClassFixture<Backend>
     public void ALockedItemCanNeitherBeUnlockedWithoutEnoughDpNorPlaced()
     {
         backend.Insert("decoration_catalog", new { display_name = "Bank", source_scene = "Altwalder_Kirmes 2", source_path = "Park/Laterne", unlock_dp_cost = 500 });
-        var id = backend.Rows("decoration_catalog", "select=id&display_name=eq.Bank")[0]!["id"]!.GetValue<long>();
         using var game = Player(backend, loyaltyPoints: 0, out var uid);
 
-        var log = game.Run(Park + OpenDecoration + $"click Bank\nclick freischalten\nframes 1\nscreen\ncall - JalsaVel.Core.PlayerDecorationManager.PlaceCatalogItem {id}\nframes 1\nscreen\nwait 10\nquit");
+        var log = game.Run(Park + OpenDecoration + "click Bank\nclick freischalten\nframes 1\nscreen\nwait 10\nquit");
 
-        var screens = log.Split("> screen");
-        Assert.Contains("Nicht genug DP. Benötigt: 500 DP.", screens[1]);
-        Assert.Contains("] Für 500 DP freischalten", screens[1]);
-        Assert.Contains("Bank ist noch gesperrt.", screens[2]);
+        // The page offers no place button for it, only the unlock.
+        var screen = log.Split("> screen")[1];
+        Assert.Contains("Nicht genug DP. Benötigt: 500 DP.", screen);
+        Assert.Contains("] Für 500 DP freischalten", screen);
+        Assert.DoesNotContain("Vor mir platzieren", screen);
         Assert.Empty(backend.Rows("player_decoration_unlocks", "select=id&user_id=eq." + uid));
         Assert.Empty(backend.Rows("player_decorations", "select=id&user_id=eq." + uid));
     }

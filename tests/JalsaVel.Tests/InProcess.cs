@@ -1,3 +1,4 @@
+using System.Reflection;
 using Xunit;
 
 namespace JalsaVel.Tests;
@@ -26,4 +27,11 @@ internal sealed class InGameDir : IDisposable
         Environment.CurrentDirectory = previous;
         try { Directory.Delete(dir, true); } catch (IOException) { }
     }
+}
+
+/// <summary>Calls the mod's private static methods for the rules tests; what they throw comes through unwrapped.</summary>
+internal static class Private
+{
+    internal static object? Invoke(Type type, string name, params object?[] args) =>
+        type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, BindingFlags.DoNotWrapExceptions, null, args, null);
 }

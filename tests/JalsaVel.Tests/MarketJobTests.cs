@@ -18,7 +18,7 @@ public sealed class MarketJobTests(Backend backend) : IClassFixture<Backend>
         string uid = "";
         decimal price = 0;
 
-        var log = Live.Run(game,
+        var log = game.Run(
             "scene Main_Menu_Scene\nwait 20\nkey leftCtrl q\nframes 2\nclick Unternehmen\nframes 2\nclick Auktion\nwait 2\n"
             + "click Auktion einstellen\nwait 20\nclick Auktion einstellen\nwait 20\nscreen\nclick Bieten 1,100 €\nwait 20",
             () =>

@@ -1,6 +1,6 @@
-using System.Reflection;
 using JalsaVel.Core;
 using Xunit;
+using static JalsaVel.Tests.Private;
 
 namespace JalsaVel.Tests;
 
@@ -8,9 +8,6 @@ namespace JalsaVel.Tests;
 [Collection("InProcess")]
 public sealed class OnlineRuleTests3
 {
-    private static object? Invoke(Type type, string method, params object[] args) =>
-        type.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
-
     [Fact]
     public void RulebookPagesPackWholeParagraphsUpTo1500Characters()
     {

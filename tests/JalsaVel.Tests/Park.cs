@@ -1,3 +1,5 @@
+using System.Globalization;
+
 namespace JalsaVel.Tests;
 
 /// <summary>The park scene as the game lays it out, as start script snippets: Player first, then the rides.</summary>
@@ -47,4 +49,19 @@ internal static class Park
         spawn Peeps/Peep_3/Chip Ride_Token peep=@/Peeps/Peep_3
 
         """;
+}
+
+/// <summary>Clicks on an on-screen keyboard of the manager menu, as start script lines.</summary>
+internal static class OnScreenKeyboard
+{
+    /// <summary>The clicks that type the text on rows of equal keys, gap apart, each row its share of the width centred
+    /// in it, row r's keys centred at y + r × step; a space is the "Leerzeichen" key.</summary>
+    internal static string Type(string text, string[] rows, float[] shares, float x, float width, float gap, float y, float step) =>
+        string.Concat(text.Select(c =>
+        {
+            if (c == ' ') return "click Leerzeichen\n";
+            var row = Array.FindIndex(rows, r => r.Contains(c));
+            float rowWidth = width * shares[row], key = (rowWidth - gap * (rows[row].Length - 1)) / rows[row].Length;
+            return string.Create(CultureInfo.InvariantCulture, $"click {x + (width - rowWidth) / 2f + rows[row].IndexOf(c) * (key + gap) + key / 2f:0.#} {y + row * step}\n");
+        }));
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 
 namespace JalsaVel.Tests;
 
@@ -22,19 +23,44 @@ internal static class Repo
         return Path.Combine(Root, project, "bin", configuration, "net10.0");
     }
 
-    internal static (int ExitCode, string Output) Run(string dll, IEnumerable<string> args, string? stdin = null,
-                                                     string? workingDirectory = null, int timeoutMs = 120_000)
+    /// <summary>Runs a built program (a .dll through dotnet) with the text parts as its input, one after another; an
+    /// Action part runs once the start has run the script before it (it echoes each command it runs), as the
+    /// administrator acts while a player plays. The output ends when every process that shares it has ended.</summary>
+    internal static (int ExitCode, string Output) Run(string program, IEnumerable<string> args, params object[] parts)
     {
-        var info = new ProcessStartInfo("dotnet") { UseShellExecute = false, RedirectStandardOutput = true,
-            RedirectStandardError = true, RedirectStandardInput = stdin is not null,
-            WorkingDirectory = workingDirectory ?? Path.GetDirectoryName(dll)! };
-        info.ArgumentList.Add(dll);
+        const string Marker = "frames 1";
+        var dll = program.EndsWith(".dll");
+        var info = new ProcessStartInfo(dll ? "dotnet" : program) { RedirectStandardInput = true, RedirectStandardOutput = true,
+            RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(program)! };
+        if (dll) info.ArgumentList.Add(program);
         foreach (var arg in args) info.ArgumentList.Add(arg);
         using var process = Process.Start(info)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
-        if (stdin is not null) { process.StandardInput.Write(stdin); process.StandardInput.Close(); }
-        if (!process.WaitForExit(timeoutMs)) { process.Kill(true); throw new TimeoutException(dll); }
-        return (process.ExitCode, output.Result + error.Result);
+        var log = new StringBuilder();
+        int echoed = 0, sent = 0;
+        process.OutputDataReceived += (_, e) => { lock (log) { log.AppendLine(e.Data); if (e.Data == "> " + Marker) echoed++; } };
+        process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        try
+        {
+            foreach (var part in parts)
+            {
+                process.StandardInput.Write(part is Action ? Marker + "\n" : part + "\n");
+                process.StandardInput.Flush();
+                if (part is not Action step) continue;
+                sent++;
+                Live.Until(() => { lock (log) return echoed == sent; });
+                step();
+            }
+            process.StandardInput.Close();
+            if (!process.WaitForExit(120_000)) throw new TimeoutException(program);
+        }
+        catch
+        {
+            process.Kill(true);
+            throw;
+        }
+        process.WaitForExit();
+        lock (log) return (process.ExitCode, log.ToString());
     }
 }

@@ -143,10 +143,10 @@ public sealed class RideEconomyTests(Backend backend) : IClassFixture<Backend>
             spawn ---Ride---/Breakdance/Sparks ParticleSystem
             wait 5
 
-            """ + Probe + "call - JalsaVel.Core.RideOperatingCostManager.Repair \"Break Dance\"\nwait 2\n" + Probe + "quit");
+            """ + Probe + "key leftCtrl q\nframes 2\nclick Reparieren\nkey escape\nwait 2\n" + Probe + "quit");
 
         var values = log.Split('\n').Where(l => l.StartsWith("= ")).Select(l => l[2..].Trim()).ToList();
-        Assert.Equal(["False", "False", "False", "False", "True", "True", "False", "True", "True"], values);
+        Assert.Equal(["False", "False", "False", "False", "True", "False", "True", "True"], values);
         Assert.Contains("[RideVisualShutdown] Break Dance: STILLGELEGT", log);
     }
 
@@ -220,10 +220,11 @@ public sealed class RideEconomyTests(Backend backend) : IClassFixture<Backend>
         game.Write("ride_operating_costs.json", new { RideCondition = BreakDance(50m) });
 
         var log = game.Run(Ride + """
-            call - JalsaVel.Core.RideOperatingCostManager.Repair "Break Dance"
             wait 6
             key leftCtrl q
             frames 2
+            click Reparieren
+            wait 6
             click Mein Platz
             click Level & Aufgaben
             click ▶

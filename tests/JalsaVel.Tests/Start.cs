@@ -43,10 +43,11 @@ internal sealed class Game : IDisposable
         return this;
     }
 
-    /// <summary>Runs the start with the script (one command a line) and returns its log; the run must end cleanly.</summary>
-    internal string Run(string script)
+    /// <summary>Runs the start with the script (one command a line; parts between steps, see Repo.Run) and returns its
+    /// log; the run must end cleanly.</summary>
+    internal string Run(params object[] script)
     {
-        var (exitCode, output) = Repo.Run(StartDll, ["--game-dir", Dir, "--mod", ModDll], stdin: script);
+        var (exitCode, output) = Repo.Run(StartDll, ["--game-dir", Dir, "--mod", ModDll], script);
         Assert.True(exitCode == 0, output);
         return output;
     }

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Text;
 using Xunit;
 
 namespace JalsaVel.Tests;
@@ -12,7 +11,7 @@ public sealed class SupportJobTests(Backend backend) : IClassFixture<Backend>
     {
         using var game = backend.Connect(new Game().WithCompany("Ida"), "Ida", "Idapark");
 
-        var log = Live.Run(game,
+        var log = game.Run(
             "scene Main_Menu_Scene\nwait 20\nkey leftCtrl q\nframes 2\nclick Community\nframes 2\nclick Support\nframes 2\n"
             + Keys("KASSE", 575) + "click 1548 696\n" + Keys("KASSE DEFEKT", 575) + "click 1071 861\nwait 20",
             () =>
@@ -55,72 +54,13 @@ public sealed class SupportJobTests(Backend backend) : IClassFixture<Backend>
     }
 
     /// <summary>Clicks on the support page's on-screen keyboard (capitals, its top edge at the given y) that type the text.</summary>
-    private static string Keys(string text, int top)
-    {
-        string[] rows = ["QWERTZUIOP", "ASDFGHJKL", "YXCVBNMÄÖÜ"];
-        var clicks = new StringBuilder();
-        foreach (var c in text)
-        {
-            if (c == ' ') { clicks.Append($"click 1384 {top + 121}\n"); continue; }
-            int row = Array.FindIndex(rows, r => r.Contains(c));
-            float width = (652f - (rows[row].Length - 1) * 4f) / rows[row].Length;
-            clicks.Append(FormattableString.Invariant($"click {976f + rows[row].IndexOf(c) * (width + 4f) + width / 2f:0.#} {top + row * 34 + 15}\n"));
-        }
-        return clicks.ToString();
-    }
+    private static string Keys(string text, int top) =>
+        OnScreenKeyboard.Type(text, ["QWERTZUIOP", "ASDFGHJKL", "YXCVBNMÄÖÜ"], [1f, 1f, 1f], 976, 652, 4, top + 15, 34);
 }
 
-/// <summary>
-/// The start with steps between the parts of its script, as the administrator acts while a player plays (answers a
-/// ticket, ends an auction). Each part has run to its end before the step after it runs.
-/// </summary>
+/// <summary>Waits while the start runs, as the administrator acts while a player plays (see Repo.Run).</summary>
 internal static class Live
 {
-    private const string Marker = "frames 1";
-
-    internal static string Run(Game game, params object[] parts)
-    {
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var arg in new[] { Path.Combine(Repo.Output("stubs/MelonLoader"), "MelonLoader.dll"), "--game-dir", game.Dir,
-                                    "--mod", Path.Combine(Repo.Output("001_JalsaVel"), "JalsaVel.dll") })
-            info.ArgumentList.Add(arg);
-        using var process = Process.Start(info)!;
-        var log = new StringBuilder();
-        int echoed = 0, sent = 0;
-        process.OutputDataReceived += (_, e) => { lock (log) { log.AppendLine(e.Data); if (e.Data == "> " + Marker) echoed++; } };
-        process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        try
-        {
-            foreach (var part in parts)
-            {
-                if (part is Action step)
-                {
-                    Until(() => { lock (log) return echoed == sent; });
-                    step();
-                    continue;
-                }
-                process.StandardInput.Write(part + "\n" + Marker + "\n");
-                process.StandardInput.Flush();
-                sent++;
-            }
-        }
-        catch
-        {
-            process.Kill(true);
-            throw;
-        }
-        process.StandardInput.Close();
-        if (!process.WaitForExit(120_000)) process.Kill(true);
-        process.WaitForExit();
-        lock (log)
-        {
-            Assert.True(process.ExitCode == 0, log.ToString());
-            return log.ToString();
-        }
-    }
-
     /// <summary>Waits (up to 30 s) until the condition holds, e.g. until the backend shows what the game sent.</summary>
     internal static void Until(Func<bool> condition)
     {

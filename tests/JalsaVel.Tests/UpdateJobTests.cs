@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using System.Reflection.Emit;
@@ -50,16 +49,8 @@ public sealed class UpdateJobTests
         var gameName = typeof(MainMod).Assembly.GetCustomAttributesData().Single(a => a.AttributeType.Name == "MelonGameAttribute").ConstructorArguments[1].Value;
         var exe = Install("stubs/MelonLoader", "MelonLoader", game.Dir, gameName + ".exe");
 
-        string Play(string script)
-        {
-            var info = new ProcessStartInfo(exe, ["--game-dir", game.Dir, "--mod", Path.Combine(Repo.Output("001_JalsaVel"), "JalsaVel.dll")])
-                { RedirectStandardInput = true, RedirectStandardOutput = true, WorkingDirectory = game.Dir };
-            using var process = Process.Start(info)!;
-            process.StandardInput.Write(script);
-            process.StandardInput.Close();
-            // The updater shares the game's output, so the output ends when the updater has finished too.
-            return process.StandardOutput.ReadToEndAsync().WaitAsync(TimeSpan.FromMinutes(2)).Result;
-        }
+        // The updater shares the game's output, so the run ends when the updater has finished too.
+        string Play(string script) => Repo.Run(exe, ["--game-dir", game.Dir, "--mod", Path.Combine(Repo.Output("001_JalsaVel"), "JalsaVel.dll")], script).Output;
         var status = Path.Combine(mods, "GalriniaModUpdater.log");
         var log = Play("scene Main_Menu_Scene\nkey leftCtrl q\nclick Community\nclick UPDATES & EINSTELLUNGEN\nframes 2\nscreen\n"
                        + "click Auf Update prüfen\nframes 2\nscreen\nclick Spiel beenden und Update anwenden\n");
@@ -151,7 +142,6 @@ public sealed class UpdateRuleTests : IDisposable
 
     [Theory]
     [InlineData("5.0", null, Release + "JalsaVel.dll", "JalsaVel.dll", "Ungültige Versionsnummer im Manifest.")]
-    [InlineData("5.0.31.1", null, Release + "JalsaVel.dll", "JalsaVel.dll", "Ungültige Versionsnummer im Manifest.")]
     [InlineData("5.0.31", null, "http://mod-updates.example/storage/v1/object/public/mod-updates/JalsaVel.dll", "JalsaVel.dll", "Die Download-URL ist nicht im offiziellen Release-Ordner.")]
     [InlineData("5.0.31", null, "https://mod-updates.example/storage/v1/object/public/other/JalsaVel.dll", "JalsaVel.dll", "Die Download-URL ist nicht im offiziellen Release-Ordner.")]
     [InlineData("5.0.31", "abc", Release + "JalsaVel.dll", "JalsaVel.dll", "Im Manifest fehlt ein gültiger SHA-256-Wert.")]

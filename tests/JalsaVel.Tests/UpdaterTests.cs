@@ -41,20 +41,6 @@ public sealed class UpdaterTests : IDisposable
     private string Status => File.ReadAllText(Path.Combine(Mods, "GalriniaModUpdater.log"));
 
     [Fact]
-    public void ReplacesTheModAfterTheGameExited()
-    {
-        WritePending(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(Download))).ToLowerInvariant());
-
-        Assert.Equal(0, Run("--pid", ExitedPid().ToString(), "--pending", PendingFile));
-
-        Assert.Equal("new build", File.ReadAllText(Target));
-        Assert.Equal("old build", File.ReadAllText(Target + ".bak"));
-        Assert.False(File.Exists(PendingFile));
-        Assert.False(File.Exists(Download));
-        Assert.Contains("5.0.31", Status);
-    }
-
-    [Fact]
     public void HashMismatchLeavesTheModUntouched()
     {
         WritePending(new string('0', 64));

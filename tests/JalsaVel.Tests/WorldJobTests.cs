@@ -45,14 +45,29 @@ public sealed class WorldJobTests
         using var game = new Game().WithCompany();
         Directory.CreateDirectory(game.UserData("Audio"));
         File.WriteAllBytes(game.UserData("Audio/Unwetter.ogg"), Sound.Ogg(3));
-        var log = game.Run("""
+        // No setting makes the next weather certain: from the third of four profiles "Wetter jetzt wechseln" goes on
+        // into the storm (the last) about every other time, so the run repeats until it did.
+        string log;
+        var runs = 0;
+        do log = game.Run("""
             scene "Altwalder_Kirmes 2"
-            call - JalsaVel.Core.ParkAnnouncementManager.OnWeatherChanged 4 5 6
+            spawn Weather/Profiles/P0
+            spawn Weather/Profiles/P1
+            spawn Weather/Profiles/P2
+            spawn Weather/Profiles/P3
+            spawn Weather Il2Cpp.Weather_Controller Weathers=@/Weather/Profiles/P0,@/Weather/Profiles/P1,@/Weather/Profiles/P2,@/Weather/Profiles/P3 c_Weather_ID=2
+            wait 4
+            key leftCtrl q
+            click Verwaltung
+            click Einstellungen
+            click "Wetter jetzt wechseln"
+            key escape
             frames 2
             call "Galrinia Gewitter Durchsage" UnityEngine.AudioSource.isPlaying
             wait 21
             quit
             """);
+        while (!log.Contains("2 -> 3 von 4 Profilen") && ++runs < 30);
 
         Assert.Contains("Unwetter.ogg geladen (3.0 Sekunden)", log);
         Assert.Contains("Unwetter.ogg abgespielt (erste Wiedergabe)", log);

@@ -1,6 +1,6 @@
-using System.Reflection;
 using JalsaVel.Core;
 using Xunit;
+using static JalsaVel.Tests.Private;
 
 namespace JalsaVel.Tests;
 
@@ -8,9 +8,6 @@ namespace JalsaVel.Tests;
 [Collection("InProcess")]
 public sealed class WorldRuleTests
 {
-    private static object? Invoke(Type type, string name, params object?[] args) =>
-        type.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
-
     [Fact]
     public void RealisticWeatherStepsInwardFromTheEdgesAndAnUnknownIntervalIsTenMinutes()
     {

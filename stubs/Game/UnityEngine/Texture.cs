@@ -1,9 +1,8 @@
-// Stand-in for the game's engine (Unity): textures that keep their pixels, and PNG encoding and decoding.
+// Stand-in for the game's engine (Unity): textures that keep their pixels, and image encoding (PNG) and decoding (PNG, JPEG).
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
-using System.Text;
+using StbImageSharp;
+using StbImageWriteSharp;
 
 namespace UnityEngine
 {
@@ -78,158 +77,51 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>PNG files: 8-bit RGB or RGBA, written with the row filter None and read with every row filter
-    /// (other PNG kinds and other formats do not load).</summary>
+    /// <summary>Image files through the stb packages: PNG written; PNG and JPEG (and the other kinds stb knows) read.
+    /// stb keeps rows from the top row down, the texture from the bottom row up, so rows are flipped on the way.</summary>
     public static class ImageConversion
     {
-        private static readonly byte[] Signature = { 137, 80, 78, 71, 13, 10, 26, 10 };
-        private static readonly uint[] CrcTable = Enumerable.Range(0, 256).Select(n =>
-        {
-            var c = (uint)n;
-            for (var k = 0; k < 8; k++)
-                c = (c & 1) != 0 ? 0xEDB88320u ^ (c >> 1) : c >> 1;
-            return c;
-        }).ToArray();
-
         public static byte[] EncodeToPNG(Texture2D tex)
         {
-            var alpha = tex.Format == TextureFormat.RGBA32;
-            var channels = alpha ? 4 : 3;
-            var raw = new MemoryStream();
-            for (var row = tex.height - 1; row >= 0; row--)
-            {
-                raw.WriteByte(0);
+            var channels = tex.Format == TextureFormat.RGBA32 ? 4 : 3;
+            var raw = new byte[tex.width * tex.height * channels];
+            for (var y = 0; y < tex.height; y++)
                 for (var x = 0; x < tex.width; x++)
                 {
-                    var c = tex.Pixels[row * tex.width + x];
-                    foreach (var v in new[] { c.r, c.g, c.b, c.a }.Take(channels))
-                        raw.WriteByte((byte)Mathf.RoundToInt(Mathf.Clamp01(v) * 255f));
+                    var c = tex.Pixels[(tex.height - 1 - y) * tex.width + x];
+                    var p = (y * tex.width + x) * channels;
+                    for (var i = 0; i < channels; i++)
+                        raw[p + i] = (byte)Mathf.RoundToInt(Mathf.Clamp01(i switch { 0 => c.r, 1 => c.g, 2 => c.b, _ => c.a }) * 255f);
                 }
-            }
-            var packed = new MemoryStream();
-            using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal, true))
-                raw.WriteTo(zlib);
-            var header = new byte[13];
-            WriteBigEndian(header, 0, (uint)tex.width);
-            WriteBigEndian(header, 4, (uint)tex.height);
-            header[8] = 8;
-            header[9] = (byte)(alpha ? 6 : 2);
             var png = new MemoryStream();
-            png.Write(Signature);
-            WriteChunk(png, "IHDR", header);
-            WriteChunk(png, "IDAT", packed.ToArray());
-            WriteChunk(png, "IEND", Array.Empty<byte>());
+            new ImageWriter().WritePng(raw, tex.width, tex.height, (StbImageWriteSharp.ColorComponents)channels, png);
             return png.ToArray();
         }
 
-        /// <summary>Replaces the texture's size and pixels with the image's; false when the data is no readable PNG.</summary>
+        /// <summary>Replaces the texture's size and pixels with the image's; false when the data is no readable image.</summary>
         public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
         {
-            if (data is null || data.Length < Signature.Length || !data.Take(Signature.Length).SequenceEqual(Signature))
+            if (data is null || data.Length == 0)
                 return false;
+            ImageResult image;
             try
             {
-                int width = 0, height = 0, channels = 0;
-                var idat = new MemoryStream();
-                for (var at = Signature.Length; at + 8 <= data.Length;)
-                {
-                    var length = (int)ReadBigEndian(data, at);
-                    var type = Encoding.ASCII.GetString(data, at + 4, 4);
-                    var body = at + 8;
-                    if (type == "IHDR")
-                    {
-                        width = (int)ReadBigEndian(data, body);
-                        height = (int)ReadBigEndian(data, body + 4);
-                        channels = data[body + 9] switch { 2 => 3, 6 => 4, _ => 0 };
-                        if (data[body + 8] != 8 || channels == 0 || data[body + 12] != 0)
-                            return false;
-                    }
-                    else if (type == "IDAT")
-                        idat.Write(data, body, length);
-                    else if (type == "IEND")
-                        break;
-                    at = body + length + 4;
-                }
-                if (width <= 0 || height <= 0)
-                    return false;
-                var raw = new MemoryStream();
-                idat.Position = 0;
-                using (var zlib = new ZLibStream(idat, CompressionMode.Decompress))
-                    zlib.CopyTo(raw);
-                var rows = Unfilter(raw.ToArray(), width, height, channels);
-                tex.Resize(width, height, channels == 4 ? TextureFormat.RGBA32 : TextureFormat.RGB24);
-                for (var y = 0; y < height; y++)
-                    for (var x = 0; x < width; x++)
-                    {
-                        var p = y * width * channels + x * channels;
-                        tex.Pixels[(height - 1 - y) * width + x] =
-                            new Color(rows[p] / 255f, rows[p + 1] / 255f, rows[p + 2] / 255f, channels == 4 ? rows[p + 3] / 255f : 1f);
-                    }
-                return true;
+                image = ImageResult.FromMemory(data, StbImageSharp.ColorComponents.RedGreenBlueAlpha);
             }
-            catch (Exception ex) when (ex is IndexOutOfRangeException or ArgumentException or InvalidDataException)
+            catch (Exception ex) when (ex is InvalidOperationException or IndexOutOfRangeException or ArgumentException)
             {
                 return false;
             }
-        }
-
-        /// <summary>Undoes the per-row filters (None, Sub, Up, Average, Paeth) into plain rows, top row first.</summary>
-        private static byte[] Unfilter(byte[] raw, int width, int height, int bpp)
-        {
-            var stride = width * bpp;
-            var rows = new byte[stride * height];
-            for (var y = 0; y < height; y++)
-            {
-                var filter = raw[y * (stride + 1)];
-                for (var i = 0; i < stride; i++)
+            var alpha = image.SourceComp is StbImageSharp.ColorComponents.GreyAlpha or StbImageSharp.ColorComponents.RedGreenBlueAlpha;
+            tex.Resize(image.Width, image.Height, alpha ? TextureFormat.RGBA32 : TextureFormat.RGB24);
+            for (var y = 0; y < image.Height; y++)
+                for (var x = 0; x < image.Width; x++)
                 {
-                    int value = raw[y * (stride + 1) + 1 + i];
-                    int left = i >= bpp ? rows[y * stride + i - bpp] : 0;
-                    int up = y > 0 ? rows[(y - 1) * stride + i] : 0;
-                    int upLeft = y > 0 && i >= bpp ? rows[(y - 1) * stride + i - bpp] : 0;
-                    value += filter switch
-                    {
-                        0 => 0,
-                        1 => left,
-                        2 => up,
-                        3 => (left + up) / 2,
-                        4 => Paeth(left, up, upLeft),
-                        _ => throw new InvalidDataException("Unknown PNG row filter " + filter),
-                    };
-                    rows[y * stride + i] = (byte)value;
+                    var p = (y * image.Width + x) * 4;
+                    tex.Pixels[(image.Height - 1 - y) * image.Width + x] =
+                        new Color(image.Data[p] / 255f, image.Data[p + 1] / 255f, image.Data[p + 2] / 255f, image.Data[p + 3] / 255f);
                 }
-            }
-            return rows;
+            return true;
         }
-
-        private static int Paeth(int a, int b, int c)
-        {
-            int p = a + b - c, pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
-            return pa <= pb && pa <= pc ? a : pb <= pc ? b : c;
-        }
-
-        private static void WriteChunk(Stream png, string type, byte[] body)
-        {
-            var head = new byte[8];
-            WriteBigEndian(head, 0, (uint)body.Length);
-            Encoding.ASCII.GetBytes(type, 0, 4, head, 4);
-            var crc = 0xFFFFFFFFu;
-            foreach (var b in head.Skip(4).Concat(body))
-                crc = CrcTable[(crc ^ b) & 0xFF] ^ (crc >> 8);
-            var tail = new byte[4];
-            WriteBigEndian(tail, 0, crc ^ 0xFFFFFFFFu);
-            png.Write(head);
-            png.Write(body);
-            png.Write(tail);
-        }
-
-        private static void WriteBigEndian(byte[] buffer, int at, uint value)
-        {
-            for (var i = 0; i < 4; i++)
-                buffer[at + i] = (byte)(value >> (24 - 8 * i));
-        }
-
-        private static uint ReadBigEndian(byte[] data, int at) =>
-            (uint)(data[at] << 24 | data[at + 1] << 16 | data[at + 2] << 8 | data[at + 3]);
     }
 }
