@@ -188,6 +188,7 @@ public sealed class BusinessJobTests(Backend backend) : IClassFixture<Backend>
             """);
 
         Assert.Contains("🏗 Spiegelkabinett wird gebaut · Fertig in 19 Min.", ordered.Split("> screen")[1]);
+        Assert.Contains("🎙 Parkdurchsage: Spiegelkabinett wird aufgebaut.", ordered.Split("> screen")[1]);
         Assert.Contains("Ankunft in ungefähr 1 Minuten.", ordered.Split("> screen")[2]);
         Assert.Contains("[Lieferung] MaisStand: Maiskolben +60 Stk., ETA 1 Min.", ordered);
         var waiting = ordered.Split("> screen")[3];
@@ -199,13 +200,15 @@ public sealed class BusinessJobTests(Backend backend) : IClassFixture<Backend>
         // minutes pass between the sessions, as when the game is closed.
         Age(game, "deliveries.json", d => d["Deliveries"]![0]!, "DueUtcTicks");
         Age(game, "construction.json", d => d["Projects"]!, "Spiegelkabinett");
-        var arrived = game.Run(Park.Player + "wait 1\nkey leftCtrl q\nclick Gastronomie\nclick Lager & Großmarkt\nframes 2\nscreen\nquit");
+        var arrived = game.Run(Park.Player + "wait 1\nscreen\nkey leftCtrl q\nclick Gastronomie\nclick Lager & Großmarkt\nframes 2\nscreen\nquit");
 
-        var screen = arrived.Split("> screen")[1];
+        var screen = arrived.Split("> screen")[2];
         Assert.Contains("LIEFERUNG ANGEKOMMEN", screen);
         Assert.Contains("MaisStand: Maiskolben +60 Stk.", screen);
         Assert.Contains("160 / 280 Stk.", screen);
         Assert.Contains("✅ Bau abgeschlossen · Spiegelkabinett ist jetzt betriebsbereit", screen);
+        Assert.Contains("🎙 Parkdurchsage: Die Lieferung für MaisStand ist eingetroffen.", arrived.Split("> screen")[1]);
+        Assert.Contains("🎙 Parkdurchsage: Spiegelkabinett ist ab sofort geöffnet.", arrived.Split("> screen")[1]);
         Assert.Empty(game.Read("deliveries.json")["Deliveries"]!.AsArray());
     }
 

@@ -96,6 +96,7 @@ public sealed class CompanyJobTests(Backend backend) : IClassFixture<Backend>
     public void NewCompanyKeepingTheGuildBacksUpAndResets()
     {
         using var game = new Game().WithCompany();
+        game.Write("ride_income.json", """{"TotalIncome":120,"Rides":{"Break Dance":{"Cash":42.5,"Sales":17}}}""");
         var log = game.Run(MainMenu + NewCompany + "click JA – IM VERBAND BLEIBEN\nframes 2\nscreen\nquit");
 
         Assert.Matches(@"Neues Unternehmen gestartet – Verband und Rolle bleiben erhalten\. Backup: Reset_[\d_-]+", log.Split("> screen")[1]);
@@ -104,6 +105,7 @@ public sealed class CompanyJobTests(Backend backend) : IClassFixture<Backend>
         Assert.True(File.Exists(Path.Combine(backup, "money.json")));
         Assert.False(game.Read("company_profile.json")["Locked"]!.GetValue<bool>());
         Assert.Equal(500000m, game.Read("money.json")["Balance"]!.GetValue<decimal>());
+        Assert.Empty(game.Read("ride_income.json")["Rides"]!.AsObject());
         Assert.Contains("Unternehmen gründen: STRG+Q", game.Run("scene Main_Menu_Scene\nframes 2\nscreen\nquit"));
     }
 
@@ -173,7 +175,9 @@ public sealed class CompanyJobTests(Backend backend) : IClassFixture<Backend>
     public void AfterTenIdleMinutesTheAfkPanelShowsAndStaffSalesPauseUntilTheCameraMoves()
     {
         using var game = BusinessJobTests.WithCornStand(new Game().WithCompany());
+        game.Write("game_booths.json", new { Booths = new[] { new { Id = "box_machine", Owned = true, Open = true } } });
         var log = game.Run(Park.Player + BusinessJobTests.CornStall + """
+            spawn ---Stalls---/Boxautomat/Machine Box_Machine_Controller position=1,0,0
             spawn Camera Camera GameObject.tag=MainCamera
             spawn Peeps Peep_Controller
             set - Il2Cpp.Peep_Controller.Instance=@/Peeps
@@ -181,6 +185,7 @@ public sealed class CompanyJobTests(Backend backend) : IClassFixture<Backend>
             spawn Peeps/Peep_1 Peep Peep_Moving position=470,5.1,-90
             set Peeps/Peep_1 Il2Cpp.Peep.Peep_Moving=@/Peeps/Peep_1
             set Peeps Il2Cpp.Peep_Controller.peepList=@/Peeps/Peep_1
+            set ---Stalls---/Boxautomat/Machine Il2Cpp.Box_Machine_Controller.score_Finish=true
             wait 5
             screen
             set Camera Transform.position=0,2,0
@@ -195,6 +200,8 @@ public sealed class CompanyJobTests(Backend backend) : IClassFixture<Backend>
         Assert.Contains("Passive Einnahmen + Spielzeit-DP pausiert.", afk);
         Assert.Contains("[AFK] passive Einnahme blockiert: Gastro MaisStand · ca. 3.50 €", log);
         Assert.DoesNotContain("Gastro-Verkauf", log);
+        Assert.Contains("[AFK] passive Einnahme blockiert: Spielbude Boxautomat · ca. 3.00 €", log);
+        Assert.Equal(0, game.Read("game_booths.json")["Booths"]![0]!["PlaysToday"]!.GetValue<int>());
         Assert.Contains("[AFK] Spieler wieder aktiv. Passive Einnahmen freigegeben.", log);
         Assert.DoesNotContain("Min. inaktiv", log.Split("> screen")[2]);
     }

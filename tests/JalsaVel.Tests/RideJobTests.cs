@@ -36,6 +36,8 @@ public sealed class RideJobTests(Backend backend) : IClassFixture<Backend>
             screen
             click Kauf bestätigen
             screen
+            wait 3
+            screen
             wait 10
             quit
             """);
@@ -164,6 +166,7 @@ public sealed class RideJobTests(Backend backend) : IClassFixture<Backend>
             key e
             set /Human_Male Transform.parent=@/---Ride---/Breakdance/Gondel_1/cam_1
             wait 2
+            screen
             key e
             set /Human_Male Transform.parent=@/---Ride---/SkyShot/Gondel_1/cam_1
             frames 2
@@ -172,6 +175,7 @@ public sealed class RideJobTests(Backend backend) : IClassFixture<Backend>
             """);
 
         Assert.Contains("Zahlung für Break Dance nicht möglich. Spieler wurde aus dem Sitz gelöst", log);
+        Assert.Contains("Nicht genug Geld – Einstieg verhindert", log.Split("> screen")[1]);
         Assert.Contains("[TÜV] Fahrgast-Einstieg blockiert: Explosion", log);
         Assert.EndsWith("= null", StartTests.Between(log, "> call /Human_Male", "> quit").Trim());
         Assert.Equal(2m, game.Read("money.json")["Balance"]!.GetValue<decimal>());
@@ -208,6 +212,7 @@ public sealed class RideJobTests(Backend backend) : IClassFixture<Backend>
         Assert.Contains("Break Dance gehört dir noch nicht. Kauf vor Ort über Strg+Q.", refused);
         Assert.Contains("Break Dance gehört dir noch nicht – STRG+Q zum Kaufen", refused);
         Assert.Contains("Operator-Einstieg blockiert: Break Dance", refused);
+        Assert.DoesNotContain("Nicht genug Geld", refused);
         Assert.Contains("Rights_Controller.Current_Player\n= null", refused);
         Assert.Contains("Cashier_Job Il2Cpp.Ride_Job.Current_Player\n= Human_Male (bnl)", refused);
         Assert.Contains("AI_On\n= False", log);

@@ -81,6 +81,12 @@ public sealed class WorldJobTests
             click Testansage
             screen
             click Mikrofonstudio
+            # the automatic method's Windows recorder cannot start here
+            click "Mikrofon testen"
+            click "Ansagen & Bonus"
+            click "● Aufnahme"
+            wait 4
+            click Mikrofonstudio
             click "Methode wechseln"
             click "Mikrofon testen"
             wait 5.2

@@ -47,6 +47,7 @@ namespace JalsaVel.Core
                 RideMarketManager.ResetMarket();
                 RideOperatingCostManager.ResetAll();
                 RideInspectionManager.ResetAll();
+                RideIncomeManager.ResetAll();
                 FoodStandRegistry.ResetOwnership();
                 AchievementManager.ResetAll();
                 OnlineManager.ResetProfileForNewCompany();

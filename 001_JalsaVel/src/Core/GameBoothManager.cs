@@ -598,6 +598,7 @@ internal static class GameBoothManager
 		// Only owned and open booths book plays. Closed booths drop detected rounds.
 		if (plays <= 0 || record == null || !record.Owned || !record.Open) return;
 		decimal grossIncome = Math.Round((price ?? record.PricePerPlay) * plays, 2);
+		if (!AfkActivityManager.AllowPassiveIncome(grossIncome, "Spielbude " + record.Name)) return;
 		// Costs are the prize share of gross income plus 0.25 per play. For example, derby at 5.00
 		// with 2 plays gives gross 10.00, costs 1.80 + 0.50 = 2.30, and cash 7.70.
 		decimal costs = Math.Round((grossIncome * record.PrizeCostPercent / 100m) + (0.25m * plays), 2);

@@ -131,7 +131,7 @@ internal static class NativeRideOperations {
                 GameBoothManager.RecordVerifiedCheckout(__state.BoothId, __state.Price);
                 return;
             }
-            if (RideIncomeManager.IsOperational(__state.RideName)) {
+            if (RideIncomeManager.IsOperational(__state.RideName) && (!__state.Ai || AfkActivityManager.AllowPassiveIncome(__state.Price / 100m, "Fahrgeschäft " + __state.RideName))) {
                 RideIncomeManager.RecordSale(__state.RideName, __state.Price, __state.Ai);
             }
             else if (__state.CashierWage > 0m && !RideOwnershipManager.IsOwned(__state.RideName)) {

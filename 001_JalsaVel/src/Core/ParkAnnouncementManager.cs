@@ -9,7 +9,8 @@ namespace JalsaVel.Core
     /// <summary>
     /// Plays the storm announcement clip once when a thunderstorm begins and once more 20 seconds
     /// later. The clip is loaded from disk in the background and started late if it is not ready
-    /// yet.
+    /// yet. Deliveries and the start and end of a construction are announced as a HUD line only,
+    /// without a clip, and only while park announcements are on.
     /// </summary>
     internal static class ParkAnnouncementManager
     {
@@ -108,14 +109,20 @@ namespace JalsaVel.Core
 
         internal static void AnnounceDelivery(string standName)
         {
+            if (ModSettings.Current.EnableParkAnnouncements)
+                Hud.ShowMessage($"🎙 Parkdurchsage: Die Lieferung für {standName} ist eingetroffen.", 7f);
         }
 
         internal static void AnnounceConstructionStarted(string ride)
         {
+            if (ModSettings.Current.EnableParkAnnouncements)
+                Hud.ShowMessage($"🎙 Parkdurchsage: {ride} wird aufgebaut. Bitte halten Sie Abstand zur Baustelle.", 7f);
         }
 
         internal static void AnnounceConstructionFinished(string ride)
         {
+            if (ModSettings.Current.EnableParkAnnouncements)
+                Hud.ShowMessage($"🎙 Parkdurchsage: {ride} ist ab sofort geöffnet. Viel Spaß!", 7f);
         }
 
         internal static void Shutdown()

@@ -625,6 +625,8 @@ namespace JalsaVel.Core
             catch (Exception ex)
             {
                 rt.Recording = false;
+                rt.WindowsRecorder?.Dispose();
+                rt.WindowsRecorder = null;
                 ModLog.Warning("[Rekommandeur] Mikrofonstart fehlgeschlagen: " + ex.Message);
                 UI.Hud.ShowMessage("Mikrofonaufnahme konnte nicht gestartet werden.", 5f);
             }
@@ -827,6 +829,8 @@ namespace JalsaVel.Core
             {
                 microphoneTestRunning = false;
                 microphoneTestStatus = "Test fehlgeschlagen";
+                microphoneTestWindowsRecorder?.Dispose();
+                microphoneTestWindowsRecorder = null;
                 ModLog.Warning("[Rekommandeur] Mikrofontest fehlgeschlagen: " + ex.Message);
             }
         }

@@ -179,6 +179,7 @@ namespace JalsaVel.Patches
                 {
                     Hud.ShowMessage($"Nicht genug Geld für {rideName} ({fare:0.00} €)", 5f);
                     ForceNoMoneyKickback();
+                    Hud.ShowMessage("Nicht genug Geld – Einstieg verhindert", 4f);
                     ModLog.Warning($"[RidePay] Zahlung für {rideName} nicht möglich. Spieler wurde aus dem Sitz gelöst und versetzt | Pfad={BuildPath(_player)}");
                 }
                 return;
@@ -238,7 +239,6 @@ namespace JalsaVel.Patches
                 // parent change.
                 _lastParent = _player.parent;
                 _lastRoot = _player.root;
-                Hud.ShowMessage("Nicht genug Geld – Einstieg verhindert", 4f);
                 ModLog.Warning($"[RidePay] Immediate-Recovery ausgeführt | Position={_player.position} | SafePose={_hasSafePose} | Pfad={BuildPath(_player)}");
             }
             catch (Exception exception)
