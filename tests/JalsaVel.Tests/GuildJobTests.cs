@@ -18,7 +18,7 @@ public sealed class GuildJobTests(Backend backend) : IClassFixture<Backend>
 
         var founded = max.Run("scene Main_Menu_Scene\nwait 20\n" + OpenGuild + "click Neuen Verband gründen\nframes 2\nclick Verband jetzt gründen\nwait 20\n"
             + "click Chat\nframes 2\nkey h\nkey a\nkey l\nkey l\nkey o\nkey enter\nwait 20\nscreen\n"
-            + Treasury + "click 1,000 €\nframes 2\nclick 985 514\nwait 20\n"
+            + Treasury + "click 1,000 €\nframes 2\nclick 764 514\nframes 2\nkey digit0\nclick 985 514\nwait 20\n"
             + "click Lager\nframes 2\nclick 910 662\nframes 2\nclick 725 704\nwait 20\nscreen\nquit");
         var guild = (JsonObject)Assert.Single(backend.Rows("guilds"))!;
         backend.Insert("guild_tasks", new { title = "Gemeinsam öffnen", metric = "active_seconds", target_value = 30, reward_xp = 200, reward_money = 500, reward_dp = 3 });
@@ -31,26 +31,27 @@ public sealed class GuildJobTests(Backend backend) : IClassFixture<Backend>
             + "key leftCtrl c\nframes 2\nclick Verband\nwait 20\nclick Verlassen\nwait 20\nscreen\nkey leftCtrl c\nframes 2\n"
             + "key leftCtrl q\nframes 2\nclick Verbände\nframes 2\nclick Öffentliche Verbände anzeigen\nwait 20\nclick Beitreten\nwait 20\nscreen\nquit");
         var managed = max.Run("scene Main_Menu_Scene\nwait 40\n" + OpenGuild + Tasks + "click Abholen\nwait 20\nscreen\n"
-            + Members + "click Verwalten\nframes 2\nclick Schatzmeister\nwait 20\nscreen\nclick 1555 785\nwait 20\nscreen\nquit");
+            + Members + "click Verwalten\nframes 2\nclick Schatzmeister\nwait 20\nscreen\n"
+            + string.Concat(Enumerable.Repeat("click 1555 785\nwait 3\n", 5)) + "wait 20\nscreen\nquit");
 
         var screens = founded.Split("> screen");
         Assert.Contains("] [MSV] Mein Schaustellerverband · Level 1", screens[1]);
         Assert.Contains("] hallo", screens[1]);
-        Assert.Contains("Kasse 1,000.00 € · Rolle: Vorsitzender", screens[2]);
+        Assert.Contains("Kasse 10,000.00 € · Rolle: Vorsitzender", screens[2]);
         Assert.Contains("] Schmierfett · Eigen: 90 kg · Verband: 10", screens[2]);
         screens = joined.Split("> screen");
         Assert.Contains("] Abgeholt", screens[2]);
         Assert.Equal(Money(screens[1]) + 2500m, Money(screens[2]));
         Assert.Contains("] Du bist noch in keinem Verband.", screens[3]);
-        Assert.Contains("2/10 Mitglieder · Kasse 1,000.00 € · Rolle: Mitglied", screens[4]);
+        Assert.Contains("2/10 Mitglieder · Kasse 10,000.00 € · Rolle: Mitglied", screens[4]);
         screens = managed.Split("> screen");
-        Assert.Contains("2/10 Mitglieder · Kasse 1,500.00 €", screens[1]);
+        Assert.Contains("2/10 Mitglieder · Kasse 10,500.00 €", screens[1]);
         Assert.DoesNotContain("Abholen", screens[1]);
         Assert.Contains(" Eva · Schatzmeister · ", screens[2]);
         Assert.Contains("1/10 Mitglieder", screens[3]);
 
         guild = (JsonObject)Assert.Single(backend.Rows("guilds"))!;
-        Assert.Equal(1500m, guild["treasury"]!.GetValue<decimal>());
+        Assert.Equal(10500m, guild["treasury"]!.GetValue<decimal>());
         Assert.Equal("hallo", Assert.Single(backend.Rows("guild_chat"))!["message"]!.GetValue<string>());
         Assert.Equal(10, Assert.Single(backend.Rows("guild_inventory", "select=item_key,quantity&item_key=eq.ridepart:schmierfett"))!["quantity"]!.GetValue<int>());
         Assert.Equal("chairman", Assert.Single(backend.Rows("guild_members"))!["role"]!.GetValue<string>());

@@ -13,6 +13,7 @@ public sealed class MarketJobTests(Backend backend) : IClassFixture<Backend>
     {
         backend.Insert("players", new { user_id = Otto, player_name = "Otto", park_name = "Ottopark" });
         backend.Insert("auctions", new { seller_user_id = Otto, seller_name = "Otto", item_name = "Musik Express", start_price = 1000, reserve_price = 1000, current_bid = 1000, ends_at = DateTime.UtcNow.AddHours(1) });
+        backend.Insert("auctions", new { seller_user_id = Otto, seller_name = "Otto", item_name = "Wilde Maus", start_price = 1000000, reserve_price = 1000000, current_bid = 1000000, ends_at = DateTime.UtcNow.AddHours(1) });
         using var game = backend.Connect(new Game().WithCompany("Max"), "Max", "Maxpark");
         game.Write("ride_ownership.json", new { OwnedRides = new Dictionary<string, bool> { ["Riesenrad"] = true, ["Spiegelkabinett"] = true } });
         string uid = "";
@@ -20,7 +21,7 @@ public sealed class MarketJobTests(Backend backend) : IClassFixture<Backend>
 
         var log = Live.Run(game,
             "scene Main_Menu_Scene\nwait 20\nkey leftCtrl q\nframes 2\nclick Unternehmen\nframes 2\nclick Auktion\nwait 2\n"
-            + "click Auktion einstellen\nwait 20\nclick Auktion einstellen\nwait 20\nscreen\nclick Bieten 1,100 €\nwait 20",
+            + "click Auktion einstellen\nwait 20\nclick Auktion einstellen\nwait 20\nscreen\nclick Bieten 1,050,000 €\nwait 20\nclick Bieten 1,100 €\nwait 20",
             () =>
             {
                 uid = game.Read("online_session.json")["UserId"]!.GetValue<string>();
@@ -34,15 +35,25 @@ public sealed class MarketJobTests(Backend backend) : IClassFixture<Backend>
                 backend.Call(HttpMethod.Patch, "/rest/v1/auctions?item_name=eq.Spiegelkabinett", new { current_bid = price, highest_bidder_user_id = Otto, highest_bidder_name = "Otto" }, "return=minimal");
                 backend.Call(HttpMethod.Patch, "/rest/v1/auctions?status=eq.active", new { ends_at = DateTime.UtcNow.AddMinutes(-1) }, "return=minimal");
             },
-            "click Aktualisieren\nwait 20\nscreen\nquit");
+            "click Aktualisieren\nwait 20\nscreen",
+            () =>
+            {
+                backend.Insert("service_maintenance", new { id = 1, enabled = true, block_economy = false });
+                backend.Insert("auctions", new { seller_user_id = Otto, seller_name = "Otto", item_name = "Autoscooter", start_price = 1000, reserve_price = 1000, current_bid = 1000, ends_at = DateTime.UtcNow.AddHours(1) });
+            },
+            "wait 35\nclick Auktion einstellen\nframes 2\nscreen\nclick Bieten 1,100 €\nframes 2\nscreen\nquit");
+        backend.Call(HttpMethod.Patch, "/rest/v1/service_maintenance?id=eq.1", new { enabled = false }, "return=minimal");
 
         var screens = log.Split("> screen");
         Assert.Contains("] Kein gekauftes Fahrgeschäft", screens[1]);
         Assert.Contains("] Verkäufer: Otto", screens[1]);
+        Assert.Contains("Nicht genug Geld auf dem Server-Kontostand.", log);
         Assert.Equal(Balance(screens[1]) - 1100m, Balance(screens[2]));
         Assert.Equal(Balance(screens[2]) + price, Balance(screens[3]));
         Assert.Contains("] Musik Express", screens[3]);
-        Assert.Equal(["sold", "expired", "sold"], backend.Rows("auctions", "select=status&order=item_name.asc").Select(a => a!["status"]!.GetValue<string>()));
+        Assert.Contains("] Auktionen sind während der Online-Wartung gesperrt.", screens[4]);
+        Assert.Contains("] Auktionen sind während der Online-Wartung gesperrt.", screens[5]);
+        Assert.Equal(["active", "sold", "expired", "sold", "expired"], backend.Rows("auctions", "select=status&order=item_name.asc").Select(a => a!["status"]!.GetValue<string>()));
         var claims = backend.Rows("auction_claims", "select=item_name,action,money_amount,claimed_at&order=item_name.asc&user_id=eq." + uid);
         Assert.Equal(["Musik Express acquire 0", "Riesenrad return 0", $"Spiegelkabinett sold {price}"],
                      claims.Select(c => $"{c!["item_name"]} {c["action"]} {c["money_amount"]}"));

@@ -22,7 +22,9 @@ public sealed class OnlineJobTests(Backend backend) : IClassFixture<Backend>
         using var game = backend.Connect(new Game().WithCompany("Anna", "Annafirma", "Annapark"), "Anna", "Annapark");
 
         var log = game.Run("scene Main_Menu_Scene\nwait 20\n" + OpenOnline + "screen\nclick RANGLISTE\nframes 2\nclick VERMÖGEN\nframes 2\nscreen\n"
-                           + "click Zurück\nclick NEWS\nframes 2\nscreen\nclick Zurück\nclick EVENTS\nframes 2\nscreen\nclick Verwaltung\nframes 2\nclick Wirtschaftsamt\nframes 2\nscreen\nquit");
+                           + "click Zurück\nclick NEWS\nframes 2\nscreen\nclick Zurück\nclick EVENTS\nframes 2\nscreen\nclick Verwaltung\nframes 2\nclick Wirtschaftsamt\nframes 2\nscreen\n"
+                           + "key escape\nframes 2\nkey leftCtrl c\nframes 2\nclick Messenger\nframes 2\ntype hallo\nkey enter\nframes 2\nscreen\nquit");
+        backend.Call(HttpMethod.Patch, "/rest/v1/service_maintenance?id=eq.1", new { enabled = false }, "return=minimal");
 
         var screens = log.Split("> screen");
         Assert.Contains("Galrinia Online Services", screens[1]);
@@ -35,6 +37,7 @@ public sealed class OnlineJobTests(Backend backend) : IClassFixture<Backend>
         Assert.Contains("] Riesenrad verkauft", screens[3]);
         Assert.Matches(@"\] Sommerfest\n.*\n.*\] \+15% Besucher · ", screens[4]);
         Assert.Matches(@"Unternehmen des Tages\n.*\n.*\n.*\] Nicht verfügbar", screens[5]);
+        Assert.Contains("] Der Chat ist während der Online-Wartung gesperrt.", screens[6]);
 
         var session = game.Read("online_session.json");
         var uid = session["UserId"]!.GetValue<string>();

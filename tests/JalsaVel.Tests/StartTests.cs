@@ -44,6 +44,7 @@ public sealed class StartTests
             screen
             click Finanzen
             screen
+            click Online-Konten
             key leftCtrl leftAlt q
             frames 2
             screen
@@ -55,6 +56,7 @@ public sealed class StartTests
         Assert.Contains("Einstellungen", paused);
         Assert.DoesNotContain("Finanzen", paused);
         Assert.Contains("Wirtschaftsmodus wurde im Spiel aktiviert", log);
+        Assert.DoesNotContain("Klick: Online-Konten", log);
         var resumed = log[log.LastIndexOf("> screen", StringComparison.Ordinal)..];
         Assert.DoesNotContain("PAUSIERT", resumed);
         Assert.Contains("LVL 1", resumed);

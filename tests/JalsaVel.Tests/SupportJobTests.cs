@@ -23,6 +23,7 @@ public sealed class SupportJobTests(Backend backend) : IClassFixture<Backend>
                 backend.Call(HttpMethod.Patch, "/rest/v1/support_tickets?id=eq." + id, new { status = "waiting_player" }, "return=minimal");
             },
             "click Aktualisieren\nwait 10\nscreen\n" + Keys("GEHT", 701) + "click Antwort\nwait 10\nscreen\nclick Schließen\nwait 10\nscreen\nquit");
+        var restarted = game.Run("scene Main_Menu_Scene\nwait 20\nkey leftCtrl q\nframes 2\nclick Community\nframes 2\nclick Support\nframes 2\nscreen\nquit");
 
         var screens = log.Split("> screen");
         Assert.Contains("] Support Center · 1 neue Antwort(en)", screens[1]);
@@ -32,6 +33,8 @@ public sealed class SupportJobTests(Backend backend) : IClassFixture<Backend>
         Assert.Matches(@"\] DU · .*\n.*\] GEHT", screens[2]);
         Assert.Contains("Status: Geschlossen", screens[3]);
         Assert.DoesNotContain("Antwort eingeben", screens[3]);
+        Assert.Contains("] Support Center · 1 neue Antwort(en)", restarted);
+        Assert.Contains("] WM-000001 · Geschlossen\\nKASSE", restarted);
         var ticket = Assert.Single(backend.Rows("support_tickets"))!;
         Assert.Equal(("closed", "KASSE", "Bug"), (ticket["status"]!.GetValue<string>(), ticket["subject"]!.GetValue<string>(), ticket["category"]!.GetValue<string>()));
         Assert.Equal(["player KASSE DEFEKT", "admin Bitte neu starten", "player GEHT"],
@@ -48,9 +51,14 @@ public sealed class SupportJobTests(Backend backend) : IClassFixture<Backend>
             + "click Freund hinzufügen\nframes 2\nclick BACK\nframes 2\nclick Freunde\nframes 2\nscreen\n"
             + "click Otto\nframes 2\nclick Freund entfernen\nframes 2\nclick BACK\nframes 2\nclick Freunde\nframes 2\nscreen\nquit");
 
+        backend.Insert("service_maintenance", new { id = 1, enabled = true, block_economy = false });
+        var blocked = game.Run("scene Altwalder_Kirmes 2\nwait 20\nkey leftCtrl c\nframes 2\nclick Online-Spieler\nwait 10\nclick Ottopark\nframes 2\nclick Freund hinzufügen\nframes 2\nscreen\nquit");
+        backend.Call(HttpMethod.Patch, "/rest/v1/service_maintenance?id=eq.1", new { enabled = false }, "return=minimal");
+
         var screens = log.Split("> screen");
         Assert.Contains("] ● Otto · Ottopark", screens[1]);
         Assert.Contains("Noch keine Freunde.", screens[2]);
+        Assert.Contains("Freunde während der Online-Wartung gesperrt", blocked);
         Assert.Empty(game.Read("friends.json")["PlayerIds"]!.AsArray());
     }
 

@@ -112,6 +112,7 @@ internal static class AuctionManager
     {
         error = string.Empty;
         if (busy) { error = "Auktionsdienst ist beschäftigt."; return false; }
+        if (OnlineManager.AuctionsBlocked) { error = "Auktionen sind während der Online-Wartung gesperrt."; return false; }
         if (string.IsNullOrWhiteSpace(rideName) || !RideOwnershipManager.IsOwned(rideName))
         {
             error = "Das Fahrgeschäft gehört dir nicht.";
@@ -138,6 +139,7 @@ internal static class AuctionManager
         error = string.Empty;
         if (auction == null || !auction.IsActive) { error = "Diese Auktion ist nicht mehr aktiv."; return false; }
         if (busy) { error = "Auktionsdienst ist beschäftigt."; return false; }
+        if (OnlineManager.AuctionsBlocked) { error = "Auktionen sind während der Online-Wartung gesperrt."; return false; }
         // A bid equal to the current bid is rejected after rounding.
         amount = Math.Round(amount, 2);
         if (amount <= auction.CurrentBid) { error = "Das Gebot muss höher sein als das aktuelle Gebot."; return false; }
@@ -147,7 +149,7 @@ internal static class AuctionManager
             error = "Nicht genug Geld.";
             return false;
         }
-        _ = RunAsync(() => BidAsync(auction.Id, amount), "Gebot wird abgegeben …");
+        _ = RunAsync(() => BidAsync(auction.Id, amount, amount - auction.CurrentBid), "Gebot wird abgegeben …");
         return true;
     }
 
@@ -222,7 +224,7 @@ internal static class AuctionManager
         await RefreshAsync().ConfigureAwait(false);
     }
 
-    private static async Task BidAsync(long auctionId, decimal amount)
+    private static async Task BidAsync(long auctionId, decimal amount, decimal raise)
     {
         var (cfg, ses) = LoadConnection();
         // Keys must match the RPC parameter names exactly.
@@ -232,7 +234,15 @@ internal static class AuctionManager
             ["p_bid"] = amount,
             ["p_bidder_name"] = cfg.PlayerName
         };
-        await SendAsync(cfg, ses, HttpMethod.Post, "/rest/v1/rpc/place_auction_bid", payload, "return=minimal").ConfigureAwait(false);
+        try
+        {
+            await SendAsync(cfg, ses, HttpMethod.Post, "/rest/v1/rpc/place_auction_bid", payload, "return=minimal").ConfigureAwait(false);
+        }
+        catch
+        {
+            await RunOnMainThreadAsync(() => MoneyManager.AddMoney(raise, "Auktion", "Gebot abgelehnt", "BidAsync")).ConfigureAwait(false);
+            throw;
+        }
         await RunOnMainThreadAsync(OnlineManager.NotifyBalanceChanged).ConfigureAwait(false);
         await RefreshAsync().ConfigureAwait(false);
     }

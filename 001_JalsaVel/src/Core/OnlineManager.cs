@@ -679,6 +679,7 @@ internal static decimal EffectiveChipValueEur =>
             error = string.Empty;
             var text = Safe(message, string.Empty, 220);
             if (string.IsNullOrWhiteSpace(text)) { error = "Bitte eine Nachricht eingeben."; return false; }
+            if (ChatBlocked) { error = "Der Chat ist während der Online-Wartung gesperrt."; return false; }
             if ((DateTime.UtcNow - lastChatSentUtc).TotalSeconds < 3.0) { error = "Bitte kurz warten, bevor du erneut schreibst."; return false; }
             if (requestRunning) { error = "Online-Dienst ist gerade beschäftigt. Bitte gleich erneut versuchen."; return false; }
             lastChatSentUtc = DateTime.UtcNow;
@@ -986,6 +987,8 @@ internal static decimal EffectiveChipValueEur =>
             };
 
             var rows = JsonSerializer.Deserialize<List<LeaderboardEntry>>(await SendRestAsync(HttpMethod.Post, "/rest/v1/players?on_conflict=user_id&select=id", payload, "resolution=merge-duplicates,return=representation"), JsonOptions) ?? new List<LeaderboardEntry>();
+            // Support tickets load with the sync, before lastSyncUtc moves on, so answers since the last sync count as new.
+            await RefreshSupportAsync();
 
             lock (StateLock)
             {

@@ -51,9 +51,9 @@ namespace JalsaVel.UI
             // While a guild exists, the setup flow is reset so that it starts again at its choice
             // page after the guild is left.
             guildSetupPage = 0;
-            // Reset on every frame the guild view is drawn. Field 4, the money field, is only ever
-            // set by the click further down.
-            guildActiveField = 0;
+            // Reset on every frame the guild view is drawn, except the money field (4) on the Kasse
+            // tab, which keeps the focus its click further down gave it.
+            if (guildTab != 6 || guildActiveField != 4) guildActiveField = 0;
 
             Rect header = new Rect(area.x + 28f, area.y + 56f, area.width - 56f, 26f);
             GUI.Label(header, string.Format("[{0}] {1} · Level {2} · {3:N0} XP", guild.Tag, guild.Name, guild.Level, guild.Xp), GUI.skin.label);

@@ -386,6 +386,8 @@ internal static partial class FairgroundManagerMenu
 
     internal static void Update()
     {
+        // A click acts in the frame it was made or not at all, even when no control takes it.
+        mouseClickPending = false;
         var keyboard = Keyboard.current;
         // No keyboard means no hotkeys, chat or guild input, and no click capture this frame.
         if (keyboard == null) return;

@@ -423,6 +423,7 @@ namespace JalsaVel.UI
                 var tradeButton = new Rect(16f + half, body.height - 78f, half, 46f);
                 if (friendButton.Contains(local))
                 {
+                    if (OnlineManager.FriendsBlocked) { ShowToast("Freunde während der Online-Wartung gesperrt"); return; }
                     bool added = FriendManager.Toggle(selectedPlayer.Id);
                     ShowToast(added ? selectedPlayer.PlayerName + " wurde als Freund hinzugefügt" : selectedPlayer.PlayerName + " wurde aus den Freunden entfernt");
                     return;
@@ -725,6 +726,7 @@ namespace JalsaVel.UI
             DrawInfoCard(area, ref y, "ONLINE-ID", player.OnlineId);
             if (GUI.Button(new Rect(8f, area.height - 78f, (area.width - 24f) / 2f, 46f), FriendManager.Contains(player.Id) ? "Freund entfernen" : "Freund hinzufügen"))
             {
+                if (OnlineManager.FriendsBlocked) { ShowToast("Freunde während der Online-Wartung gesperrt"); return; }
                 bool added = FriendManager.Toggle(player.Id);
                 ShowToast(added ? "Freund hinzugefügt" : "Freund entfernt");
             }
