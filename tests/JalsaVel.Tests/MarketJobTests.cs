@@ -12,8 +12,9 @@ public sealed class MarketJobTests(Backend backend) : IClassFixture<Backend>
     public void ListBidSettleAndTheClaimsMoveRidesAndMoney()
     {
         backend.Insert("players", new { user_id = Otto, player_name = "Otto", park_name = "Ottopark" });
-        backend.Insert("auctions", new { seller_user_id = Otto, seller_name = "Otto", item_name = "Musik Express", start_price = 1000, reserve_price = 1000, current_bid = 1000, ends_at = DateTime.UtcNow.AddHours(1) });
-        backend.Insert("auctions", new { seller_user_id = Otto, seller_name = "Otto", item_name = "Wilde Maus", start_price = 1000000, reserve_price = 1000000, current_bid = 1000000, ends_at = DateTime.UtcNow.AddHours(1) });
+        void Auction(string item, int bid) => backend.Insert("auctions", new { seller_user_id = Otto, seller_name = "Otto", item_name = item, start_price = bid, reserve_price = bid, current_bid = bid, ends_at = DateTime.UtcNow.AddHours(1) });
+        Auction("Musik Express", 1000);
+        Auction("Wilde Maus", 1000000);
         using var game = backend.Connect(new Game().WithCompany("Max"), "Max", "Maxpark");
         game.Write("ride_ownership.json", new { OwnedRides = new Dictionary<string, bool> { ["Riesenrad"] = true, ["Spiegelkabinett"] = true } });
         string uid = "";
@@ -34,14 +35,10 @@ public sealed class MarketJobTests(Backend backend) : IClassFixture<Backend>
                 price = backend.Rows("auctions", "select=reserve_price&item_name=eq.Spiegelkabinett")[0]!["reserve_price"]!.GetValue<decimal>();
                 backend.Call(HttpMethod.Patch, "/rest/v1/auctions?item_name=eq.Spiegelkabinett", new { current_bid = price, highest_bidder_user_id = Otto, highest_bidder_name = "Otto" }, "return=minimal");
                 backend.Call(HttpMethod.Patch, "/rest/v1/auctions?status=eq.active", new { ends_at = DateTime.UtcNow.AddMinutes(-1) }, "return=minimal");
-            },
-            "click Aktualisieren\nwait 20\nscreen",
-            () =>
-            {
                 backend.Insert("service_maintenance", new { id = 1, enabled = true, block_economy = false });
-                backend.Insert("auctions", new { seller_user_id = Otto, seller_name = "Otto", item_name = "Autoscooter", start_price = 1000, reserve_price = 1000, current_bid = 1000, ends_at = DateTime.UtcNow.AddHours(1) });
+                Auction("Autoscooter", 1000);
             },
-            "wait 35\nclick Auktion einstellen\nframes 2\nscreen\nclick Bieten 1,100 €\nframes 2\nscreen\nquit");
+            "click Aktualisieren\nwait 35\nscreen\nclick Auktion einstellen\nframes 2\nscreen\nclick Bieten 1,100 €\nframes 2\nscreen\nquit");
         backend.Call(HttpMethod.Patch, "/rest/v1/service_maintenance?id=eq.1", new { enabled = false }, "return=minimal");
 
         var screens = log.Split("> screen");
@@ -51,8 +48,7 @@ public sealed class MarketJobTests(Backend backend) : IClassFixture<Backend>
         Assert.Equal(Balance(screens[1]) - 1100m, Balance(screens[2]));
         Assert.Equal(Balance(screens[2]) + price, Balance(screens[3]));
         Assert.Contains("] Musik Express", screens[3]);
-        Assert.Contains("] Auktionen sind während der Online-Wartung gesperrt.", screens[4]);
-        Assert.Contains("] Auktionen sind während der Online-Wartung gesperrt.", screens[5]);
+        Assert.All(screens[4..], s => Assert.Contains("] Auktionen sind während der Online-Wartung gesperrt.", s));
         Assert.Equal(["active", "sold", "expired", "sold", "expired"], backend.Rows("auctions", "select=status&order=item_name.asc").Select(a => a!["status"]!.GetValue<string>()));
         var claims = backend.Rows("auction_claims", "select=item_name,action,money_amount,claimed_at&order=item_name.asc&user_id=eq." + uid);
         Assert.Equal(["Musik Express acquire 0", "Riesenrad return 0", $"Spiegelkabinett sold {price}"],

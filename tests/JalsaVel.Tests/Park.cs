@@ -54,8 +54,7 @@ internal static class Park
 /// <summary>Clicks on an on-screen keyboard of the manager menu, as start script lines.</summary>
 internal static class OnScreenKeyboard
 {
-    /// <summary>The clicks that type the text on rows of equal keys, gap apart, each row its share of the width centred
-    /// in it, row r's keys centred at y + r × step; a space is the "Leerzeichen" key.</summary>
+    /// <summary>Rows of equal keys, gap apart, each its share of the width centred, row r at y + r × step.</summary>
     internal static string Type(string text, string[] rows, float[] shares, float x, float width, float gap, float y, float step) =>
         string.Concat(text.Select(c =>
         {

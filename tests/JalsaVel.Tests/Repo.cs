@@ -23,9 +23,8 @@ internal static class Repo
         return Path.Combine(Root, project, "bin", configuration, "net10.0");
     }
 
-    /// <summary>Runs a built program (a .dll through dotnet) with the text parts as its input, one after another; an
-    /// Action part runs once the start has run the script before it (it echoes each command it runs), as the
-    /// administrator acts while a player plays. The output ends when every process that shares it has ended.</summary>
+    /// <summary>Runs a program (a .dll through dotnet) on the text parts as input; an Action part runs once the start has
+    /// echoed the script before it, as an administrator acts while a player plays. Ends when all sharing the output have.</summary>
     internal static (int ExitCode, string Output) Run(string program, IEnumerable<string> args, params object[] parts)
     {
         const string Marker = "frames 1";

@@ -6,14 +6,16 @@ namespace JalsaVel.Tests;
 /// <summary>J50 support tickets (Menu > Support) and J56 friends (phone) against the backend stand-in.</summary>
 public sealed class SupportJobTests(Backend backend) : IClassFixture<Backend>
 {
+    private const string OpenSupport = "scene Main_Menu_Scene\nwait 20\nkey leftCtrl q\nframes 2\nclick Community\nframes 2\nclick Support\nframes 2\n";
+    private const string OttosProfile = "scene Altwalder_Kirmes 2\nwait 20\nkey leftCtrl c\nframes 2\nclick Online-Spieler\nwait 10\nclick Ottopark\nframes 2\n";
+
     [Fact]
     public void OpenWriteReopenAndCloseATicketWithAnUnreadAdminReply()
     {
         using var game = backend.Connect(new Game().WithCompany("Ida"), "Ida", "Idapark");
 
         var log = game.Run(
-            "scene Main_Menu_Scene\nwait 20\nkey leftCtrl q\nframes 2\nclick Community\nframes 2\nclick Support\nframes 2\n"
-            + Keys("KASSE", 575) + "click 1548 696\n" + Keys("KASSE DEFEKT", 575) + "click 1071 861\nwait 20",
+            OpenSupport + Keys("KASSE", 575) + "click 1548 696\n" + Keys("KASSE DEFEKT", 575) + "click 1071 861\nwait 20",
             () =>
             {
                 Live.Until(() => backend.Rows("support_messages").Count == 1);
@@ -22,7 +24,7 @@ public sealed class SupportJobTests(Backend backend) : IClassFixture<Backend>
                 backend.Call(HttpMethod.Patch, "/rest/v1/support_tickets?id=eq." + id, new { status = "waiting_player" }, "return=minimal");
             },
             "click Aktualisieren\nwait 10\nscreen\n" + Keys("GEHT", 701) + "click Antwort\nwait 10\nscreen\nclick Schließen\nwait 10\nscreen\nquit");
-        var restarted = game.Run("scene Main_Menu_Scene\nwait 20\nkey leftCtrl q\nframes 2\nclick Community\nframes 2\nclick Support\nframes 2\nscreen\nquit");
+        var restarted = game.Run(OpenSupport + "screen\nquit");
 
         var screens = log.Split("> screen");
         Assert.Contains("] Support Center · 1 neue Antwort(en)", screens[1]);
@@ -46,12 +48,11 @@ public sealed class SupportJobTests(Backend backend) : IClassFixture<Backend>
         backend.Insert("players", new { user_id = "22222222-3333-4444-5555-666666666666", player_name = "Otto", park_name = "Ottopark", money = 1000 });
         using var game = backend.Connect(new Game().WithCompany("Jan"), "Jan", "Janpark");
 
-        var log = game.Run("scene Altwalder_Kirmes 2\nwait 20\nkey leftCtrl c\nframes 2\nclick Online-Spieler\nwait 10\nclick Ottopark\nframes 2\n"
-            + "click Freund hinzufügen\nframes 2\nclick BACK\nframes 2\nclick Freunde\nframes 2\nscreen\n"
+        var log = game.Run(OttosProfile + "click Freund hinzufügen\nframes 2\nclick BACK\nframes 2\nclick Freunde\nframes 2\nscreen\n"
             + "click Otto\nframes 2\nclick Freund entfernen\nframes 2\nclick BACK\nframes 2\nclick Freunde\nframes 2\nscreen\nquit");
 
         backend.Insert("service_maintenance", new { id = 1, enabled = true, block_economy = false });
-        var blocked = game.Run("scene Altwalder_Kirmes 2\nwait 20\nkey leftCtrl c\nframes 2\nclick Online-Spieler\nwait 10\nclick Ottopark\nframes 2\nclick Freund hinzufügen\nframes 2\nscreen\nquit");
+        var blocked = game.Run(OttosProfile + "click Freund hinzufügen\nframes 2\nscreen\nquit");
         backend.Call(HttpMethod.Patch, "/rest/v1/service_maintenance?id=eq.1", new { enabled = false }, "return=minimal");
 
         var screens = log.Split("> screen");

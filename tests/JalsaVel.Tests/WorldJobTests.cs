@@ -45,17 +45,13 @@ public sealed class WorldJobTests
         using var game = new Game().WithCompany();
         Directory.CreateDirectory(game.UserData("Audio"));
         File.WriteAllBytes(game.UserData("Audio/Unwetter.ogg"), Sound.Ogg(3));
-        // No setting makes the next weather certain: from the third of four profiles "Wetter jetzt wechseln" goes on
-        // into the storm (the last) about every other time, so the run repeats until it did.
+        // From profile 3 of 4 every other change is a storm (the last profile): the run repeats until it was.
         string log;
         var runs = 0;
-        do log = game.Run("""
+        do log = game.Run($"""
             scene "Altwalder_Kirmes 2"
-            spawn Weather/Profiles/P0
-            spawn Weather/Profiles/P1
-            spawn Weather/Profiles/P2
-            spawn Weather/Profiles/P3
-            spawn Weather Il2Cpp.Weather_Controller Weathers=@/Weather/Profiles/P0,@/Weather/Profiles/P1,@/Weather/Profiles/P2,@/Weather/Profiles/P3 c_Weather_ID=2
+            {string.Concat(Enumerable.Range(0, 4).Select(i => $"spawn Weather/Profiles/P{i}\n"))}
+            spawn Weather Il2Cpp.Weather_Controller Weathers={string.Join(",", Enumerable.Range(0, 4).Select(i => "@/Weather/Profiles/P" + i))} c_Weather_ID=2
             wait 4
             key leftCtrl q
             click Verwaltung

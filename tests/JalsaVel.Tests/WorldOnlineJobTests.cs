@@ -158,15 +158,9 @@ public sealed class WorldOnlineJobTests(Backend backend) : IClassFixture<Backend
     {
         // The board's sheet is a JPEG, 8 × 4.
         var storage = backend.Url + "/storage/v1/object/public/signage/ad1/";
-        backend.Call(HttpMethod.Post, "/storage/v1/object/signage/ad1/sheet_000.jpg", Convert.FromBase64String(
-            "/9j/4AAQSkZJRgABAQAAAQABAAD/2wCEAFA3PEY8MlBGQUZaVVBfeMiCeG5uePWvuZHI////////////////////////////////"
-            + "//////////////////8BVVpaeGl464KC6//////////////////////////////////////////////////////////////////////////A"
-            + "ABEIAAQACAMBIgACEQEDEQH/xAGiAAABBQEBAQEBAQAAAAAAAAAAAQIDBAUGBwgJCgsQAAIBAwMCBAMFBQQEAAABfQECAwAEEQUSITFBBhNR"
-            + "YQcicRQygZGhCCNCscEVUtHwJDNicoIJChYXGBkaJSYnKCkqNDU2Nzg5OkNERUZHSElKU1RVVldYWVpjZGVmZ2hpanN0dXZ3eHl6g4SFhoeI"
-            + "iYqSk5SVlpeYmZqio6Slpqeoqaqys7S1tre4ubrCw8TFxsfIycrS09TV1tfY2drh4uPk5ebn6Onq8fLz9PX29/j5+gEAAwEBAQEBAQEBAQAA"
-            + "AAAAAAECAwQFBgcICQoLEQACAQIEBAMEBwUEBAABAncAAQIDEQQFITEGEkFRB2FxEyIygQgUQpGhscEJIzNS8BVictEKFiQ04SXxFxgZGiYn"
-            + "KCkqNTY3ODk6Q0RFRkdISUpTVFVWV1hZWmNkZWZnaGlqc3R1dnd4eXqCg4SFhoeIiYqSk5SVlpeYmZqio6Slpqeoqaqys7S1tre4ubrCw8TF"
-            + "xsfIycrS09TV1tfY2dri4+Tl5ufo6ery8/T19vf4+fr/2gAMAwEAAhEDEQA/AK24+tG4+tJRXVyR7L7g5pd2f//Z"));
+        var jpeg = new MemoryStream();
+        new StbImageWriteSharp.ImageWriter().WriteJpg(new byte[8 * 4 * 3], 8, 4, StbImageWriteSharp.ColorComponents.RedGreenBlue, jpeg, 90);
+        backend.Call(HttpMethod.Post, "/storage/v1/object/signage/ad1/sheet_000.jpg", jpeg.ToArray());
         backend.Call(HttpMethod.Post, "/storage/v1/object/signage/ad1/manifest.json",
             new { version = 1, fps = 8, cols = 2, rows = 2, frame_count = 4, sheets = new[] { storage + "sheet_000.jpg" } });
         backend.Call(HttpMethod.Post, "/rest/v1/rpc/admin_place_global_video_board", new { p_scene = Scene, p_x = 5, p_y = 2, p_z = 10, p_yaw = 180 });

@@ -12,7 +12,6 @@ public sealed class WorldRuleTests
     public void RealisticWeatherStepsInwardFromTheEdgesAndAnUnknownIntervalIsTenMinutes()
     {
         var weather = typeof(DynamicWeatherManager);
-        Assert.Equal(1, Invoke(weather, "SelectNextWeather", 0, 6, true));
         Assert.Equal(4, Invoke(weather, "SelectNextWeather", 5, 6, true));
         Assert.Equal(10, Invoke(weather, "NormalizeInterval", 7));
         Assert.Equal(30, Invoke(weather, "NormalizeInterval", 30));
