@@ -37,13 +37,15 @@ public sealed class CaravanRuleTests
     }
 
     [Fact]
-    public void AManifestWithAnHttpDownloadOrAFolderInItsFileNameIsRefused()
+    public void AManifestWithAnHttpDownloadOrAFolderInItsFileNameOrVersionIsRefused()
     {
         var hash = new string('a', 64);
         var http = Assert.Throws<InvalidOperationException>(() => Invoke(Assets, "ValidateManifest", Manifest("1.0.2", "http://127.0.0.1/p.zip", hash)));
         Assert.Equal("Asset-Download-URL ist ungültig.", http.Message);
         var folder = Assert.Throws<InvalidOperationException>(() => Invoke(Assets, "ValidateManifest", Manifest("1.0.2", "https://127.0.0.1/p.zip", hash, "../p.zip")));
         Assert.Equal("Unerwarteter Asset-Dateiname.", folder.Message);
+        var version = Assert.Throws<InvalidOperationException>(() => Invoke(Assets, "ValidateManifest", Manifest("../../Mods", "https://127.0.0.1/p.zip", hash)));
+        Assert.Equal("Asset-Version ist ungültig.", version.Message);
     }
 
     [Fact]

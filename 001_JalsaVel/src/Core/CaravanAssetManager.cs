@@ -303,6 +303,8 @@ namespace JalsaVel.Core
         private static void ValidateManifest(RemoteManifest manifest)
         {
             if (string.IsNullOrWhiteSpace(manifest.AssetVersion)) throw new InvalidOperationException("Asset-Version fehlt.");
+            Version parsedVersion;
+            if (!Version.TryParse(manifest.AssetVersion, out parsedVersion)) throw new InvalidOperationException("Asset-Version ist ungültig.");
             Uri uri;
             if (!Uri.TryCreate(manifest.DownloadUrl, UriKind.Absolute, out uri) || uri.Scheme != Uri.UriSchemeHttps)
                 throw new InvalidOperationException("Asset-Download-URL ist ungültig.");
