@@ -79,6 +79,21 @@ public sealed class CaravanJobTests
         Assert.Contains("Label [624,257,1022,38] Finanzen", StartTests.Between(log, "> click Finanzen", "> key escape"));
         Assert.Contains("Verlassen OHNE SceneEvent", log);
         Assert.Contains("= (0.00, 0.00, 1.35)", log);
+
+        // A scene that loads while the menu is open hands the cursor back.
+        log = game.Run(Park + """
+            spawn Player Camera tag=MainCamera
+            set Player Transform.position=0,0,2
+            set - UnityEngine.Cursor.lockState=Locked
+            wait 2.5
+            key e
+            key e
+            scene Main_Menu_Scene
+            frames 2
+            call - UnityEngine.Cursor.lockState
+            quit
+            """);
+        Assert.EndsWith("= Locked", StartTests.Between(log, "> call - UnityEngine.Cursor.lockState", "> quit").Trim());
     }
 
     [Fact]

@@ -61,6 +61,7 @@ namespace JalsaVel.Core
         internal static void OnSceneLoaded(int buildIndex, string sceneName)
         {
             // Never auto-enter or carry the caravan interior across map scenes.
+            if (interiorMenuOpen) CloseInteriorMenu();
             active = false;
             nearWorldCaravan = false;
             hasReturnPose = false;
