@@ -125,7 +125,7 @@ public sealed class CompanyJobTests(Backend backend) : IClassFixture<Backend>
     public void MainMenuStatisticsShowTotalAndSessionExportCsvAndCredits()
     {
         using var game = new Game().WithCompany();
-        game.Write("economy_statistics.json", new { CashierIncome = 250m });
+        game.Write("economy_statistics.json", new { CashierIncome = 250m, RideExpenses = 30m, RepairExpenses = 100m, RideCount = 3 });
         var log = game.Run(MainMenu + "click Statistik\nscreen\nclick Sitzung\nscreen\nclick CSV exportieren\nclick Zurück\nclick Credits\nframes 1\nscreen\nquit");
 
         var screens = log.Split("> screen");
@@ -140,6 +140,7 @@ public sealed class CompanyJobTests(Backend backend) : IClassFixture<Backend>
         Assert.StartsWith("\uFEFFBereich;Kennzahl;Wert", csv);
         Assert.Contains("Sitzung;Kasseneinnahmen;0.00", csv);
         Assert.Contains("Gesamt;Kasseneinnahmen;250.00", csv);
+        Assert.Contains("Gesamt;Durchschnitt Fahrt;10.00", csv);
         Assert.Contains("Aktuell;Kontostand;530000.00", csv);
     }
 

@@ -100,7 +100,7 @@ namespace JalsaVel.Core
                     if (RideCount <= 0)
                         return 0m;
 
-                    return ExpensesTotal / RideCount;
+                    return RideExpenses / RideCount;
                 }
             }
         }
