@@ -575,7 +575,7 @@ internal static class GlobalVideoBoardManager
             });
             // Two triangles over vertices 0-3 (bottom-left, bottom-right, top-left, top-right).
             // The winding decides which side of the quad is drawn.
-            screenMesh.triangles = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(new[] { 0, 2, 1, 2, 3, 1 });
+            screenMesh.triangles = new Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<int>(new[] { 0, 1, 2, 2, 1, 3 });
             screenMesh.RecalculateBounds();
             screenMeshFilter.sharedMesh = screenMesh;
             // The first shader found wins. The screen cannot work without one, so the build fails
@@ -824,7 +824,7 @@ internal static class GlobalVideoBoardManager
                 {
                     if (audioSource.isPlaying) audioSource.Stop();
                 }
-                else if (audioSource.clip != null && !audioSource.isPlaying)
+                else if (config.Loop && audioSource.clip != null && !audioSource.isPlaying)
                 {
                     audioSource.Play();
                 }
