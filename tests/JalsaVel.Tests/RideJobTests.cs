@@ -30,7 +30,7 @@ public sealed class RideJobTests(Backend backend) : IClassFixture<Backend>
     public void BuyingTheNearestRidePaysStartsConstructionAndReportsToTheNewspaper()
     {
         using var game = backend.Connect(new Game().WithCompany());
-        game.Write("money.json", new { Balance = 5_000_000m });
+        game.Write("settings.json", new { StartBalance = 5_000_000m });
         var log = game.Run(Park.Player + Park.Breakdance + Park.SkyShot + OpenRides + """
             click Vor Ort kaufen
             screen
@@ -159,7 +159,7 @@ public sealed class RideJobTests(Backend backend) : IClassFixture<Backend>
     public void RidePayRefusesTheSeatWhenBrokeOrClosedByInspection()
     {
         using var game = Offline();
-        game.Write("money.json", new { Balance = 2m });
+        game.Write("settings.json", new { StartBalance = 2m });
         game.Write("ride_inspection.json", """{"ClosedRides":{"Explosion":true}}""");
         var log = game.Run(Park.Player + Park.Breakdance + Park.SkyShot + """
             wait 4
@@ -185,8 +185,7 @@ public sealed class RideJobTests(Backend backend) : IClassFixture<Backend>
     public void LocksRefuseAnUnboughtRideAndItsAiWaitsForAHiredOperator()
     {
         using var game = Offline();
-        game.Write("money.json", new { Balance = 5_000_000m });
-        game.Write("settings.json", new { EnableConstructionTimes = false });
+        game.Write("settings.json", new { StartBalance = 5_000_000m, EnableConstructionTimes = false });
         var log = game.Run(Park.Player + Park.Breakdance + """
             wait 6
             call /Ride_Rights_Manager Il2Cpp.Ride_Rights_Manager.ksa 1 @/Human_Male

@@ -8,8 +8,10 @@ namespace JalsaVel.Tests;
 [Collection("InProcess")]
 public sealed class SaveFileRuleTests
 {
-    [Fact]
-    public void AnEditedMoneyFileFallsBackToTheSignedCopy()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void AnEditedMoneyFileFallsBackToTheSignedCopy(bool signatureCleared)
     {
         using var dir = new InGameDir();
         ModSettings.Load();
@@ -18,6 +20,7 @@ public sealed class SaveFileRuleTests
         var signed = MoneyManager.Balance;
         var edited = JsonNode.Parse(File.ReadAllText(ModPaths.MoneyFile))!;
         edited["Balance"] = 99_999_999m;
+        if (signatureCleared) edited["Signature"] = "";
         File.WriteAllText(ModPaths.MoneyFile, edited.ToJsonString());
 
         MoneyManager.Load();

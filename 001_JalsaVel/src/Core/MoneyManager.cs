@@ -62,16 +62,17 @@ internal static class MoneyManager
 
     internal static void Load()
     {
+        var existed = File.Exists(ModPaths.MoneyFile);
         var save = JsonFile.LoadOrCreate(ModPaths.MoneyFile, () => new MoneySave
         {
             Balance = ModSettings.Current.StartBalance,
             ServerRevision = 0
         });
 
-        // An empty signature is accepted as is. Only a present but mismatching one falls back to
-        // the signed .bak copy, then to the start balance.
-        if (!string.IsNullOrWhiteSpace(save.Signature)
-            && !FixedEquals(save.Signature, CreateSignature(save.Balance, save.ServerRevision, save.LastRideCashTransfer)))
+        // Only a newly created file may be unsigned. An existing file with a missing or mismatching
+        // signature falls back to the signed .bak copy, then to the start balance.
+        if (existed && (string.IsNullOrWhiteSpace(save.Signature)
+            || !FixedEquals(save.Signature, CreateSignature(save.Balance, save.ServerRevision, save.LastRideCashTransfer))))
         {
             LocalManipulationDetected = true;
             ModLog.Warning("[Sicherheit] money.json wurde verändert. Lokaler Wert wird bis zum Serverabgleich nicht vertraut.");
