@@ -51,6 +51,7 @@ namespace JalsaVel.Core
         private static AuthorityState authority = new AuthorityState();
         private static LoyaltyRewardSave loyaltyRewards = new LoyaltyRewardSave();
         private static float loyaltySaveAt;
+        private static DateTime nextLoyaltyRewardRetryUtc = DateTime.MinValue;
         private static FeaturedCompanyEntry featuredCompany = new FeaturedCompanyEntry();
         private static string lastUploadedProfileLogoSignature = string.Empty;
         private static string currentProfileLogoUrl = string.Empty;
@@ -395,6 +396,7 @@ internal static decimal EffectiveChipValueEur =>
         {
             NormalizeLoyaltyRewardDay();
             var today = CurrentRewardDayUtc;
+            if (DateTime.UtcNow < nextLoyaltyRewardRetryUtc) return false;
 
             if (CaravanLivingManager.TryConsumeQualifiedDpHour())
             {
@@ -457,6 +459,9 @@ internal static decimal EffectiveChipValueEur =>
         private static async Task AddLoyaltyPointsAsync(int amount, string reason)
         {
             if (amount <= 0) return;
+            // Until the grant succeeds, every loyalty reward waits one sync interval instead of
+            // being retried on the next frame.
+            nextLoyaltyRewardRetryUtc = DateTime.UtcNow.AddSeconds(SyncInterval);
             await EnsureSignedInAsync();
             var rows = JsonSerializer.Deserialize<List<AuthorityState>>(await SendRestAsync(HttpMethod.Get, "/rest/v1/players?select=loyalty_points,verified_company,ride_permit_level,stand_permit_level&user_id=eq." + session.UserId + "&limit=1"), JsonOptions) ?? new List<AuthorityState>();
             var current = rows.FirstOrDefault();
@@ -475,6 +480,7 @@ internal static decimal EffectiveChipValueEur =>
             var updated = JsonSerializer.Deserialize<List<AuthorityState>>(await SendRestAsync(HttpMethod.Patch, "/rest/v1/players?user_id=eq." + session.UserId + "&select=loyalty_points,verified_company,ride_permit_level,stand_permit_level", new { loyalty_points = nextPoints, updated_at = DateTime.UtcNow }, "return=representation"), JsonOptions);
             var result = updated?.FirstOrDefault() ?? throw new InvalidOperationException("DP-Gutschrift wurde von Supabase nicht bestätigt.");
             lock (StateLock) authority = result;
+            nextLoyaltyRewardRetryUtc = DateTime.MinValue;
             MainThreadActions.Enqueue(() => JalsaVel.UI.Hud.ShowMessage($"+{amount} DP · {reason}", 6f));
             ModLog.Debug($"{Prefix} +{amount} DP: {reason}. Neuer Stand: {result.LoyaltyPoints} DP");
         }
