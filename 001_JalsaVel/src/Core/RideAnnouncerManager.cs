@@ -1860,8 +1860,14 @@ namespace JalsaVel.Core
 
         private static void UpdateSpatialAudibility(Runtime rt)
         {
-            if (rt?.Source == null || !rt.Config.Spatial3D)
+            if (rt?.Source == null)
             {
+                return;
+            }
+
+            if (!rt.Config.Spatial3D)
+            {
+                rt.Source.mute = false;
                 return;
             }
 
