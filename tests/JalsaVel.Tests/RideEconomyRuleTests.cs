@@ -98,13 +98,15 @@ public sealed class RideEconomyRuleTests : IDisposable
     [Fact]
     public void AServiceShortOfPartsTakesNoMoneyAndAPackIsPricedForTheSpaceLeft()
     {
-        Load(("ride_maintenance.json", """{"Rides":{"Riesenrad":{"Cleaning":20}}}"""),
+        // A null ride entry in the file loads as a ride at 100.
+        Load(("ride_maintenance.json", """{"Rides":{"Riesenrad":{"Cleaning":20},"Turaka":null}}"""),
              ("ride_parts_inventory.json", """{"Items":[{"Name":"Reinigungsmittel","Current":2},{"Name":"Schmierfett","Current":96}]}"""));
         var balance = MoneyManager.Balance;
 
         Assert.False(RideMaintenanceManager.ServiceCleaning("Riesenrad"));
         Assert.Equal(balance, MoneyManager.Balance);
         Assert.Equal(20m, RideMaintenanceManager.GetView("Riesenrad").Cleaning);
+        Assert.Equal(100m, Read("ride_maintenance.json")["Rides"]!["Turaka"]!["Cleaning"]!.GetValue<decimal>());
 
         // 4 of a 10 kg pack fit: 250 € × 4 / 10.
         Assert.True(RidePartsInventoryManager.TryBuyPack("Schmierfett"));

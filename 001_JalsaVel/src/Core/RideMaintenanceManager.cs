@@ -36,7 +36,7 @@ internal static class RideMaintenanceManager
         // Restores a case-insensitive dictionary if the file contains a null ride list.
         save.Rides ??= new(StringComparer.OrdinalIgnoreCase);
         foreach (string key in save.Rides.Keys.ToList())
-            Normalize(save.Rides[key]);
+            GetOrCreate(key);
         lastRealtime = UnityEngine.Time.realtimeSinceStartup;
         loaded = true;
         // Writes the clamped values back right after loading.
