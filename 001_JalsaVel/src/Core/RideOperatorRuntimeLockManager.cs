@@ -91,8 +91,8 @@ namespace JalsaVel.Core
                 var rideName = ResolveRideName(job);
                 if (string.IsNullOrWhiteSpace(rideName)) continue;
                 // Remove returns the stored value only once, so the original is restored on the
-                // first unowned pass and later passes leave AI_On alone.
-                if (!RideOwnershipManager.IsOwned(rideName)) { if (OriginalAi.Remove(job.GetInstanceID(), out var originalAi) && job.Current_Player == null) ApplyJobState(job, rideName, originalAi, ownershipReleased: true); continue; }
+                // first unowned pass without a current player and later passes leave AI_On alone.
+                if (!RideOwnershipManager.IsOwned(rideName)) { if (job.Current_Player == null && OriginalAi.Remove(job.GetInstanceID(), out var originalAi)) ApplyJobState(job, rideName, originalAi, ownershipReleased: true); continue; }
                 // TryAdd keeps the first value seen, so the AI_On = false written by this class
                 // never replaces the original.
                 OriginalAi.TryAdd(job.GetInstanceID(), job.AI_On);
