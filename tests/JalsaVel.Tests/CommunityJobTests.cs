@@ -40,6 +40,14 @@ public sealed class CommunityJobTests(Backend backend) : IClassFixture<Backend>
             Assert.Equal(("2025-1", "Jan"), (row["rule_version"]!.GetValue<string>(), row["player_name"]!.GetValue<string>()));
             Assert.Contains("[Regelwerk] Laden OK · Version='2025-1' · Accepted=True", again);
             Assert.DoesNotContain("REGELWERK", again[again.LastIndexOf("> screen", StringComparison.Ordinal)..]);
+
+            // A rulebook that can't be loaded holds play too, with the error and the reload button.
+            using var unreachable = new Game().WithCompany("Lea");
+            unreachable.Write("online_config.json", new { Enabled = true, SupabaseUrl = backend.Url + "/nicht-da", PublishableKey = "test-key", PlayerName = "Lea", ParkName = "Leapark", ProfileLocked = true });
+            var failed = unreachable.Run(Scene + "wait 5\nscreen\nquit");
+            Assert.Contains("Verbindungsfehler:", failed);
+            Assert.Contains("REGELWERK ERNEUT LADEN", failed);
+            Assert.DoesNotContain("KONTOSTAND", failed);
         }
         finally
         {

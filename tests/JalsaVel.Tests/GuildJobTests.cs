@@ -19,7 +19,10 @@ public sealed class GuildJobTests(Backend backend) : IClassFixture<Backend>
         var founded = max.Run("scene Main_Menu_Scene\nwait 20\n" + OpenGuild + "click Neuen Verband gründen\nframes 2\nclick Verband jetzt gründen\nwait 20\n"
             + "click Chat\nframes 2\nkey h\nkey a\nkey l\nkey l\nkey o\nkey enter\nwait 20\nscreen\n"
             + Treasury + "click 1,000 €\nframes 2\nclick 764 514\nframes 2\nkey digit0\nclick 985 514\nwait 20\n"
-            + "click Lager\nframes 2\nclick 910 662\nframes 2\nclick 725 704\nwait 20\nscreen\nquit");
+            + "click Lager\nframes 2\nclick 910 662\nframes 2",
+            // "Einlagern" is off while an online request runs: the ones under way finish first.
+            () => Thread.Sleep(500),
+            "click 725 704\nwait 20\nscreen\nquit");
         var guild = (JsonObject)Assert.Single(backend.Rows("guilds"))!;
         backend.Insert("guild_tasks", new { title = "Gemeinsam öffnen", metric = "active_seconds", target_value = 30, reward_xp = 200, reward_money = 500, reward_dp = 3 });
         backend.Insert("community_tasks", new { title = "Besucherflut", metric = "visitors", target_value = 10, reward_dp = 7, reward_money = 2500 });

@@ -83,14 +83,19 @@ public sealed class Backend : IDisposable
         string? line;
         while ((line = process.StandardOutput.ReadLine()) is not null && !line.Contains("Now listening")) { }
         _ = process.StandardOutput.ReadToEndAsync();
+        // Play waits behind the active rulebook; Connect lets each profile take over an earlier acceptance of it.
+        Insert("rulebook_settings", new { version = RulebookVersion, title = "REGELWERK", content = "Regeln", updated_at = new DateTime(2020, 1, 1) });
     }
+
+    internal const string RulebookVersion = "test";
 
     internal string Url { get; }
 
-    /// <summary>Points a game directory at this backend, with a locked online profile.</summary>
+    /// <summary>Points a game directory at this backend, with a locked online profile that has accepted the rulebook.</summary>
     internal Game Connect(Game game, string player = "Max", string park = "Testpark")
     {
         game.Write("online_config.json", new { Enabled = true, SupabaseUrl = Url, PublishableKey = "test-key", PlayerName = player, ParkName = park, ProfileLocked = true });
+        Insert("rulebook_acceptances", new { user_id = Guid.NewGuid(), rule_version = RulebookVersion, player_name = player, park_name = park, accepted_at = DateTime.UtcNow });
         return game;
     }
 

@@ -55,7 +55,7 @@ internal static class RulebookManager
 
     internal static bool IsReady => loaded && current?.Active == true;
     internal static bool HasAcceptedCurrent => IsReady && accepted;
-    internal static bool BlocksEconomy => OnlineManager.HasLockedProfile && !OnlineManager.OnlineBlocked && IsReady && !HasAcceptedCurrent;
+    internal static bool BlocksEconomy => OnlineManager.HasLockedProfile && !OnlineManager.OnlineBlocked && !HasAcceptedCurrent;
     internal static string CurrentVersion => current?.Version ?? string.Empty;
     internal static string StatusText => !OnlineManager.HasLockedProfile
         ? "Zuerst Unternehmen und Spielerprofil anlegen."
