@@ -11,6 +11,7 @@ namespace JalsaVel.Core
         private const uint WaveMapper = 0xFFFF_FFFFu;
         private const uint CallbackNull = 0x00000000u;
         private const uint WhdrDone = 0x00000001u;
+        private const uint TimeBytes = 0x00000004u;
 
         private IntPtr handle;
         private IntPtr buffer;
@@ -45,6 +46,14 @@ namespace JalsaVel.Core
             public IntPtr reserved;
         }
 
+        [StructLayout(LayoutKind.Sequential)]
+        private struct MmTime
+        {
+            public uint wType;
+            public uint cb;
+            public uint pad;
+        }
+
         [DllImport("winmm.dll", EntryPoint = "waveInOpen")]
         private static extern int waveInOpen(out IntPtr hWaveIn, uint uDeviceID, ref WaveFormatEx format, IntPtr callback, IntPtr instance, uint flags);
 
@@ -68,6 +77,9 @@ namespace JalsaVel.Core
 
         [DllImport("winmm.dll", EntryPoint = "waveInClose")]
         private static extern int waveInClose(IntPtr hWaveIn);
+
+        [DllImport("winmm.dll", EntryPoint = "waveInGetPosition")]
+        private static extern int waveInGetPosition(IntPtr hWaveIn, ref MmTime time, uint size);
 
         internal bool IsRunning => started;
         internal int SampleRate => sampleRate;
@@ -181,7 +193,17 @@ namespace JalsaVel.Core
             if (!started || buffer == IntPtr.Zero)
                 return 0f;
 
-            int total = Math.Max(0, Math.Min((int)header.dwBytesRecorded, (int)header.dwBufferLength));
+            int recorded = (int)header.dwBytesRecorded;
+            if (recorded == 0)
+            {
+                // The byte count in the header is only set when the buffer completes, so the
+                // device position is used while the buffer is still being filled.
+                var time = new MmTime { wType = TimeBytes };
+                if (waveInGetPosition(handle, ref time, (uint)Marshal.SizeOf<MmTime>()) == 0 && time.wType == TimeBytes)
+                    recorded = (int)(Math.Min(time.cb, (uint)int.MaxValue) & ~1u);
+            }
+
+            int total = Math.Max(0, Math.Min(recorded, (int)header.dwBufferLength));
             int length = Math.Min(total, 4096);
             if (length < 2)
                 return 0f;
