@@ -72,7 +72,8 @@ namespace JalsaVel.UI
             {
                 if(key.Item1.wasPressedThisFrame)
                 {
-                    AppendGuildCharacter(guildUppercase?key.Item2.ToUpperInvariant():key.Item2);
+                    string typed=LayoutCharacter(key.Item1,key.Item2);
+                    AppendGuildCharacter(guildUppercase?typed.ToUpperInvariant():typed);
                     return;
                 }
             }

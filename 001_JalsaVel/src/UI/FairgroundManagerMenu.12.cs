@@ -431,10 +431,21 @@ namespace JalsaVel.UI
             {
                 if (item.Item1.wasPressedThisFrame)
                 {
-                    AppendOnlineChatCharacter(onlineChatUppercase ? item.Item2.ToUpperInvariant() : item.Item2);
+                    string typed = LayoutCharacter(item.Item1, item.Item2);
+                    AppendOnlineChatCharacter(onlineChatUppercase ? typed.ToUpperInvariant() : typed);
                     break;
                 }
             }
+        }
+
+        /// <summary>
+        /// Input System keys are named by their US position, so a letter key gives the letter of
+        /// the active keyboard layout when it is a to z: on a German layout zKey types "y".
+        /// </summary>
+        private static string LayoutCharacter(UnityEngine.InputSystem.Controls.KeyControl key, string usCharacter)
+        {
+            string typed = key.displayName?.ToLowerInvariant();
+            return typed == null || typed.Length != 1 || typed[0] < 'a' || typed[0] > 'z' || !char.IsLetter(usCharacter[0]) ? usCharacter : typed;
         }
 
         private static void AppendOnlineChatCharacter(string character)

@@ -54,6 +54,9 @@ namespace UnityEngine.InputSystem.Controls
 
         internal KeyCode KeyCode { get; }
         internal char Character { get; }
+
+        /// <summary>The key's label on the active layout; the stand-in's keyboard has the US layout, so it is the character the key types.</summary>
+        public string displayName => char.ToUpperInvariant(Character).ToString();
     }
 
     public sealed class Vector2Control
