@@ -514,8 +514,11 @@ internal static partial class FairgroundManagerMenu
             if (bytes.Length == 0 || bytes.Length > 1024 * 1024) return null;
             // The 2×2 size is a placeholder; LoadImage resizes the texture to the image.
             Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-            if (!UnityEngine.ImageConversion.LoadImage(texture, bytes, false)) return null;
-            if (texture.width > 1024 || texture.height > 1024) return null;
+            if (!UnityEngine.ImageConversion.LoadImage(texture, bytes, false) || texture.width > 1024 || texture.height > 1024)
+            {
+                UnityEngine.Object.Destroy(texture);
+                return null;
+            }
             texture.name = "CompanyLogo_" + Path.GetFileNameWithoutExtension(fileName);
             // The cache key is the name as passed in, not the stripped safeName.
             companyLogoTextures[fileName] = texture;
