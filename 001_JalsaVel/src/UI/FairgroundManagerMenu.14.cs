@@ -37,7 +37,7 @@ internal static partial class FairgroundManagerMenu
         // At most two rows of three tiles are shown. Further files are only mentioned by the hint
         // below the grid.
         int visible = Math.Min(companyLogoFiles.Count, 6);
-        for (int index = 0; index < visible; index++)
+        for (int index = 0; index < visible && index < companyLogoFiles.Count; index++)
         {
             string fileName = companyLogoFiles[index];
             // Column is index % 3 and row is index / 3. For example, index 4 lands in column 1,
