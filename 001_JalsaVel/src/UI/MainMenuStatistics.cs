@@ -585,7 +585,7 @@ namespace JalsaVel.UI
         }
 
         /// <summary>
-        /// Each row is 0.12 high, starting at 0.93. Seven rows end at 0.93 - 7×0.12 = 0.09. The
+        /// Each row is 0.095 high, starting at 0.93. Seven rows end at 0.93 - 7×0.095 = 0.265. The
         /// caption takes the left 62 % of the column and the value the rest.
         /// </summary>
         private static void DrawColumn(List<(string Caption, string Value)> rows, float xMin, float xMax)
@@ -595,10 +595,10 @@ namespace JalsaVel.UI
             {
                 // For the finance column (0.00–0.48), the caption ends at 0.2976 and the value
                 // starts there.
-                float bottom = y - 0.12f;
+                float bottom = y - 0.095f;
                 CreateLabel(content!.transform, row.Caption, xMin, bottom, xMin + ((xMax - xMin) * 0.62f), y, 21, UiAlignment.Left);
                 CreateLabel(content!.transform, row.Value, xMin + ((xMax - xMin) * 0.62f), bottom, xMax, y, 22, UiAlignment.Right);
-                y -= 0.120f;
+                y -= 0.095f;
             }
         }
 
