@@ -677,7 +677,11 @@ namespace JalsaVel.Core
                 if (data.Length == 0 || data.Length > 1024 * 1024) return null;
                 // The 2×2 size is a placeholder; LoadImage resizes the texture to the image.
                 var texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                if (!ImageConversion.LoadImage(texture, data, false)) return null;
+                if (!ImageConversion.LoadImage(texture, data, false))
+                {
+                    UnityEngine.Object.Destroy(texture);
+                    return null;
+                }
                 companyLogoTexture = texture;
                 companyLogoTextureFile = fileName;
                 return texture;
