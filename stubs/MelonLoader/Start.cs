@@ -87,7 +87,7 @@ namespace MelonLoader
             while (dir is not null && !File.Exists(Path.Combine(dir.FullName, "JalsaVel.sln")))
                 dir = dir.Parent;
             var configuration = typeof(Start).Assembly.GetCustomAttribute<AssemblyConfigurationAttribute>()?.Configuration ?? "Debug";
-            return Path.Combine(dir?.FullName ?? ".", "001_JalsaVel", "bin", configuration, "net10.0", "JalsaVel.dll");
+            return Path.Combine(dir?.FullName ?? ".", "JalsaVel", "bin", configuration, "net10.0", "JalsaVel.dll");
         }
 
         /// <summary>Copies the mod into Mods and loads it from there. Its own dependencies (0Harmony…) come from the

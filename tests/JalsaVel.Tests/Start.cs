@@ -12,7 +12,7 @@ namespace JalsaVel.Tests;
 internal sealed class Game : IDisposable
 {
     private static readonly string StartDll = Path.Combine(Repo.Output("stubs/MelonLoader"), "MelonLoader.dll");
-    private static readonly string ModDll = Path.Combine(Repo.Output("001_JalsaVel"), "JalsaVel.dll");
+    private static readonly string ModDll = Path.Combine(Repo.Output("JalsaVel"), "JalsaVel.dll");
 
     internal string Dir { get; } = Directory.CreateTempSubdirectory("jalsavel-game-").FullName;
 

@@ -37,7 +37,7 @@ public sealed class UpdateJobTests
         game.Write("online_config.json", new { Enabled = true, SupabaseUrl = "http://127.0.0.1:9", PublishableKey = "k", PlayerName = "Max", ParkName = "Testpark", ProfileLocked = true });
         game.Write("update_config.json", new { Enabled = true, AutoDownload = true, ManifestUrl = "http://127.0.0.1:9/update.json" });
         var mods = Directory.CreateDirectory(Path.Combine(game.Dir, "Mods")).FullName;
-        Install("002_part", "GalriniaModUpdater", mods, "GalriniaModUpdater.exe");
+        Install("GalriniaModUpdater", "GalriniaModUpdater", mods, "GalriniaModUpdater.exe");
         var download = game.UserData("Updates/JalsaVel.5.0.31.download");
         Directory.CreateDirectory(Path.GetDirectoryName(download)!);
         var build = ModBuild("5.0.31");
@@ -50,7 +50,7 @@ public sealed class UpdateJobTests
         var exe = Install("stubs/MelonLoader", "MelonLoader", game.Dir, gameName + ".exe");
 
         // The updater shares the game's output, so the run ends when the updater has finished too.
-        string Play(string script) => Repo.Run(exe, ["--game-dir", game.Dir, "--mod", Path.Combine(Repo.Output("001_JalsaVel"), "JalsaVel.dll")], script).Output;
+        string Play(string script) => Repo.Run(exe, ["--game-dir", game.Dir, "--mod", Path.Combine(Repo.Output("JalsaVel"), "JalsaVel.dll")], script).Output;
         var status = Path.Combine(mods, "GalriniaModUpdater.log");
         var log = Play("scene Main_Menu_Scene\nkey leftCtrl q\nclick Community\nclick UPDATES & EINSTELLUNGEN\nframes 2\nscreen\n"
                        + "click Auf Update prüfen\nframes 2\nscreen\nclick Spiel beenden und Update anwenden\n");
@@ -67,7 +67,7 @@ public sealed class UpdateJobTests
         Assert.Contains("The game quit (Application.Quit)", log);
         Assert.Equal("OK · Version 5.0.31 installiert.", File.ReadAllText(status).Trim());
         Assert.Equal(build, File.ReadAllBytes(target));
-        Assert.Equal(File.ReadAllBytes(Path.Combine(Repo.Output("001_JalsaVel"), "JalsaVel.dll")), File.ReadAllBytes(target + ".bak"));
+        Assert.Equal(File.ReadAllBytes(Path.Combine(Repo.Output("JalsaVel"), "JalsaVel.dll")), File.ReadAllBytes(target + ".bak"));
         Assert.False(File.Exists(download));
         Assert.False(File.Exists(game.UserData("pending_update.json")));
     }

@@ -16,7 +16,7 @@ public sealed class UpdaterTests : IDisposable
     public UpdaterTests()
     {
         Directory.CreateDirectory(Path.GetDirectoryName(PendingFile)!);
-        foreach (var file in Directory.GetFiles(Repo.Output("002_part")))
+        foreach (var file in Directory.GetFiles(Repo.Output("GalriniaModUpdater")))
             File.Copy(file, Path.Combine(Directory.CreateDirectory(Mods).FullName, Path.GetFileName(file)));
         File.WriteAllText(Target, "old build");
         File.WriteAllText(Download, "new build");
