@@ -645,8 +645,7 @@ namespace JalsaVel.Core
                 Shader shader = Shader.Find("Unlit/Color") ?? Shader.Find("Sprites/Default") ?? Shader.Find("Standard");
                 if (shader != null)
                 {
-                    Material mat = CreateInteriorMaterial(shader, color);
-                    rend.sharedMaterial = mat;
+                    rend.sharedMaterial = CreateInteriorMaterial(shader, color);
                 }
                 rend.enabled = true;
                 rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
@@ -840,7 +839,7 @@ namespace JalsaVel.Core
         private static void DrawFridgePage(Rect box)
         {
             GUI.Label(new Rect(box.x + 16f, box.y + 92f, box.width - 32f, 70f),
-                "Vorrat " + CaravanLivingManager.FridgeStock + "/20 · Wasser " + CaravanLivingManager.Water + " · Cola " + CaravanLivingManager.Cola + " · Energy " + CaravanLivingManager.Energy +
+                "Vorrat " + CaravanLivingManager.FridgeStock + "/" + CaravanLivingManager.FridgeCapacity + " · Wasser " + CaravanLivingManager.Water + " · Cola " + CaravanLivingManager.Cola + " · Energy " + CaravanLivingManager.Energy +
                 "\n⚡ Energie " + CaravanLivingManager.NeedEnergy + "% · 🍴 Verpflegung " + CaravanLivingManager.Nutrition + "% · 😊 Komfort " + CaravanLivingManager.Comfort + "%", GUI.skin.label);
             Rect water = new Rect(box.x + 16f, box.y + 170f, box.width - 32f, 40f);
             Rect cola = new Rect(box.x + 16f, box.y + 218f, box.width - 32f, 40f);

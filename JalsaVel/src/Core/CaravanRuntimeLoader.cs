@@ -125,10 +125,10 @@ namespace JalsaVel.Core
             if (magic != "BSCENE02") throw new InvalidDataException("Ungültiges Szenenformat: " + magic);
 
             // Bevorzugt BSCENE02: Position+Normal+UV. Ältere Packages bleiben als Kompatibilitätspfad.
-            if (TryLoad(data, 8, out var v8)) return v8;
+            if (TryLoad(data, 8, out var partsWithNormalsAndUvs)) return partsWithNormalsAndUvs;
             // Fallback layout with position only. Since a layout must use up the file exactly, the
             // wrong one fails rather than misreading.
-            if (TryLoad(data, 3, out var v3)) return v3;
+            if (TryLoad(data, 3, out var positionOnlyParts)) return positionOnlyParts;
             throw new InvalidDataException("CaravanScene.bin konnte nicht als BSCENE02 gelesen werden.");
         }
 
@@ -237,12 +237,11 @@ namespace JalsaVel.Core
                 ?? Shader.Find("Unlit/Color");
             if (shader == null) throw new InvalidOperationException("Kein kompatibler Shader gefunden.");
             var material = new Material(shader) { name = string.IsNullOrWhiteSpace(part.MaterialName) ? "CaravanMaterial" : part.MaterialName };
-            var m = material;
-            if (m.HasProperty("_BaseColor")) m.SetColor("_BaseColor", part.Color);
-            if (m.HasProperty("_Color")) m.SetColor("_Color", part.Color);
-            if (m.HasProperty("_Metallic")) m.SetFloat("_Metallic", part.Metallic);
-            if (m.HasProperty("_Smoothness")) m.SetFloat("_Smoothness", part.Smoothness);
-            if (m.HasProperty("_Glossiness")) m.SetFloat("_Glossiness", part.Smoothness);
+            if (material.HasProperty("_BaseColor")) material.SetColor("_BaseColor", part.Color);
+            if (material.HasProperty("_Color")) material.SetColor("_Color", part.Color);
+            if (material.HasProperty("_Metallic")) material.SetFloat("_Metallic", part.Metallic);
+            if (material.HasProperty("_Smoothness")) material.SetFloat("_Smoothness", part.Smoothness);
+            if (material.HasProperty("_Glossiness")) material.SetFloat("_Glossiness", part.Smoothness);
 
             TextureSetInfo maps = null;
             info?.Materials?.TryGetValue(part.MaterialName ?? "", out maps);
@@ -250,21 +249,21 @@ namespace JalsaVel.Core
             Texture2D albedo = LoadTexture(maps?.Albedo, linear: false);
             Texture2D normal = LoadTexture(maps?.Normal, linear: true);
             Texture2D metallicGloss = LoadTexture(maps?.MetallicGloss, linear: true);
-            ApplyTexture(m, albedo, "_BaseMap", "_MainTex", "_BaseColorMap");
-            ApplyTexture(m, normal, "_BumpMap", "_NormalMap");
-            if (normal != null) m.EnableKeyword("_NORMALMAP");
+            ApplyTexture(material, albedo, "_BaseMap", "_MainTex", "_BaseColorMap");
+            ApplyTexture(material, normal, "_BumpMap", "_NormalMap");
+            if (normal != null) material.EnableKeyword("_NORMALMAP");
             if (metallicGloss != null)
             {
-                ApplyTexture(m, metallicGloss, "_MetallicGlossMap");
-                if (m.HasProperty("_MetallicGlossMap")) m.EnableKeyword("_METALLICGLOSSMAP");
+                ApplyTexture(material, metallicGloss, "_MetallicGlossMap");
+                if (material.HasProperty("_MetallicGlossMap")) material.EnableKeyword("_METALLICGLOSSMAP");
             }
             // A _Cull value of 0 turns culling off, so both sides of the faces are drawn.
-            if (maps != null && maps.DoubleSided && m.HasProperty("_Cull")) m.SetInt("_Cull", 0);
+            if (maps != null && maps.DoubleSided && material.HasProperty("_Cull")) material.SetInt("_Cull", 0);
             // A part counts as transparent when the JSON flags it or when its own alpha is below
             // 0.995.
-            if ((maps != null && maps.Transparent) || part.Alpha < 0.995f) ConfigureTransparent(m);
-            materialCache[key] = m;
-            return m;
+            if ((maps != null && maps.Transparent) || part.Alpha < 0.995f) ConfigureTransparent(material);
+            materialCache[key] = material;
+            return material;
         }
 
         private static Texture2D LoadTexture(string relative, bool linear)

@@ -103,14 +103,14 @@ internal static class FairgroundSearchActionManager
         {
             Vector3? player = GetPlayerPosition();
             if (player == null) return "Spielerposition nicht gefunden";
-            var nearest = markers
+            var byDistance = markers
                 .Where(x => x.Value != null)
-                .Select(x => new { Id = x.Key, Pos = x.Value!.transform.position, D = Vector3.Distance(player.Value, x.Value.transform.position) })
-                .OrderBy(x => x.D)
+                .Select(x => new { Id = x.Key, Pos = x.Value!.transform.position, Distance = Vector3.Distance(player.Value, x.Value.transform.position) })
+                .OrderBy(x => x.Distance)
                 .ToList();
-            if (nearest.Count == 0) return "kein Marker erzeugt";
-            var n = nearest[0];
-            return $"#{n.Id} · {n.D:0.0} m · X {n.Pos.x:0.0} Y {n.Pos.y:0.0} Z {n.Pos.z:0.0}";
+            if (byDistance.Count == 0) return "kein Marker erzeugt";
+            var nearest = byDistance[0];
+            return $"#{nearest.Id} · {nearest.Distance:0.0} m · X {nearest.Pos.x:0.0} Y {nearest.Pos.y:0.0} Z {nearest.Pos.z:0.0}";
         }
     }
 

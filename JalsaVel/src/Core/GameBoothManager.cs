@@ -98,10 +98,10 @@ internal static class GameBoothManager
 		float now = Time.unscaledTime;
 		if (now >= nextScanAt)
 		{
-			bool foundControllers = ScanControllers();
+			bool retrySoon = ScanControllers();
 			// ScanControllers returns true when some booth still lacks a controller or the scan
 			// threw. That case retries after 10 s; otherwise the next scan comes after 120 s.
-			nextScanAt = now + (foundControllers ? 10f : 120f);
+			nextScanAt = now + (retrySoon ? 10f : 120f);
 		}
 		foreach (RuntimeBooth runtime in Runtime.Values)
 		{
@@ -207,7 +207,7 @@ internal static class GameBoothManager
 
 	private static bool ScanControllers()
 	{
-		bool foundAnyController = false;
+		bool anyControllerMissing = false;
 		try
 		{
 			foreach (BoothRecord record in Records)
@@ -267,17 +267,17 @@ internal static class GameBoothManager
 				else
 				{
 					runtime.ControllerInstanceId = 0;
-					foundAnyController = true;
+					anyControllerMissing = true;
 					ModLog.Debug($"[Spielbuden] {record.Name}: kein Controller in {currentScene} erkannt – erneuter Versuch in 10 Sekunden.");
 				}
 			}
 		}
 		catch (Exception ex)
 		{
-			foundAnyController = true;
+			anyControllerMissing = true;
 			ModLog.Warning($"[Spielbuden] Controller-Scan fehlgeschlagen: {ex.Message}");
 		}
-		return foundAnyController;
+		return anyControllerMissing;
 	}
 
 	private static bool PollRealRound(RuntimeBooth runtime)
@@ -415,8 +415,7 @@ internal static class GameBoothManager
 			if (item is not Shooting_Both_Controller controller || controller == null) continue;
 			try
 			{
-				int controllerWaiting = controller.waiting_Peeps?.Count ?? 0;
-				waiting += controllerWaiting;
+				waiting += controller.waiting_Peeps?.Count ?? 0;
 				var games = controller.Shooting_Booth_Games;
 				if (games == null) continue;
 				for (int i = 0; i < games.Count; i++)

@@ -409,7 +409,7 @@ internal static class GuildCommunityManager
     {
         OnlineManager.RunOnlineOperation(async () =>
         {
-            var oldGuild = Guild?.Name ?? "Schaustellerverband";
+            var oldGuildName = Guild?.Name ?? "Schaustellerverband";
             await OnlineManager.RestAsync(HttpMethod.Post, "/rest/v1/rpc/leave_guild", new { });
             lock (Sync)
             {
@@ -422,7 +422,7 @@ internal static class GuildCommunityManager
                 status = "Verband verlassen";
             }
             if (CompanyResetManager.StartNewCompany(out var backup, out var error))
-                Hud.ShowMessage($"{oldGuild} verlassen. Neues Unternehmen gestartet – Backup: {Path.GetFileName(backup)}", 8f);
+                Hud.ShowMessage($"{oldGuildName} verlassen. Neues Unternehmen gestartet – Backup: {Path.GetFileName(backup)}", 8f);
             else
                 Hud.ShowMessage($"Verband wurde verlassen, aber der Unternehmensreset ist fehlgeschlagen: {error}", 9f);
         }, "Verband wird verlassen und neues Unternehmen vorbereitet …");

@@ -101,14 +101,14 @@ internal static class NativeCashierWages
 
     internal static void Credit(string ride, decimal wages)
     {
-        var wallet = MoneyManager.AddMoney(wages, "Kassieren", ride, nameof(Credit));
+        var credited = MoneyManager.AddMoney(wages, "Kassieren", ride, nameof(Credit));
         // Statistics and the message run only for money actually credited, which can be zero at
         // the balance cap.
-        if (wallet > 0m)
+        if (credited > 0m)
         {
-            EconomyStatistics.RecordIncome(IncomeKind.CashierSale, wallet);
+            EconomyStatistics.RecordIncome(IncomeKind.CashierSale, credited);
             ProgressionTaskManager.RecordTicketSale();
-            Hud.ShowMessage($"Kassenlohn für verkauftes Ticket: +{wallet:N2} €", 3f);
+            Hud.ShowMessage($"Kassenlohn für verkauftes Ticket: +{credited:N2} €", 3f);
         }
     }
 }

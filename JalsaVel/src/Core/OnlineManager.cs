@@ -584,10 +584,10 @@ internal static decimal EffectiveChipValueEur =>
             await EnsureSignedInAsync();
             var notices = JsonSerializer.Deserialize<List<AdminNoticeEntry>>(await SendRestAsync(HttpMethod.Get, "/rest/v1/player_admin_notices?select=id,title,message,updated_at&active=eq.true&order=updated_at.desc&limit=1"), JsonOptions) ?? new List<AdminNoticeEntry>();
             var controls = JsonSerializer.Deserialize<List<AdminControlEntry>>(await SendRestAsync(HttpMethod.Get, "/rest/v1/player_admin_controls?select=suspended,reason,online_blocked,online_reason,updated_at&user_id=eq." + Uri.EscapeDataString(session.UserId) + "&limit=1"), JsonOptions) ?? new List<AdminControlEntry>();
-            bool wasSuspended;
+            bool wasRestricted;
             lock (StateLock)
             {
-                wasSuspended = IsOnlineRestricted(activeAdminControl);
+                wasRestricted = IsOnlineRestricted(activeAdminControl);
                 activeAdminNotice = notices.FirstOrDefault();
                 activeAdminControl = controls.FirstOrDefault();
 
@@ -602,7 +602,7 @@ internal static decimal EffectiveChipValueEur =>
                 }
             }
 
-            if (OnlineBlocked && !wasSuspended)
+            if (OnlineBlocked && !wasRestricted)
             {
                 SetStatus("Online gesperrt · Einzelspieler aktiv");
                 MainThreadActions.Enqueue(() =>
@@ -611,7 +611,7 @@ internal static decimal EffectiveChipValueEur =>
                         9.0f));
                 ModLog.Warning("[GalriniaOnline] ONLINE-SPERRE aktiv · lokale Wirtschaft bleibt spielbar.");
             }
-            else if (!OnlineBlocked && wasSuspended)
+            else if (!OnlineBlocked && wasRestricted)
             {
                 SetStatus("Online-Freigabe erkannt · Synchronisierung startet …");
                 nextSyncAt = 0f;

@@ -328,8 +328,8 @@ namespace JalsaVel.Core
         {
             var board = Selected;
             if (board == null) return;
-            var transformBase = Quaternion.Euler(0, board.Yaw, 0);
-            var delta = transformBase * new Vector3(right, up, forward);
+            var yawRotation = Quaternion.Euler(0, board.Yaw, 0);
+            var delta = yawRotation * new Vector3(right, up, forward);
             board.X += delta.x; board.Y += delta.y; board.Z += delta.z;
             ApplyTransform(board);
             Save(board);

@@ -447,7 +447,7 @@ internal static class PlayerLeaderboardBoardManager
             case 7: DrawNewsPage(); break;
             case 8: DrawSeasonRankingPage(); break;
             case 9: DrawSchaustellerRankingPage(); break;
-            case 10: DrawLiveMessagePage(); break;
+            case LivePageIndex: DrawLiveMessagePage(); break;
             default: DrawHallOfFamePage(); break;
         }
     }

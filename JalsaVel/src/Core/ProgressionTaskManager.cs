@@ -400,8 +400,8 @@ internal static class ProgressionTaskManager
         }).ToList();
     }
 
-    private static TaskView Make(string id, string n, string d, string scope, long p, long target, int xp, int dp)
-        => new() { Name = n, Description = d, Scope = scope, Progress = Math.Min(p, target), Target = target, XpReward = xp, DpReward = dp, Complete = p >= target };
+    private static TaskView Make(string id, string name, string description, string scope, long progress, long target, int xp, int dp)
+        => new() { Name = name, Description = description, Scope = scope, Progress = Math.Min(progress, target), Target = target, XpReward = xp, DpReward = dp, Complete = progress >= target };
 
     /// <summary>
     /// Levels not listed here get the generic "Neue Stufe erreicht" text in level-up messages.
@@ -655,9 +655,8 @@ internal static class ProgressionTaskManager
     {
         try
         {
-            var carrier = new { };
             string response = await OnlineManager.RestAsync(HttpMethod.Post,
-                "/rest/v1/rpc/get_my_progression_community_tasks", carrier);
+                "/rest/v1/rpc/get_my_progression_community_tasks", new { });
             // A null JSON reply leaves an empty list instead of null.
             community = JsonSerializer.Deserialize<List<CommunityRow>>(response, JsonOptions) ?? new();
             communityLoadFailed = false;

@@ -1184,7 +1184,7 @@ namespace JalsaVel.Core
             if (Items.TryGetValue(rideName, out Runtime? rt)) return rt;
             // A new ride starts 20 s ahead until InitializePlaybackTimer sets its own start once a
             // clip is ready.
-            rt = new Runtime { Config = new RideConfig { RideName = rideName }, NextAt = UnityEngine.Time.unscaledTime + PreloadTimeoutSeconds };
+            rt = new Runtime { Config = new RideConfig { RideName = rideName }, NextAt = UnityEngine.Time.unscaledTime + 20f };
             Items[rideName] = rt;
             return rt;
         }
@@ -1232,7 +1232,7 @@ namespace JalsaVel.Core
                 rt.LastIndex = -1;
                 rt.NpcTimerInitialized = false;
                 rt.NextAt = Time.unscaledTime + (ownedByPlayer ? 15.0f : 12.0f) +
-                            (float)Random.NextDouble() * (ownedByPlayer ? PreloadTimeoutSeconds : 18.0f);
+                            (float)Random.NextDouble() * (ownedByPlayer ? 20.0f : 18.0f);
             }
 
             rt.NpcMode = !ownedByPlayer;
@@ -1350,16 +1350,16 @@ namespace JalsaVel.Core
 
         private static void CreateSource(Runtime rt)
         {
-            UnityEngine.Transform? root = null;
-            RideOwnershipManager.TryGetRideRoot(rt.Config.RideName, out root);
+            UnityEngine.Transform? rideRoot = null;
+            RideOwnershipManager.TryGetRideRoot(rt.Config.RideName, out rideRoot);
 
             rt.Object = new UnityEngine.GameObject("Galrinia Rekommandeur - " + rt.Config.RideName);
             // Without a ride root the object stays unparented at the world origin until
             // ResolveAudioAnchor finds one.
-            if (root != null)
+            if (rideRoot != null)
             {
-                rt.Object.transform.SetParent(root, true);
-                rt.Object.transform.position = root.position;
+                rt.Object.transform.SetParent(rideRoot, true);
+                rt.Object.transform.position = rideRoot.position;
             }
 
             rt.Source = rt.Object.AddComponent<UnityEngine.AudioSource>();

@@ -211,20 +211,20 @@ internal static class RideIncomeManager
         var transfer = save.PendingCollection; if (transfer is null) return true;
         // An empty or missing Kind is treated as a ride, so a ride transfer is keyed by its name
         // alone, not by a "kind:id" key.
-        var ride = string.IsNullOrWhiteSpace(transfer.Kind) || transfer.Kind == "ride";
-        var key = ride ? transfer.Ride : BusinessKey(transfer.Kind, transfer.BusinessId);
+        var isRide = string.IsNullOrWhiteSpace(transfer.Kind) || transfer.Kind == "ride";
+        var key = isRide ? transfer.Ride : BusinessKey(transfer.Kind, transfer.BusinessId);
         var takings = GetTakings(key);
         // The pending record must be on disk before the money is credited. If either step fails,
         // the till stays unchanged and the caller reports the transfer as open.
         if (!Save() || !MoneyManager.TryCollectRideCash(transfer.Id, transfer.Cash, transfer.Ride)) return false;
         CheckDayChange();
         takings.Cash -= transfer.Cash;
-        if (ride) ApplyRideCollection(transfer, 1);
+        if (isRide) ApplyRideCollection(transfer, 1);
         save.PendingCollection = null;
         // If clearing the pending record can't be saved, undo the in-memory till and income
         // changes so memory matches the file, which still holds the pending transfer.
-        if (!Save()) { save.PendingCollection = transfer; takings.Cash += transfer.Cash; if (ride) ApplyRideCollection(transfer, -1); return false; }
-        if (ride)
+        if (!Save()) { save.PendingCollection = transfer; takings.Cash += transfer.Cash; if (isRide) ApplyRideCollection(transfer, -1); return false; }
+        if (isRide)
         {
             EconomyStatistics.RecordIncome(IncomeKind.RideBusiness, transfer.Cash);
             TravelPlaceManager.RecordRevenue("ride", TravelPlaceManager.AssetIdForRide(transfer.Ride), transfer.Cash);

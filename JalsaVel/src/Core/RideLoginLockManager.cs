@@ -128,9 +128,9 @@ internal static class RideLoginLockManager
                 if (denial != null && IsLocal(current))
                     entry.Login.jgc(current!);
                 // A Ride_Job that already has an occupant never gets a blocked button.
-                bool cashier = entry.Login.TryCast<Ride_Job>() != null &&
+                bool occupiedJob = entry.Login.TryCast<Ride_Job>() != null &&
                     current != null;
-                ApplyButton(entry, denial != null && !cashier);
+                ApplyButton(entry, denial != null && !occupiedJob);
             }
         }
         catch (Exception ex)
@@ -225,11 +225,11 @@ internal static class RideLoginLockManager
         else if (entry.Blocked && entry.OriginalInteractable)
         {
             // Re-enabling happens only if the button was interactable before it was blocked.
-            Ride_Rights_Controller? current = entry.Login
+            Ride_Rights_Controller? controller = entry.Login
                 ? entry.Login!.TryCast<Ride_Rights_Controller>()
                 : null;
             // Steuerpulte werden nur freigegeben, wenn das Spiel einen Spieler zulässt.
-            if (!current || current!.Player_Available)
+            if (!controller || controller!.Player_Available)
                 entry.Button.interactable = true;
         }
         // The flag is updated even when the button is missing or unchanged.
@@ -244,11 +244,11 @@ internal static class RideLoginLockManager
         {
             return true;
         }
-        Il2CppSystem.Collections.Generic.List<Ride_Login>.Enumerator entries =
+        Il2CppSystem.Collections.Generic.List<Ride_Login>.Enumerator enumerator =
             __instance.ride_Logins.GetEnumerator();
-        while (entries.MoveNext())
+        while (enumerator.MoveNext())
         {
-            Ride_Login? login = entries.Current;
+            Ride_Login? login = enumerator.Current;
             // Every login with a matching ID is checked, and the first denied one cancels the
             // request.
             if (login && login!.ID == __0 && !AllowGrant(login, __1))

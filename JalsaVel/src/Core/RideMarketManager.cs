@@ -113,7 +113,7 @@ internal static class RideMarketManager
         {
             // NextDouble is below 1, so raw is in [0.80, 1.20). The 4-place rounding can still
             // reach exactly 1.2000.
-            decimal raw = 0.80m + (decimal)random.NextDouble() * 0.40m;
+            decimal raw = MinimumFactor + (decimal)random.NextDouble() * (MaximumFactor - MinimumFactor);
             Factors[ride.Name] = Math.Round(raw, 4, MidpointRounding.AwayFromZero);
         }
         marketDate = date;

@@ -244,10 +244,10 @@ internal static class RideOperatingCostManager
 
     private static void BillElectricity(string ride, double seconds)
     {
-        decimal elecDisc = Math.Max(0m, 1m - AchievementManager.ElectricityDiscountPercent/100m);
+        decimal electricityDiscount = Math.Max(0m, 1m - AchievementManager.ElectricityDiscountPercent/100m);
         // For example, 180 €/h for 60 s is 3.00 €. If the amount rounds to 0 the meter is kept and
         // keeps accumulating.
-        decimal raw = Math.Round(ResolveElectricity(ride)*elecDisc*(decimal)seconds/3600m*OnlineManager.OperatingCostMultiplier,2);
+        decimal raw = Math.Round(ResolveElectricity(ride)*electricityDiscount*(decimal)seconds/3600m*OnlineManager.OperatingCostMultiplier,2);
         if(raw<=0m)return;
         // Totals record the returned amount rather than raw.
         decimal paid=MoneyManager.ChargeBusinessCost(raw,"Strom "+ride);
@@ -258,10 +258,10 @@ internal static class RideOperatingCostManager
 
     private static void BillInsurance(IReadOnlyList<string> owned)
     {
-        decimal insDisc = Math.Max(0m, 1m - AchievementManager.InsuranceDiscountPercent/100m);
+        decimal insuranceDiscount = Math.Max(0m, 1m - AchievementManager.InsuranceDiscountPercent/100m);
         // Insurance covers every owned ride whether running or not, so two default rides cost 90 €
         // per hour. The hour is counted even when the charge is 0.
-        decimal raw=Math.Round(owned.Sum(ResolveInsurance)*insDisc*OnlineManager.OperatingCostMultiplier,2);
+        decimal raw=Math.Round(owned.Sum(ResolveInsurance)*insuranceDiscount*OnlineManager.OperatingCostMultiplier,2);
         decimal paid=MoneyManager.ChargeBusinessCost(raw,"Versicherungskosten");
         save.InsurancePaid+=paid;save.BilledHours++;
         EconomyStatistics.RecordBusinessExpense(BusinessExpenseKind.Insurance,paid);

@@ -130,7 +130,7 @@ namespace JalsaVel.Core
             int instanceId; try { instanceId = job.GetInstanceID(); } catch { instanceId = 0; }
             if (instanceId != 0 && JobRideCache.TryGetValue(instanceId, out var cached)) return cached;
             var rideName = RideLoginLockManager.ResolveName(job) ?? NormalizeRideName(job.Ride_Name);
-            if (string.IsNullOrWhiteSpace(rideName) && RidePriceCatalog.TryResolve(BuildPath(job.transform), out var price, out _)) rideName = price;
+            if (string.IsNullOrWhiteSpace(rideName) && RidePriceCatalog.TryResolve(BuildPath(job.transform), out var catalogName, out _)) rideName = catalogName;
             // Unresolved jobs are cached as empty, so they stay unmatched until the next scan
             // clears the cache.
             if (instanceId != 0) JobRideCache[instanceId] = rideName ?? string.Empty;
@@ -139,7 +139,7 @@ namespace JalsaVel.Core
         private static string NormalizeRideName(string? raw)
         {
             if (string.IsNullOrWhiteSpace(raw)) return string.Empty;
-            if (RidePriceCatalog.TryResolve(raw, out var price, out _)) return price;
+            if (RidePriceCatalog.TryResolve(raw, out var catalogName, out _)) return catalogName;
             var value = raw.Trim();
             // The first match wins. A name containing both "starlight" and "fun" gives
             // "StarLight", because that check comes before the "fun" check.

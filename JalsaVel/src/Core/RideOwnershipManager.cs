@@ -315,18 +315,18 @@ internal static class RideOwnershipManager
         }
 
         string path = BuildPath(player);
-        string owner = RideLoginLockManager.ResolveName(player.parent);
+        string rideName = RideLoginLockManager.ResolveName(player.parent);
 
         // A seat that maps to no ride, or whose ride is operational, is never blocked. The checks
         // below run in a fixed order: construction, inspection closure, owned but not operational,
         // then unbought.
-        if (owner == null || RideIncomeManager.IsOperational(owner))
+        if (rideName == null || RideIncomeManager.IsOperational(rideName))
         {
             entryBlocked = false;
             return;
         }
 
-        if (ConstructionManager.IsUnderConstruction(owner))
+        if (ConstructionManager.IsUnderConstruction(rideName))
         {
             // entryBlocked latches, so the seat is rejected and the message shown once per entry
             // instead of every frame. It resets when the player leaves a seat context or the ride
@@ -334,27 +334,27 @@ internal static class RideOwnershipManager
             if (!entryBlocked)
             {
                 entryBlocked = true;
-                TimeSpan remaining = ConstructionManager.Remaining(owner);
-                RidePayPatch.RejectCurrentSeat(owner + " befindet sich noch im Bau");
-                Hud.ShowMessage($"{owner}: Baustelle · noch {remaining.Minutes:00}:{remaining.Seconds:00}", 5f);
+                TimeSpan remaining = ConstructionManager.Remaining(rideName);
+                RidePayPatch.RejectCurrentSeat(rideName + " befindet sich noch im Bau");
+                Hud.ShowMessage($"{rideName}: Baustelle · noch {remaining.Minutes:00}:{remaining.Seconds:00}", 5f);
             }
             return;
         }
 
-        if (RideInspectionManager.IsClosed(owner))
+        if (RideInspectionManager.IsClosed(rideName))
         {
-            if (!entryBlocked) { entryBlocked = true; RidePayPatch.RejectCurrentSeat(owner + " ist durch den TÜV stillgelegt"); Hud.ShowMessage(owner + " ist geschlossen (TÜV)", 5f); }
+            if (!entryBlocked) { entryBlocked = true; RidePayPatch.RejectCurrentSeat(rideName + " ist durch den TÜV stillgelegt"); Hud.ShowMessage(rideName + " ist geschlossen (TÜV)", 5f); }
             return;
         }
 
         // An owned ride reaching this point is neither operational, nor under construction, nor
         // closed. It is rejected as defective, without a HUD message.
-        if (IsOwned(owner))
+        if (IsOwned(rideName))
         {
             if (!entryBlocked)
             {
                 entryBlocked = true;
-                RidePayPatch.RejectCurrentSeat(owner + " ist defekt");
+                RidePayPatch.RejectCurrentSeat(rideName + " ist defekt");
             }
             return;
         }
@@ -362,9 +362,9 @@ internal static class RideOwnershipManager
         if (!entryBlocked)
         {
             entryBlocked = true;
-            RidePayPatch.RejectCurrentSeat(owner + " wurde noch nicht gekauft");
-            Hud.ShowMessage(owner + " gehört dir noch nicht – STRG+Q zum Kaufen", 5f);
-            ModLog.Warning($"{Prefix} Operator-Einstieg blockiert: {owner} | Pfad={path}");
+            RidePayPatch.RejectCurrentSeat(rideName + " wurde noch nicht gekauft");
+            Hud.ShowMessage(rideName + " gehört dir noch nicht – STRG+Q zum Kaufen", 5f);
+            ModLog.Warning($"{Prefix} Operator-Einstieg blockiert: {rideName} | Pfad={path}");
         }
     }
 

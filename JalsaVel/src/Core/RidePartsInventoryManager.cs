@@ -169,21 +169,21 @@ internal static class RidePartsInventoryManager
         // Buys only what still fits and prices it pro rata. Example: 4 kg free of a 10 kg pack at
         // 250 costs 250 * 4 / 10 = 100.00. A pack amount of zero or less takes the full price
         // instead of dividing by zero.
-        decimal integratedAmount = Math.Min(item.PackAmount, needed);
+        decimal purchasedAmount = Math.Min(item.PackAmount, needed);
         decimal price = item.PackAmount <= 0m
             ? item.PackPrice
-            : Math.Round(item.PackPrice * integratedAmount / item.PackAmount, 2, MidpointRounding.AwayFromZero);
+            : Math.Round(item.PackPrice * purchasedAmount / item.PackAmount, 2, MidpointRounding.AwayFromZero);
 
         // Payment comes first, so a failed payment leaves stock and statistics unchanged.
         if (!MoneyManager.TryPay(price, $"Ersatzteile kaufen: {item.Name}"))
             return false;
 
-        item.Current = Math.Min(item.Capacity, item.Current + integratedAmount);
+        item.Current = Math.Min(item.Capacity, item.Current + purchasedAmount);
         EconomyStatistics.RecordBusinessExpense(BusinessExpenseKind.Repair, price);
         Save();
         Hud.ShowSuccess(
             "Ersatzteile gekauft",
-            $"{item.Name} +{FormatAmount(integratedAmount)} {item.Unit} für {price:N2} €",
+            $"{item.Name} +{FormatAmount(purchasedAmount)} {item.Unit} für {price:N2} €",
             6f,
             $"ride-parts-buy-{item.Name}");
         CheckWarnings();

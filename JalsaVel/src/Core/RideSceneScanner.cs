@@ -210,8 +210,7 @@ internal static class RideSceneScanner
         {
             // Objects outside a loaded scene have an invalid scene. If reading the scene throws,
             // the object counts as not being in a scene.
-            var scene = transform.gameObject.scene;
-            return scene.IsValid();
+            return transform.gameObject.scene.IsValid();
         }
         catch
         {

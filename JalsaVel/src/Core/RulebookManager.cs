@@ -450,7 +450,7 @@ internal static class RulebookManager
         var normalized = content.Replace("\r\n", "\n").Replace('\r', '\n');
         var paragraphs = normalized.Split(new[] { "\n\n" }, StringSplitOptions.None);
         var pages = new System.Collections.Generic.List<string>();
-        var builder = string.Empty;
+        var currentPage = string.Empty;
 
         foreach (var paragraph in paragraphs)
         {
@@ -460,21 +460,21 @@ internal static class RulebookManager
             if (part.Length == 0)
                 continue;
 
-            var next = string.IsNullOrEmpty(builder) ? part : builder + "\n\n" + part;
+            var next = string.IsNullOrEmpty(currentPage) ? part : currentPage + "\n\n" + part;
 
-            if (next.Length > 1500 && !string.IsNullOrEmpty(builder))
+            if (next.Length > 1500 && !string.IsNullOrEmpty(currentPage))
             {
-                pages.Add(builder);
-                builder = part;
+                pages.Add(currentPage);
+                currentPage = part;
             }
             else
             {
-                builder = next;
+                currentPage = next;
             }
         }
 
-        if (!string.IsNullOrWhiteSpace(builder))
-            pages.Add(builder);
+        if (!string.IsNullOrWhiteSpace(currentPage))
+            pages.Add(currentPage);
 
         if (pages.Count == 0)
             pages.Add(content);

@@ -199,17 +199,17 @@ internal static class SeasonCompetitionManager
     {
         try
         {
-            var e = BuildOwnEntry();
+            var entry = BuildOwnEntry();
             // Without a user id nothing is sent or saved and the status is left as it was.
-            if (string.IsNullOrWhiteSpace(e.UserId)) return;
+            if (string.IsNullOrWhiteSpace(entry.UserId)) return;
             // Field names mirror SeasonEntry's JSON names. updated_at takes a fresh timestamp.
-            object payload = new { user_id = e.UserId, player_name = e.PlayerName, park_name = e.ParkName, season_key = e.SeasonKey, season_score = e.SeasonScore, schausteller_score = e.SchaustellerScore, season_profit = e.SeasonProfit, season_income = e.SeasonIncome, season_visitors = e.SeasonVisitors, season_plays = e.SeasonPlays, active_minutes = e.ActiveMinutes, money = e.Money, loyalty_points = e.LoyaltyPoints, updated_at = System.DateTime.UtcNow };
+            object payload = new { user_id = entry.UserId, player_name = entry.PlayerName, park_name = entry.ParkName, season_key = entry.SeasonKey, season_score = entry.SeasonScore, schausteller_score = entry.SchaustellerScore, season_profit = entry.SeasonProfit, season_income = entry.SeasonIncome, season_visitors = entry.SeasonVisitors, season_plays = entry.SeasonPlays, active_minutes = entry.ActiveMinutes, money = entry.Money, loyalty_points = entry.LoyaltyPoints, updated_at = System.DateTime.UtcNow };
             // Upsert on user and season: the server keeps one row per player per month and
             // overwrites it on each upload.
             await OnlineManager.RestAsync(System.Net.Http.HttpMethod.Post, "/rest/v1/player_season_scores?on_conflict=user_id,season_key", payload, "resolution=merge-duplicates,return=minimal");
             // Saves only after the request returns without throwing.
             Save();
-            lock (Sync) status = $"{CurrentSeasonName} · {e.SeasonScore:N0} Saisonpunkte";
+            lock (Sync) status = $"{CurrentSeasonName} · {entry.SeasonScore:N0} Saisonpunkte";
         }
         catch (System.Exception exception)
         {

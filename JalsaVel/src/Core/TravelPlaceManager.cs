@@ -194,16 +194,16 @@ internal static class TravelPlaceManager
         // throws here and leaves the previous lists in place.
         var loadedPlaces = System.Text.Json.JsonSerializer.Deserialize<List<Place>>(placeJson, JsonOptions) ?? new();
         var loadedSlots = System.Text.Json.JsonSerializer.Deserialize<List<PlaceSlot>>(slotJson, JsonOptions) ?? new();
-        var loaded = System.Text.Json.JsonSerializer.Deserialize<List<Booking>>(bookingJson, JsonOptions) ?? new();
+        var loadedBookings = System.Text.Json.JsonSerializer.Deserialize<List<Booking>>(bookingJson, JsonOptions) ?? new();
         lock (Sync)
         {
             // The lists are replaced whole, never merged.
-            places = loadedPlaces; placeSlots = loadedSlots; bookings = loaded;
+            places = loadedPlaces; placeSlots = loadedSlots; bookings = loadedBookings;
             lastRefreshUtc = DateTime.UtcNow;
             status = $"{places.Count} Plätze · {bookings.Count} automatische Entscheidungen";
         }
         // Fees run after the swap, so every accepted booking is reconsidered on every refresh.
-        ProcessNewStandFees(loaded);
+        ProcessNewStandFees(loadedBookings);
     }
 
     // Fahrgeschäfte kommen aus dem Besitz-Register, Gastro/Spielbuden aus

@@ -137,8 +137,8 @@ namespace JalsaVel.Core
         {
             try
             {
-                Peep_Controller peeps = Peep_Controller.Instance;
-                return peeps != null ? Math.Max(0, peeps.Current_Peeps) : 0;
+                Peep_Controller controller = Peep_Controller.Instance;
+                return controller != null ? Math.Max(0, controller.Current_Peeps) : 0;
             }
             catch (Exception ex)
             {

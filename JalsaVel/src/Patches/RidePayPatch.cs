@@ -156,7 +156,7 @@ namespace JalsaVel.Patches
                 if (RideInspectionManager.IsClosed(rideName))
                 {
                     Hud.ShowMessage($"{rideName} ist durch den TÜV geschlossen", 5f);
-                    ForceNoMoneyKickback();
+                    EjectFromSeat();
                     ModLog.Warning($"[TÜV] Fahrgast-Einstieg blockiert: {rideName}");
                     return;
                 }
@@ -178,7 +178,7 @@ namespace JalsaVel.Patches
                 else
                 {
                     Hud.ShowMessage($"Nicht genug Geld für {rideName} ({fare:0.00} €)", 5f);
-                    ForceNoMoneyKickback();
+                    EjectFromSeat();
                     Hud.ShowMessage("Nicht genug Geld – Einstieg verhindert", 4f);
                     ModLog.Warning($"[RidePay] Zahlung für {rideName} nicht möglich. Spieler wurde aus dem Sitz gelöst und versetzt | Pfad={BuildPath(_player)}");
                 }
@@ -202,10 +202,10 @@ namespace JalsaVel.Patches
         {
             if (_player == null) return;
             ModLog.Warning("[RidePay] Externe Sitzsperre: " + reason);
-            ForceNoMoneyKickback();
+            EjectFromSeat();
         }
 
-        private static void ForceNoMoneyKickback()
+        private static void EjectFromSeat()
         {
             if (_player == null) return;
             try
