@@ -76,8 +76,8 @@ namespace JalsaVel.UI
             // This is the zero-based index of the last page, not a count. For example, 11
             // categories give (11-1)/5 = 2, so there are pages 0..2 and the pager shows "1/3".
             // With 5 or fewer categories it is 0 and the arrows are hidden.
-            int categoryPageCount = Math.Max(0, (categories.Count - 1) / categoriesPerPage);
-            achievementCategoryPage = Math.Max(0, Math.Min(achievementCategoryPage, categoryPageCount));
+            int lastCategoryPage = Math.Max(0, (categories.Count - 1) / categoriesPerPage);
+            achievementCategoryPage = Math.Max(0, Math.Min(achievementCategoryPage, lastCategoryPage));
             string selectedCategory = categories[achievementCategoryIndex];
             List<AchievementManager.AchievementView> selectedCards = views.Where(achievementView => string.Equals(achievementView.Category, selectedCategory, StringComparison.Ordinal)).ToList();
             Rect categoryPanel = new Rect(area.x + 20f, area.y + 178f, 232f, area.height - 198f);
@@ -122,7 +122,7 @@ namespace JalsaVel.UI
                 DrawProgressBar(new Rect(categoryRect.x + 68f, categoryRect.y + 35f, categoryRect.width - 80f, 11f), categoryRatio);
                 categoryTop += 68f;
             }
-            if (categoryPageCount > 0)
+            if (lastCategoryPage > 0)
             {
                 float categoryArrowY = categoryPanel.y + categoryPanel.height - 42f;
                 if (ManualButton(new Rect(categoryPanel.x + 10f, categoryArrowY, 72f, 30f), "◀", true))
@@ -135,10 +135,10 @@ namespace JalsaVel.UI
                     achievementCardPage = 0;
                 }
                 GUI.color = Color.white;
-                GUI.Label(new Rect(categoryPanel.x + 88f, categoryArrowY + 5f, 56f, 20f), $"{achievementCategoryPage + 1}/{categoryPageCount + 1}", GUI.skin.label);
+                GUI.Label(new Rect(categoryPanel.x + 88f, categoryArrowY + 5f, 56f, 20f), $"{achievementCategoryPage + 1}/{lastCategoryPage + 1}", GUI.skin.label);
                 if (ManualButton(new Rect(categoryPanel.x + categoryPanel.width - 82f, categoryArrowY, 72f, 30f), "▶", true))
                 {
-                    achievementCategoryPage = Math.Min(categoryPageCount, achievementCategoryPage + 1);
+                    achievementCategoryPage = Math.Min(lastCategoryPage, achievementCategoryPage + 1);
                     achievementCategoryIndex = Math.Min(categories.Count - 1, achievementCategoryPage * categoriesPerPage);
                     achievementCardPage = 0;
                 }
@@ -153,8 +153,8 @@ namespace JalsaVel.UI
             const int cardsPerPage = 3;
             // Same last-page-index scheme as the categories, with 3 cards per page. For example, 7
             // cards give (7-1)/3 = 2.
-            int cardPageCount = Math.Max(0, (selectedCards.Count - 1) / cardsPerPage);
-            achievementCardPage = Math.Max(0, Math.Min(achievementCardPage, cardPageCount));
+            int lastCardPage = Math.Max(0, (selectedCards.Count - 1) / cardsPerPage);
+            achievementCardPage = Math.Max(0, Math.Min(achievementCardPage, lastCardPage));
             int firstCard = achievementCardPage * cardsPerPage;
             int lastCardExclusive = Math.Min(selectedCards.Count, firstCard + cardsPerPage);
             float cardY = cardPanel.y + 42f;
@@ -163,7 +163,7 @@ namespace JalsaVel.UI
             // Three cards and two gaps share the space above the pager. The 104 px floor keeps
             // room for the reward label, which reaches 93 px below the card top. For example, a
             // 400 px panel gives (312-16)/3 ≈ 98.7, which becomes 104.
-            float cardHeight = Math.Max(104f, (availableCardHeight - cardGap * 2f) / 3f);
+            float cardHeight = Math.Max(104f, (availableCardHeight - cardGap * 2f) / cardsPerPage);
             for (int cardIndex = firstCard; cardIndex < lastCardExclusive; cardIndex++)
             {
                 AchievementManager.AchievementView card = selectedCards[cardIndex];
@@ -200,7 +200,7 @@ namespace JalsaVel.UI
                 GUI.color = Color.white;
                 cardY += cardHeight + cardGap;
             }
-            if (cardPageCount > 0)
+            if (lastCardPage > 0)
             {
                 float arrowY = cardPanel.y + cardPanel.height - 38f;
                 if (ManualButton(new Rect(cardPanel.x + 10f, arrowY, 76f, 28f), "◀ Zurück", true))
@@ -208,10 +208,10 @@ namespace JalsaVel.UI
                     achievementCardPage = Math.Max(0, achievementCardPage - 1);
                 }
                 GUI.color = Color.white;
-                GUI.Label(new Rect(cardPanel.x + 96f, arrowY + 4f, 90f, 20f), $"Seite {achievementCardPage + 1}/{cardPageCount + 1}", GUI.skin.label);
+                GUI.Label(new Rect(cardPanel.x + 96f, arrowY + 4f, 90f, 20f), $"Seite {achievementCardPage + 1}/{lastCardPage + 1}", GUI.skin.label);
                 if (ManualButton(new Rect(cardPanel.x + cardPanel.width - 96f, arrowY, 86f, 28f), "Weiter ▶", true))
                 {
-                    achievementCardPage = Math.Min(cardPageCount, achievementCardPage + 1);
+                    achievementCardPage = Math.Min(lastCardPage, achievementCardPage + 1);
                 }
             }
             // The footer starts at 190 px so it clears the back button and page label, which end
@@ -246,8 +246,8 @@ namespace JalsaVel.UI
         /// </summary>
         private static string FormatAchievementValue(decimal value, decimal target)
         {
-            bool moneyOrSmallCount = target <= 100m && target == decimal.Truncate(target);
-            return moneyOrSmallCount ? value.ToString("N0") : value.ToString("N2");
+            bool smallWholeTarget = target <= 100m && target == decimal.Truncate(target);
+            return smallWholeTarget ? value.ToString("N0") : value.ToString("N2");
         }
         /// <summary>
         /// A click inside the field consumes the pending click and moves focus to it.

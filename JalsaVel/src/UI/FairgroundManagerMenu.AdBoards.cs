@@ -20,9 +20,7 @@ internal static partial class FairgroundManagerMenu
         GUI.Label(new Rect(area.x + 24f, area.y + 50f, area.width - 260f, 24f), Core.PlayerAdBoardManager.Status + " · kleine Live-Tafel nur für dich sichtbar", GUI.skin.label);
 
         var buyButton = new Rect(area.x + area.width - 225f, area.y + 44f, 200f, 36f);
-        // The price in this label is a literal and is not read from PlayerAdBoardManager, so it
-        // has to be kept in step with whatever BuyAndPlace charges.
-        if (ManualButton(buyButton, $"Werbeschild kaufen · {500m:N0} €", true)) Core.PlayerAdBoardManager.BuyAndPlace();
+        if (ManualButton(buyButton, $"Werbeschild kaufen · {Core.PlayerAdBoardManager.PurchasePrice:N0} €", true)) Core.PlayerAdBoardManager.BuyAndPlace();
 
         // The list is copied once so that the count, the page bounds and the indexing all agree
         // within this draw.

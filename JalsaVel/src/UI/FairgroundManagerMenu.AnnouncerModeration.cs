@@ -248,10 +248,10 @@ internal static partial class FairgroundManagerMenu
         bool focused = moderationFocusedField == field && !moderationBusy;
         if (focused)
         {
-            Event keyboard = Event.current;
-            if (keyboard is not null && keyboard.type == EventType.KeyDown)
+            Event keyEvent = Event.current;
+            if (keyEvent is not null && keyEvent.type == EventType.KeyDown)
             {
-                if (keyboard.keyCode == KeyCode.Backspace)
+                if (keyEvent.keyCode == KeyCode.Backspace)
                 {
                     if (value.Length > 0)
                     {
@@ -262,9 +262,9 @@ internal static partial class FairgroundManagerMenu
                         value = value[..last];
                     }
 
-                    keyboard.Use();
+                    keyEvent.Use();
                 }
-                else if (keyboard.keyCode == KeyCode.Tab)
+                else if (keyEvent.keyCode == KeyCode.Tab)
                 {
                     // Tab toggles between the e-mail and password fields. Any other field loses
                     // focus.
@@ -274,14 +274,14 @@ internal static partial class FairgroundManagerMenu
                         ModerationField.Password => ModerationField.Email,
                         _ => ModerationField.None
                     };
-                    keyboard.Use();
+                    keyEvent.Use();
                 }
-                else if (keyboard.keyCode != KeyCode.Escape &&
-                         !char.IsControl(keyboard.character) &&
+                else if (keyEvent.keyCode != KeyCode.Escape &&
+                         !char.IsControl(keyEvent.character) &&
                          value.Length < maxLength)
                 {
-                    value += keyboard.character;
-                    keyboard.Use();
+                    value += keyEvent.character;
+                    keyEvent.Use();
                 }
             }
         }
@@ -435,8 +435,8 @@ internal static partial class FairgroundManagerMenu
     {
         // Only five rows are shown. A sixth entry only signals that another page exists and is
         // dropped.
-        moderationMore = result.Length > 5;
-        moderationAccounts = result.Length <= 5 ? result : result[..5];
+        moderationMore = result.Length > ModerationPageSize;
+        moderationAccounts = result.Length <= ModerationPageSize ? result : result[..ModerationPageSize];
         moderationAppliedSearch = query;
         moderationOffset = offset;
         moderationLoaded = true;

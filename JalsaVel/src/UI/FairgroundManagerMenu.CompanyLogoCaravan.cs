@@ -209,14 +209,14 @@ internal static partial class FairgroundManagerMenu
         GUI.Label(new Rect(header.x + 18f, header.y + 12f, header.width - 36f, 26f), PersonalCaravanManager.Owned ? "🚐 Dein persönlicher Schausteller-Wohnwagen" : "🚐 Persönlichen Schausteller-Wohnwagen kaufen", GUI.skin.label);
         GUI.Label(new Rect(header.x + 18f, header.y + 44f, header.width - 36f, 22f), PersonalCaravanManager.Owned
             ? (PersonalCaravanManager.Placed ? "Status: aufgestellt auf " + PersonalCaravanManager.PlacedScene : "Status: gekauft und eingelagert")
-            : $"Einmaliger Kaufpreis: {25000m:N0} €", GUI.skin.label);
+            : $"Einmaliger Kaufpreis: {PersonalCaravanManager.PurchasePrice:N0} €", GUI.skin.label);
         GUI.Label(new Rect(header.x + 18f, header.y + 74f, header.width - 36f, 24f), PersonalCaravanManager.Status, GUI.skin.label);
 
         if (!PersonalCaravanManager.Owned)
         {
             // Purchase runs only when the button is clicked. The intro event and tab switch happen
             // only if it returned true.
-            if (ManualButton(new Rect(area.x + 28f, area.y + 202f, 320f, 48f), $"WOHNWAGEN KAUFEN · {25000m:N0} €", true) && PersonalCaravanManager.Purchase())
+            if (ManualButton(new Rect(area.x + 28f, area.y + 202f, 320f, 48f), $"WOHNWAGEN KAUFEN · {PersonalCaravanManager.PurchasePrice:N0} €", true) && PersonalCaravanManager.Purchase())
             {
                 CaravanLivingManager.MarkIntroSeen();
                 Hud.ShowEvent("Wohnwagen · Bedürfnisse", "Energie, Verpflegung und Komfort sind jetzt aktiv. Alle drei Werte ab 70 % = BESTFORM: +5 % XP und nach 60 qualifizierten Online-Minuten +5 DP. Unter 70 % gibt es keine Strafe. Kühlschrank und Bett füllen die Werte wieder auf.", 14f, "caravan_needs_intro");
@@ -274,9 +274,7 @@ internal static partial class FairgroundManagerMenu
 
         Rect sale = new(area.x + 28f, area.y + 652f, area.width - 56f, 116f);
         DrawUiPanel(sale, false);
-        // The proceeds and the 25000 purchase price are separate literals. The text promises 50 %,
-        // so both must be changed together.
-        GUI.Label(new Rect(sale.x + 16f, sale.y + 10f, sale.width - 250f, 24f), $"WOHNWAGEN VERKAUFEN · Erlös {12500m:N0} €", GUI.skin.label);
+        GUI.Label(new Rect(sale.x + 16f, sale.y + 10f, sale.width - 250f, 24f), $"WOHNWAGEN VERKAUFEN · Erlös {PersonalCaravanManager.SalePrice:N0} €", GUI.skin.label);
         GUI.Label(new Rect(sale.x + 16f, sale.y + 38f, sale.width - 250f, 48f), "Direktverkauf für 50 % des Kaufpreises. Eine vorhandene Platzierung wird entfernt.", GUI.skin.label);
         // Selling takes two steps: the first button only arms the confirmation.
         if (!caravanSellConfirm)

@@ -69,7 +69,7 @@ internal static partial class FairgroundManagerMenu
         }
 
         GUI.Box(new Rect(area.x + 382, area.y + 88, area.width - 402, area.height - 108), GUIContent.none, GUI.skin.box);
-        GUI.Label(new Rect(area.x + 400, area.y + 102, 400, 24), "Meine Objekte auf dieser Map · " + placements.Length + "/100", GUI.skin.label);
+        GUI.Label(new Rect(area.x + 400, area.y + 102, 400, 24), "Meine Objekte auf dieser Map · " + placements.Length + "/" + PlayerDecorationManager.MaxPlacementsPerScene, GUI.skin.label);
         // The placement list uses 6 rows per page, with the same last-page formula as the catalog.
         int placementPages = Math.Max(0, (placements.Length - 1) / 6);
         decoPlacementPage = Math.Clamp(decoPlacementPage, 0, placementPages);
@@ -79,9 +79,9 @@ internal static partial class FairgroundManagerMenu
             int index = start + row;
             if (index >= placements.Length) break;
             var p = placements[index];
-            string selected = p.Id == PlayerDecorationManager.SelectedPlacementId ? "▶ " : "";
+            string prefix = p.Id == PlayerDecorationManager.SelectedPlacementId ? "▶ " : "";
             // Six rows 40 px apart end at y+372, just above the pager at y+382.
-            if (ManualButton(new Rect(area.x + 400, area.y + 138 + row * 40, 260, 34), selected + p.DisplayName + " #" + p.Id)) PlayerDecorationManager.SelectPlacement(p.Id);
+            if (ManualButton(new Rect(area.x + 400, area.y + 138 + row * 40, 260, 34), prefix + p.DisplayName + " #" + p.Id)) PlayerDecorationManager.SelectPlacement(p.Id);
         }
         if (ManualButton(new Rect(area.x + 400, area.y + 382, 60, 30), "<")) decoPlacementPage = Math.Max(0, decoPlacementPage - 1);
         GUI.Label(new Rect(area.x + 470, area.y + 386, 120, 22), "Seite " + (decoPlacementPage + 1) + "/" + (placementPages + 1), GUI.skin.label);
@@ -145,7 +145,7 @@ internal static partial class FairgroundManagerMenu
         float left = area.x + 22, top = area.y + 98, colW = 455, gap = 18;
         // The catalog column fills the remaining width but is at least 360 wide, and both boxes
         // are at least 500 high.
-        float cat = left + colW + gap, catW = Math.Max(360, area.width - (cat - area.x) - 22), h = Math.Max(500, area.height - 120);
+        float catalogX = left + colW + gap, catalogWidth = Math.Max(360, area.width - (catalogX - area.x) - 22), h = Math.Max(500, area.height - 120);
         GUI.Box(new Rect(left, top, colW, h), GUIContent.none, GUI.skin.box);
         GUI.Label(new Rect(left + 18, top + 16, colW - 36, 24), "1. Spielobjekt auswählen", GUI.skin.label);
         // The display name is only overwritten when the pick actually yielded a target.
@@ -160,16 +160,16 @@ internal static partial class FairgroundManagerMenu
         GUI.Label(new Rect(left + 28, top + 172, colW - 56, 22), string.IsNullOrWhiteSpace(developerDecoDisplayName) ? "–" : developerDecoDisplayName, GUI.skin.label);
         if (ManualButton(new Rect(left + 18, top + 206, colW - 36, 30), "Name erneut aus Quelle übernehmen")) developerDecoDisplayName = target;
 
-        string[] cats = { "Allgemein", "Möbel", "Pflanzen", "Beleuchtung", "Technik", "Schilder", "Event", "Selten" };
-        // An unknown or null category falls back to the first entry, so ci is always a valid
+        string[] categories = { "Allgemein", "Möbel", "Pflanzen", "Beleuchtung", "Technik", "Schilder", "Event", "Selten" };
+        // An unknown or null category falls back to the first entry, so categoryIndex is always a valid
         // index.
-        int ci = Array.IndexOf(cats, developerDecoCategory ?? "Allgemein"); if (ci < 0) ci = 0; developerDecoCategory = cats[ci];
+        int categoryIndex = Array.IndexOf(categories, developerDecoCategory ?? "Allgemein"); if (categoryIndex < 0) categoryIndex = 0; developerDecoCategory = categories[categoryIndex];
         GUI.Label(new Rect(left + 18, top + 250, 120, 22), "Kategorie", GUI.skin.label);
-        // Adding cats.Length keeps the modulo non-negative, so "<" on index 0 wraps to 7.
-        if (ManualButton(new Rect(left + 18, top + 274, 48, 32), "<")) { ci = (ci - 1 + cats.Length) % cats.Length; developerDecoCategory = cats[ci]; }
+        // Adding categories.Length keeps the modulo non-negative, so "<" on index 0 wraps to 7.
+        if (ManualButton(new Rect(left + 18, top + 274, 48, 32), "<")) { categoryIndex = (categoryIndex - 1 + categories.Length) % categories.Length; developerDecoCategory = categories[categoryIndex]; }
         GUI.Box(new Rect(left + 72, top + 274, colW - 144, 32), GUIContent.none, GUI.skin.box);
         GUI.Label(new Rect(left + 82, top + 280, colW - 164, 22), developerDecoCategory, GUI.skin.label);
-        if (ManualButton(new Rect(left + colW - 66, top + 274, 48, 32), ">")) { ci = (ci + 1) % cats.Length; developerDecoCategory = cats[ci]; }
+        if (ManualButton(new Rect(left + colW - 66, top + 274, 48, 32), ">")) { categoryIndex = (categoryIndex + 1) % categories.Length; developerDecoCategory = categories[categoryIndex]; }
 
         // The three scale fields are reparsed and normalised on every pass: min is capped at max,
         // and the default is clamped into [min, max]. Example: min 4, max 3, default 1 gives min 3
@@ -217,9 +217,9 @@ internal static partial class FairgroundManagerMenu
         if (registerEnabled && ManualButton(new Rect(left + 18, top + 536, colW - 36, 40), "Im Deko-Katalog speichern")) PlayerDecorationManager.AdminRegisterTarget(developerDecoDisplayName, developerDecoCategory, ParseScale(developerDecoDefaultScale, 1f), ParseScale(developerDecoMinScale, .25f), ParseScale(developerDecoMaxScale, 3f), developerDecoDefaultUnlocked, dp);
         else if (!registerEnabled) GUI.Label(new Rect(left + 18, top + 540, colW - 36, 36), "Zuerst ein Objekt im Fadenkreuz auswählen.", GUI.skin.label);
         GUI.Label(new Rect(left + 18, top + 586, colW - 36, 54), PlayerDecorationManager.Status, GUI.skin.label);
-        GUI.Box(new Rect(cat, top, catW, h), GUIContent.none, GUI.skin.box);
-        GUI.Label(new Rect(cat + 18, top + 16, catW - 210, 24), "Server-Katalog", GUI.skin.label);
-        if (ManualButton(new Rect(cat + catW - 190, top + 10, 170, 34), "Katalog neu laden")) PlayerDecorationManager.AdminRefreshCatalog();
+        GUI.Box(new Rect(catalogX, top, catalogWidth, h), GUIContent.none, GUI.skin.box);
+        GUI.Label(new Rect(catalogX + 18, top + 16, catalogWidth - 210, 24), "Server-Katalog", GUI.skin.label);
+        if (ManualButton(new Rect(catalogX + catalogWidth - 190, top + 10, 170, 34), "Katalog neu laden")) PlayerDecorationManager.AdminRefreshCatalog();
         var items = PlayerDecorationManager.AdminCatalog.ToArray();
         // The admin list shows 9 rows per page. Example: 10 entries give pages 0–1, shown as "/2".
         int catalogPages = Math.Max(0, (items.Length - 1) / 9);
@@ -229,23 +229,23 @@ internal static partial class FairgroundManagerMenu
         {
             int idx = baseIndex + row; if (idx >= items.Length) break;
             var item = items[idx]; float rowY = top + 58 + row * 48;
-            GUI.Box(new Rect(cat + 16, rowY, catW - 32, 40), GUIContent.none, GUI.skin.box);
-            GUI.Label(new Rect(cat + 26, rowY + 8, Math.Max(140, catW - 285), 24), item.DisplayName + " · " + item.Category + " · Größe " + item.MinScale.ToString("0.00") + "–" + item.MaxScale.ToString("0.00"), GUI.skin.label);
+            GUI.Box(new Rect(catalogX + 16, rowY, catalogWidth - 32, 40), GUIContent.none, GUI.skin.box);
+            GUI.Label(new Rect(catalogX + 26, rowY + 8, Math.Max(140, catalogWidth - 285), 24), item.DisplayName + " · " + item.Category + " · Größe " + item.MinScale.ToString("0.00") + "–" + item.MaxScale.ToString("0.00"), GUI.skin.label);
             // Toggling enabled disarms any pending delete, so a later "SICHER?" can't hit an entry
             // armed earlier.
-            if (ManualButton(new Rect(cat + catW - 235, rowY + 4, 115, 32), item.Enabled ? "Deaktivieren" : "Aktivieren")) { developerDecoDeleteConfirmId = 0; developerDecoDeleteConfirmName = ""; PlayerDecorationManager.AdminSetCatalogEnabled(item.Id, !item.Enabled); }
+            if (ManualButton(new Rect(catalogX + catalogWidth - 235, rowY + 4, 115, 32), item.Enabled ? "Deaktivieren" : "Aktivieren")) { developerDecoDeleteConfirmId = 0; developerDecoDeleteConfirmName = ""; PlayerDecorationManager.AdminSetCatalogEnabled(item.Id, !item.Enabled); }
             var deleteConfirming = developerDecoDeleteConfirmId == item.Id;
             // Deleting takes two clicks on the same row. The first click arms that row's id, and
             // the second deletes it and disarms. Clicking another row's button re-arms to that row
             // instead.
-            if (ManualButton(new Rect(cat + catW - 112, rowY + 4, 92, 32), deleteConfirming ? "SICHER?" : "Löschen")) { if (deleteConfirming) { PlayerDecorationManager.AdminDeleteCatalogItem(item.Id, item.DisplayName); developerDecoDeleteConfirmId = 0; developerDecoDeleteConfirmName = ""; } else { developerDecoDeleteConfirmId = item.Id; developerDecoDeleteConfirmName = item.DisplayName; } }
+            if (ManualButton(new Rect(catalogX + catalogWidth - 112, rowY + 4, 92, 32), deleteConfirming ? "SICHER?" : "Löschen")) { if (deleteConfirming) { PlayerDecorationManager.AdminDeleteCatalogItem(item.Id, item.DisplayName); developerDecoDeleteConfirmId = 0; developerDecoDeleteConfirmName = ""; } else { developerDecoDeleteConfirmId = item.Id; developerDecoDeleteConfirmName = item.DisplayName; } }
         }
         // The stored name is shown so the warning stays readable even after paging away from the
         // armed row. An id of 0 means nothing is armed.
-        if (developerDecoDeleteConfirmId > 0) GUI.Label(new Rect(cat + 18, top + h - 82, catW - 36, 24), "⚠ Noch einmal 'SICHER?' drücken: " + developerDecoDeleteConfirmName + " wird dauerhaft gelöscht.", GUI.skin.label);
+        if (developerDecoDeleteConfirmId > 0) GUI.Label(new Rect(catalogX + 18, top + h - 82, catalogWidth - 36, 24), "⚠ Noch einmal 'SICHER?' drücken: " + developerDecoDeleteConfirmName + " wird dauerhaft gelöscht.", GUI.skin.label);
         float pageY = top + h - 48;
-        if (ManualButton(new Rect(cat + 18, pageY, 60, 32), "<")) developerDecoCatalogPage = Math.Max(0, developerDecoCatalogPage - 1);
-        GUI.Label(new Rect(cat + 92, pageY + 6, 150, 22), "Seite " + (developerDecoCatalogPage + 1) + "/" + (catalogPages + 1) + " · " + items.Length + " Objekte", GUI.skin.label);
-        if (ManualButton(new Rect(cat + 248, pageY, 60, 32), ">")) developerDecoCatalogPage = Math.Min(catalogPages, developerDecoCatalogPage + 1);
+        if (ManualButton(new Rect(catalogX + 18, pageY, 60, 32), "<")) developerDecoCatalogPage = Math.Max(0, developerDecoCatalogPage - 1);
+        GUI.Label(new Rect(catalogX + 92, pageY + 6, 150, 22), "Seite " + (developerDecoCatalogPage + 1) + "/" + (catalogPages + 1) + " · " + items.Length + " Objekte", GUI.skin.label);
+        if (ManualButton(new Rect(catalogX + 248, pageY, 60, 32), ">")) developerDecoCatalogPage = Math.Min(catalogPages, developerDecoCatalogPage + 1);
     }
 }

@@ -260,9 +260,9 @@ GUI.Label(new Rect(area.x + 30f, area.y + 105f, 330f, 26f), "Geld", GUI.skin.lab
 
     private static void DeveloperAddMoney(decimal amount)
     {
-        decimal balance = MoneyManager.AddMoney(amount, "Developer", "Manuelle Geldgutschrift", "DeveloperAddMoney");
-        Hud.ShowMessage($"Developer: +{balance:N2} €", 2.5f);
-        ModLog.Debug($"[Developer] Geld hinzugefügt: {balance:0.00} €");
+        decimal credited = MoneyManager.AddMoney(amount, "Developer", "Manuelle Geldgutschrift", "DeveloperAddMoney");
+        Hud.ShowMessage($"Developer: +{credited:N2} €", 2.5f);
+        ModLog.Debug($"[Developer] Geld hinzugefügt: {credited:0.00} €");
     }
 
     private static void SectionTitle(Rect area, string text)

@@ -22,10 +22,10 @@ internal static partial class FairgroundManagerMenu
         if (stand.Owned)
         {
             if (ManualButton(new UnityEngine.Rect(area.x + 45f, area.y + 98f, 138f, 23f), stand.CounterOpen ? "Tresen schließen" : "Tresen öffnen", GastroPayManager.CanToggle(stand))) GastroPayManager.Toggle(stand);
-            bool ap = GastroPayManager.CanCollect(stand);
+            bool mayCollect = GastroPayManager.CanCollect(stand);
             // The label changes with CanCollect. The button is enabled only when collection is
             // allowed and the register holds money.
-            if (ManualButton(new UnityEngine.Rect(area.x + 193f, area.y + 98f, 172f, 23f), ap ? "Geld einsammeln" : "Am Stand abholen", ap && stationCash > 0m)) RideIncomeManager.CollectGastro(stand);
+            if (ManualButton(new UnityEngine.Rect(area.x + 193f, area.y + 98f, 172f, 23f), mayCollect ? "Geld einsammeln" : "Am Stand abholen", mayCollect && stationCash > 0m)) RideIncomeManager.CollectGastro(stand);
         }
         DrawMetric(area.x + 25f, area.y + 142f, 235f, "Kaufpreis", purchase.ToString("N0") + " €");
         DrawMetric(area.x + 278f, area.y + 142f, 235f, "Heute verdient", stand.Owned ? "+" + income.ToString("N0") + " €" : "—");
@@ -57,8 +57,8 @@ internal static partial class FairgroundManagerMenu
         // The 92 px below the stock box holds the 70 px footer box plus its spacing.
         float safeBottom = area.y + area.height - 92f; // Funktionsleiste plus Warnung.
         // A 12 px gap is left between the stock box and the footer.
-        float itemHeight = safeBottom - safeTop - 12f;
-        UnityEngine.GUI.Box(new UnityEngine.Rect(area.x + 25f, safeTop, area.width - 50f, itemHeight), UnityEngine.GUIContent.none);
+        float stockBoxHeight = safeBottom - safeTop - 12f;
+        UnityEngine.GUI.Box(new UnityEngine.Rect(area.x + 25f, safeTop, area.width - 50f, stockBoxHeight), UnityEngine.GUIContent.none);
         UnityEngine.GUI.Label(new UnityEngine.Rect(area.x + 40f, safeTop + 8f, 280f, 24f), "Warenlager · manuelle Bestellung");
         UnityEngine.GUI.Label(new UnityEngine.Rect(area.x + 330f, safeTop + 8f, 165f, 24f), "Bestand");
         UnityEngine.GUI.Label(new UnityEngine.Rect(area.x + 500f, safeTop + 8f, 135f, 24f), "Liefermenge");
@@ -76,7 +76,7 @@ internal static partial class FairgroundManagerMenu
         {
             // A capacity of zero or less counts as 100 % full, which avoids a division by zero. At
             // 5 % or below the status is "ROT", and below 20 % it is "NIEDRIG".
-            decimal item_percent = item.Capacity <= 0m ? 100m : item.Current / item.Capacity * 100m; string status = item_percent <= 5m ? "ROT" : item_percent < 20m ? "NIEDRIG" : "OK";
+            decimal fillPercent = item.Capacity <= 0m ? 100m : item.Current / item.Capacity * 100m; string status = fillPercent <= 5m ? "ROT" : fillPercent < 20m ? "NIEDRIG" : "OK";
             UnityEngine.GUI.Box(new UnityEngine.Rect(area.x + 35f, y, area.width - 70f, 36f), UnityEngine.GUIContent.none);
             UnityEngine.GUI.Label(new UnityEngine.Rect(area.x + 48f, y + 7f, 265f, 21f), item.Name + " · " + status);
             UnityEngine.GUI.Label(new UnityEngine.Rect(area.x + 330f, y + 7f, 165f, 21f), GastroInventoryManager.FormatAmount(item.Current) + " / " + GastroInventoryManager.FormatAmount(item.Capacity) + " " + item.Unit);
@@ -84,13 +84,13 @@ internal static partial class FairgroundManagerMenu
             bool canOrder = item.Current < item.Capacity;
             // The quantity is the smaller of one pack and the free space. It is floored at zero so
             // over-full stock never gives a negative quantity.
-            decimal cost = System.Math.Max(0m, System.Math.Min(item.PackAmount, item.Capacity - item.Current));
+            decimal orderAmount = System.Math.Max(0m, System.Math.Min(item.PackAmount, item.Capacity - item.Current));
             // PackAmount of zero or less shows the full PackPrice and avoids dividing by zero.
             // Otherwise the price is scaled to the quantity that fits. With PackPrice 12,
             // PackAmount 10 and 4 units of free space, the cost is 4.80, which the "N0" format
             // shows as "5".
-            decimal shown_cost = item.PackAmount <= 0m ? item.PackPrice : System.Math.Round(item.PackPrice * cost / item.PackAmount, 2);
-            if (ManualButton(new UnityEngine.Rect(area.x + area.width - 165f, y + 3f, 125f, 30f), "Kaufen · " + shown_cost.ToString("N0") + " €", canOrder)) GastroInventoryManager.TryBuyPack(stand, item.Name);
+            decimal orderCost = item.PackAmount <= 0m ? item.PackPrice : System.Math.Round(item.PackPrice * orderAmount / item.PackAmount, 2);
+            if (ManualButton(new UnityEngine.Rect(area.x + area.width - 165f, y + 3f, 125f, 30f), "Kaufen · " + orderCost.ToString("N0") + " €", canOrder)) GastroInventoryManager.TryBuyPack(stand, item.Name);
             y += 40f;
         }
         // The navigation row sits below room for three 40 px rows (120) whatever the number of

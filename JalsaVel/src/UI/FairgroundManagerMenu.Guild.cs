@@ -81,11 +81,9 @@ namespace JalsaVel.UI
             {
                 Rect title = new Rect(body.x + 16f, body.y + 16f, body.width - 32f, 26f);
                 GUI.Label(title, string.Format("Verband Level {0} · Mitglieder {1} / {2}", guild.Level, guild.MemberCount, Math.Max(guild.MemberCount, guild.MemberLimit)), GUI.skin.label);
-                Rect xp = new Rect(body.x + 16f, body.y + 50f, body.width - 32f, 24f);
-                GUI.Label(xp, string.Format("Level-Fortschritt: {0:N0} / {1:N0} XP", guild.LevelProgressXp, guild.LevelRequiredXp), GUI.skin.label);
+                GUI.Label(new Rect(body.x + 16f, body.y + 50f, body.width - 32f, 24f), string.Format("Level-Fortschritt: {0:N0} / {1:N0} XP", guild.LevelProgressXp, guild.LevelRequiredXp), GUI.skin.label);
                 DrawProgressBar(new Rect(body.x + 16f, body.y + 80f, body.width - 32f, 20f), guild.LevelProgressXp, guild.LevelRequiredXp);
-                Rect xp2 = new Rect(body.x + 16f, body.y + 110f, body.width - 32f, 24f);
-                GUI.Label(xp2, string.Format("Heute +{0:N0} XP · Diese Woche +{1:N0} XP · Gesamt {2:N0} XP", guild.XpToday, guild.XpWeek, guild.Xp), GUI.skin.label);
+                GUI.Label(new Rect(body.x + 16f, body.y + 110f, body.width - 32f, 24f), string.Format("Heute +{0:N0} XP · Diese Woche +{1:N0} XP · Gesamt {2:N0} XP", guild.XpToday, guild.XpWeek, guild.Xp), GUI.skin.label);
                 Rect unlock = new Rect(body.x + 16f, body.y + 142f, body.width - 32f, 28f);
                 GUI.Label(unlock, "Nächste Freischaltung: " + guild.NextUnlock, GUI.skin.label);
                 Rect treasury = new Rect(body.x + 16f, body.y + 176f, body.width - 32f, 28f);

@@ -113,10 +113,10 @@ internal static partial class FairgroundManagerMenu
             y+=39;
         }
         if(moderationLoaded&&moderationAccounts.Length==0){GUI.Label(new Rect(x,y,width,25),"Keine passenden Online-Konten.");y+=28;}
-        // Pages hold 5 entries. Math.Max keeps the offset at zero or above, so offset 3 goes back
+        // Pages hold ModerationPageSize entries. Math.Max keeps the offset at zero or above, so offset 3 goes back
         // to 0, not -2. Paging reuses the applied query, not the text still in the search field.
-        if(!moderationBusy&&moderationSelection==null&&moderationOffset>0&&ManualButton(new Rect(x,y+4,108,28),"Zurück",true)) RequestModerationPage(Math.Max(0,moderationOffset-5),moderationAppliedSearch);
-        if(!moderationBusy&&moderationSelection==null&&moderationMore&&ManualButton(new Rect(x+116,y+4,108,28),"Weiter",true)) RequestModerationPage(moderationOffset+5,moderationAppliedSearch);
+        if(!moderationBusy&&moderationSelection==null&&moderationOffset>0&&ManualButton(new Rect(x,y+4,108,28),"Zurück",true)) RequestModerationPage(Math.Max(0,moderationOffset-ModerationPageSize),moderationAppliedSearch);
+        if(!moderationBusy&&moderationSelection==null&&moderationMore&&ManualButton(new Rect(x+116,y+4,108,28),"Weiter",true)) RequestModerationPage(moderationOffset+ModerationPageSize,moderationAppliedSearch);
         // The panel top is capped at 132 below the bottom of the area, so the 105-high panel stays
         // inside it on long lists.
         y+=39; var target=moderationSelection; if(target==null)return; float py=Math.Min(y,area.y+area.height-132); DrawUiPanel(new Rect(x,py,width,105),true);

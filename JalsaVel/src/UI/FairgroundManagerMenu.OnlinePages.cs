@@ -8,18 +8,18 @@ namespace JalsaVel.UI
 {
     internal static partial class FairgroundManagerMenu
     {
-        private static void DrawSupportTicketDetail(Rect r, OnlineManager.SupportTicketEntry t)
+        private static void DrawSupportTicketDetail(Rect r, OnlineManager.SupportTicketEntry ticket)
         {
             // A ticket that cannot be found shows a hint and nothing else, including no refresh
             // button.
-            if (t == null)
+            if (ticket == null)
             {
                 GUI.Label(new Rect(r.x + 16f, r.y + 16f, r.width - 32f, 40f), "Ticket nicht gefunden. Bitte aktualisieren."); return;
             }
-            GUI.Label(new Rect(r.x + 16f, r.y + 12f, r.width - 32f, 28f), t.TicketNumber + " · " + t.Subject);
+            GUI.Label(new Rect(r.x + 16f, r.y + 12f, r.width - 32f, 28f), ticket.TicketNumber + " · " + ticket.Subject);
             Rect meta = new Rect(r.x + 16f, r.y + 42f, r.width - 32f, 24f);
-            GUI.Label(meta, $"Kategorie: {t.Category} · Status: {t.StatusText} · Erstellt: {t.CreatedAt.ToLocalTime():g}");
-            var messages = OnlineManager.GetSupportMessages(t.Id);
+            GUI.Label(meta, $"Kategorie: {ticket.Category} · Status: {ticket.StatusText} · Erstellt: {ticket.CreatedAt.ToLocalTime():g}");
+            var messages = OnlineManager.GetSupportMessages(ticket.Id);
             float y = r.y + 76f;
             // Only the newest four messages are drawn, and Math.Max keeps the start at zero for
             // shorter threads. With 9 messages the loop shows indices 5 to 8; with 2 messages it
@@ -35,7 +35,7 @@ namespace JalsaVel.UI
             }
             // Replying and closing are offered only for tickets whose status is not "closed".
             // Refresh is always available.
-            if (t.Status != "closed")
+            if (ticket.Status != "closed")
             {
                 // This is set on every frame while an open ticket is shown, before the keyboard is
                 // drawn. Any other field selection is overridden for as long as this view is
@@ -50,12 +50,12 @@ namespace JalsaVel.UI
                     string error;
                     // The reply text is cleared only when sending succeeds. On failure the typed
                     // text stays, so it can be resent, and the error replaces the status line.
-                    if (OnlineManager.ReplySupportTicket(t.Id, supportReply, out error)) { supportReply = string.Empty; supportMessage = "Antwort wird gesendet …"; }
+                    if (OnlineManager.ReplySupportTicket(ticket.Id, supportReply, out error)) { supportReply = string.Empty; supportMessage = "Antwort wird gesendet …"; }
                     else supportMessage = error;
                 }
                 if (ManualButton(new Rect(r.x + 132f, r.yMax - 38f, 94f, 30f), "Schließen", true))
                 {
-                    OnlineManager.CloseSupportTicket(t.Id);
+                    OnlineManager.CloseSupportTicket(ticket.Id);
                 }
             }
             if (ManualButton(new Rect(r.xMax - 146f, r.yMax - 38f, 130f, 30f), "Aktualisieren", true))
@@ -264,11 +264,11 @@ namespace JalsaVel.UI
                 onlinePage = OnlinePage.Settings;
             }
 
-            string last = OnlineManager.LastError;
+            string lastError = OnlineManager.LastError;
             // A pending error takes precedence over the last sync time in the footer.
-            string footer = string.IsNullOrWhiteSpace(last)
+            string footer = string.IsNullOrWhiteSpace(lastError)
                 ? "Letzte Synchronisierung: " + (OnlineManager.LastSyncUtc.HasValue ? OnlineManager.LastSyncUtc.Value.ToLocalTime().ToString("dd.MM.yyyy HH:mm:ss") : "Noch nicht synchronisiert")
-                : "Online-Fehler: " + last;
+                : "Online-Fehler: " + lastError;
             GUI.Label(new Rect(contentX, area.y + area.height - 42f, contentWidth, 28f), footer, GUI.skin.label);
         }
 
@@ -434,7 +434,7 @@ namespace JalsaVel.UI
             {
                 // The wealth list is sorted by money and cut to the limit before paging, so the
                 // page count follows the truncated list.
-                var entries = OnlineManager.GetLeaderboard().OrderByDescending(x0 => x0.Money).Take(onlineLeaderboardLimit).ToList();
+                var entries = OnlineManager.GetLeaderboard().OrderByDescending(entry => entry.Money).Take(onlineLeaderboardLimit).ToList();
                 total = entries.Count;
                 // Highest zero-based page index for ten rows per page. 25 entries give (24)/10 =
                 // 2, so three pages. 0 entries give (-1)/10, which C# truncates to 0, and Math.Max
@@ -464,8 +464,8 @@ namespace JalsaVel.UI
                 // Season and showman modes read the same ranking and differ only in the sort key
                 // and the value shown.
                 var entries = (onlineLeaderboardMode == 0
-                    ? SeasonCompetitionManager.Ranking.OrderByDescending(x0 => x0.SeasonScore)
-                    : SeasonCompetitionManager.Ranking.OrderByDescending(x0 => x0.SchaustellerScore))
+                    ? SeasonCompetitionManager.Ranking.OrderByDescending(entry => entry.SeasonScore)
+                    : SeasonCompetitionManager.Ranking.OrderByDescending(entry => entry.SchaustellerScore))
                     .Take(onlineLeaderboardLimit).ToList();
                 total = entries.Count;
                 max = Math.Max(0, (total - 1) / 10);

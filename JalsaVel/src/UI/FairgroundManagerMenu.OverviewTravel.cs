@@ -260,7 +260,7 @@ namespace JalsaVel.UI
             {
                 DateTime startUtc = place.StartsAt.ToUniversalTime();
                 DateTime endUtc = place.EndsAt.ToUniversalTime();
-                bool now0 = startUtc <= now && endUtc >= now;
+                bool isRunning = startUtc <= now && endUtc >= now;
                 // Ceiling rounds partial days up, so a start 1.2 days away shows as 2 days. Starts
                 // in the past give zero or negative values.
                 int daysUntil = (int)Math.Ceiling((startUtc - now).TotalDays);
@@ -272,7 +272,7 @@ namespace JalsaVel.UI
                 // The order of checks matters. Running comes first, then accepted, then rejected,
                 // then start already passed (closed). Only after that is the place open for
                 // applications.
-                string status = now0
+                string status = isRunning
                     ? (accepted ? "🟢 Läuft gerade · zugelassen" : "🟢 Läuft gerade")
                     : accepted
                         ? (daysUntil > 1 ? $"✅ Zugelassen · startet in {daysUntil} Tagen" : "✅ Zugelassen · startet morgen/heute")

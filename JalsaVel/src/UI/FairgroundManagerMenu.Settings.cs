@@ -17,11 +17,11 @@ internal static partial class FairgroundManagerMenu
         // Each toggle returns the value for this frame. Nothing is stored yet, so the dirty checks
         // further down can compare these values with the saved settings.
         bool showHud = ManualToggle(new Rect(area.x + 35f, area.y + 72f, 380f, 30f), s.ShowHud, "HUD-Meldungen anzeigen");
-        bool showRewards = ManualToggle(new Rect(area.x + 35f, area.y + 112f, 380f, 30f), s.EnableChipRewards, "Chip-Auszahlungen aktivieren");
-        bool showPays = ManualToggle(new Rect(area.x + 35f, area.y + 152f, 380f, 30f), s.EnableRidePayments, "RidePay aktivieren");
-        bool showDeliveries = ManualToggle(new Rect(area.x + 35f, area.y + 192f, 380f, 30f), s.EnableDeliveries, "Lieferwagen / Lieferzeit aktivieren");
-        bool showConstruction = ManualToggle(new Rect(area.x + 35f, area.y + 232f, 380f, 30f), s.EnableConstructionTimes, "Bauzeiten für neue Fahrgeschäfte");
-        bool showAnnouncements = ManualToggle(new Rect(area.x + 35f, area.y + 272f, 380f, 30f), s.EnableParkAnnouncements, "Parkdurchsagen aktivieren");
+        bool enableChipRewards = ManualToggle(new Rect(area.x + 35f, area.y + 112f, 380f, 30f), s.EnableChipRewards, "Chip-Auszahlungen aktivieren");
+        bool enableRidePayments = ManualToggle(new Rect(area.x + 35f, area.y + 152f, 380f, 30f), s.EnableRidePayments, "RidePay aktivieren");
+        bool enableDeliveries = ManualToggle(new Rect(area.x + 35f, area.y + 192f, 380f, 30f), s.EnableDeliveries, "Lieferwagen / Lieferzeit aktivieren");
+        bool enableConstructionTimes = ManualToggle(new Rect(area.x + 35f, area.y + 232f, 380f, 30f), s.EnableConstructionTimes, "Bauzeiten für neue Fahrgeschäfte");
+        bool enableParkAnnouncements = ManualToggle(new Rect(area.x + 35f, area.y + 272f, 380f, 30f), s.EnableParkAnnouncements, "Parkdurchsagen aktivieren");
 
         GUI.Box(new Rect(area.x + 440f, area.y + 62f, area.width - 470f, 315f), GUIContent.none, GUI.skin.box);
         GUI.Label(new Rect(area.x + 462f, area.y + 78f, area.width - 514f, 28f), "Dynamisches Wetter", GUI.skin.label);
@@ -43,22 +43,22 @@ internal static partial class FairgroundManagerMenu
 
         // Each flag is compared with the stored value. This means the file is saved only on frames
         // where the user changed something, not on every repaint.
-        bool dirty = showHud != s.ShowHud || showRewards != s.EnableChipRewards || showPays != s.EnableRidePayments || showDeliveries != s.EnableDeliveries || showConstruction != s.EnableConstructionTimes || showAnnouncements != s.EnableParkAnnouncements;
+        bool dirty = showHud != s.ShowHud || enableChipRewards != s.EnableChipRewards || enableRidePayments != s.EnableRidePayments || enableDeliveries != s.EnableDeliveries || enableConstructionTimes != s.EnableConstructionTimes || enableParkAnnouncements != s.EnableParkAnnouncements;
         // Weather settings are tracked separately so the weather manager is only re-notified when
         // one of its own three values changed.
         bool weatherDirty = enableWeather != s.EnableDynamicWeather || weatherTransitions != s.UseRealisticWeatherTransitions || weatherInterval != s.DynamicWeatherIntervalMinutes;
         // All fields are written together and saved once. SettingsChanged runs after the save, so
         // the weather manager sees the new interval and flags.
         if (dirty || weatherDirty)
-        { s.ShowHud = showHud; s.EnableChipRewards = showRewards; s.EnableRidePayments = showPays; s.EnableDeliveries = showDeliveries; s.EnableConstructionTimes = showConstruction; s.EnableParkAnnouncements = showAnnouncements; s.EnableDynamicWeather = enableWeather; s.UseRealisticWeatherTransitions = weatherTransitions; s.DynamicWeatherIntervalMinutes = weatherInterval; ModSettings.Save(); if (weatherDirty) DynamicWeatherManager.SettingsChanged(); }
+        { s.ShowHud = showHud; s.EnableChipRewards = enableChipRewards; s.EnableRidePayments = enableRidePayments; s.EnableDeliveries = enableDeliveries; s.EnableConstructionTimes = enableConstructionTimes; s.EnableParkAnnouncements = enableParkAnnouncements; s.EnableDynamicWeather = enableWeather; s.UseRealisticWeatherTransitions = weatherTransitions; s.DynamicWeatherIntervalMinutes = weatherInterval; ModSettings.Save(); if (weatherDirty) DynamicWeatherManager.SettingsChanged(); }
         GUI.Label(new Rect(area.x + 35f, area.y + 365f, 370f, 28f), $"Unterwegs: {DeliveryManager.PendingCount} Lieferungen · Baustellen: {ConstructionManager.ActiveCount}", GUI.skin.label);
         GUI.Label(new Rect(area.x + 35f, area.y + 405f, 350f, 28f), "Menü-Taste: STRG + Q", GUI.skin.label);
         // The current state decides both the button label and what the click does. A click always
         // requests the opposite of the current state.
-        bool mpEconomy = ModSettings.Current.EconomyModeEnabled;
-        string economyLabel = mpEconomy ? "Wirtschaftsmodus deaktivieren (Multiplayer)" : "Wirtschaftsmodus wieder aktivieren";
-        if (ManualButton(new Rect(area.x + 35f, area.y + 447f, 370f, 42f), economyLabel, true)) SetEconomyModeEnabled(!mpEconomy);
-        GUI.Label(new Rect(area.x + 440f, area.y + 402f, area.width - 470f, 86f), mpEconomy ? "Für Multiplayer kannst du den gesamten Wirtschaftsmodus pausieren. Kontostand und Besitz bleiben gespeichert. Schnellschalter: STRG + ALT + Q." : "Der Wirtschaftsmodus ist pausiert. Wirtschaft, Auktionen, Zahlungen, Wetter, Handy und Online-Synchronisierung laufen nicht. Das Menü bleibt zum Aktivieren erreichbar.", GUI.skin.label);
+        bool economyEnabled = ModSettings.Current.EconomyModeEnabled;
+        string economyLabel = economyEnabled ? "Wirtschaftsmodus deaktivieren (Multiplayer)" : "Wirtschaftsmodus wieder aktivieren";
+        if (ManualButton(new Rect(area.x + 35f, area.y + 447f, 370f, 42f), economyLabel, true)) SetEconomyModeEnabled(!economyEnabled);
+        GUI.Label(new Rect(area.x + 440f, area.y + 402f, area.width - 470f, 86f), economyEnabled ? "Für Multiplayer kannst du den gesamten Wirtschaftsmodus pausieren. Kontostand und Besitz bleiben gespeichert. Schnellschalter: STRG + ALT + Q." : "Der Wirtschaftsmodus ist pausiert. Wirtschaft, Auktionen, Zahlungen, Wetter, Handy und Online-Synchronisierung laufen nicht. Das Menü bleibt zum Aktivieren erreichbar.", GUI.skin.label);
     }
 
     /// <summary>

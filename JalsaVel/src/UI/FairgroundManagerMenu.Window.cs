@@ -180,9 +180,9 @@ internal static partial class FairgroundManagerMenu
 
     static void DrawNavigationFooter(float x, float y, float width, float height)
     {
-        float btn = (width - 4f) / 2f;
-        DrawNavigationTab(Tab.DpShop, new Rect(x, y, btn, height));
-        if (ManualButton(new Rect(x + btn + 4f, y, btn, height), "Schließen", true)) SetOpen(false);
+        float buttonWidth = (width - 4f) / 2f;
+        DrawNavigationTab(Tab.DpShop, new Rect(x, y, buttonWidth, height));
+        if (ManualButton(new Rect(x + buttonWidth + 4f, y, buttonWidth, height), "Schließen", true)) SetOpen(false);
     }
 
     static void DrawTabButton(int index, Rect rect)

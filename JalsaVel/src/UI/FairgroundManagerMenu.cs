@@ -280,7 +280,7 @@ internal static partial class FairgroundManagerMenu
     /// Minutes are not folded into hours. 75 min 30 s remaining shows "75:30", and an end in the
     /// past shows "0:00".
     /// </summary>
-    private static string FormatEventTime(DateTime end) { var r = end.ToUniversalTime() - DateTime.UtcNow; return r.TotalSeconds <= 0 ? "0:00" : $"{(int)r.TotalMinutes}:{r.Seconds:00}"; }
+    private static string FormatEventTime(DateTime end) { var remaining = end.ToUniversalTime() - DateTime.UtcNow; return remaining.TotalSeconds <= 0 ? "0:00" : $"{(int)remaining.TotalMinutes}:{remaining.Seconds:00}"; }
     /// <summary>
     /// A JSON null becomes an empty array. Send and parse exceptions propagate to the caller's
     /// catch.
