@@ -13,7 +13,7 @@ static class Program
     static int Main(string[] args)
     {
         var mods = Path.GetFullPath(AppContext.BaseDirectory);
-        var status = Path.Combine(mods, "GalriniaModUpdater.log");
+        var statusFile = Path.Combine(mods, "GalriniaModUpdater.log");
         try
         {
             var (pid, pendingFile) = Parse(args);
@@ -45,12 +45,12 @@ static class Program
             }
             File.Delete(source);
             File.Delete(pendingPath);
-            WriteStatus(status, $"OK · Version {pending.Version} installiert.");
+            WriteStatus(statusFile, $"OK · Version {pending.Version} installiert.");
             return 0;
         }
         catch (Exception exception)
         {
-            WriteStatus(status, "Fehler · " + exception.Message);
+            WriteStatus(statusFile, "Fehler · " + exception.Message);
             return 1;
         }
     }

@@ -262,20 +262,20 @@ namespace JalsaVel.UI
             // page, including Home.
             var navY = inner.y + inner.height - 38f;
 
-            var topBack = new Rect(inner.x + 20f, navY, 72f, 27f);
-            if (topBack.Contains(point))
+            var navBack = new Rect(inner.x + 20f, navY, 72f, 27f);
+            if (navBack.Contains(point))
             {
                 if (page == PhonePage.Home) SetOpen(false); else page = PhonePage.Home;
                 return;
             }
-            var topHome = new Rect(inner.x + inner.width / 2f - 36f, navY, 72f, 27f);
-            if (topHome.Contains(point))
+            var navHome = new Rect(inner.x + inner.width / 2f - 36f, navY, 72f, 27f);
+            if (navHome.Contains(point))
             {
                 page = PhonePage.Home;
                 return;
             }
-            var topClose = new Rect(inner.x + inner.width - 92f, navY, 72f, 27f);
-            if (topClose.Contains(point))
+            var navClose = new Rect(inner.x + inner.width - 92f, navY, 72f, 27f);
+            if (navClose.Contains(point))
             {
                 SetOpen(false);
                 return;
@@ -687,12 +687,12 @@ namespace JalsaVel.UI
             DrawHeader(area, "ONLINE-SPIELER");
             DrawPageError(area);
             var players = OnlineManager.GetLeaderboard();
-            var online = players.OrderByDescending(x => x.IsOnline).ThenBy(x => x.PlayerName).ToList();
-            int onlineCount = online.Count(x => x.IsOnline);
+            var sortedPlayers = players.OrderByDescending(x => x.IsOnline).ThenBy(x => x.PlayerName).ToList();
+            int onlineCount = sortedPlayers.Count(x => x.IsOnline);
             GUI.Label(new Rect(8f, 44f, area.width - 16f, 26f), $"{onlineCount} online · {players.Count} Profile · Profil anklicken");
             int visible = Math.Max(1, (int)((area.height - 82f) / 58f));
             float y = 76f;
-            foreach (var row in online.Take(visible))
+            foreach (var row in sortedPlayers.Take(visible))
             {
                 GUI.Box(new Rect(4f, y, area.width - 8f, 52f), GUIContent.none);
                 GUI.Label(new Rect(14f, y + 6f, 22f, 20f), row.IsOnline ? "●" : "○");
@@ -917,10 +917,10 @@ namespace JalsaVel.UI
             // Clamped because galleryIndex can be out of range after the list changes, before the
             // next refresh or load corrects it.
             string selected = galleryFiles[Math.Clamp(galleryIndex, 0, galleryFiles.Count - 1)];
-            float info = imageRect.y + imageRect.height + 8f;
-            GUI.Label(new Rect(10f, info, area.width - 20f, 22f), (galleryIndex + 1) + "/" + galleryFiles.Count + " · " + Path.GetFileName(selected));
+            float infoY = imageRect.y + imageRect.height + 8f;
+            GUI.Label(new Rect(10f, infoY, area.width - 20f, 22f), (galleryIndex + 1) + "/" + galleryFiles.Count + " · " + Path.GetFileName(selected));
 
-            float buttonY = info + 26f;
+            float buttonY = infoY + 26f;
             float width = (area.width - 28f) / 3f;
             if (GUI.Button(new Rect(6f, buttonY, width, 38f), "< ZURÜCK")) ChangeGalleryImage(-1);
             if (GUI.Button(new Rect(14f + width, buttonY, width, 38f), "AKTUALISIEREN")) RefreshGallery();
@@ -1159,18 +1159,18 @@ namespace JalsaVel.UI
             // Each row takes 48: a 42-high box plus a 6 gap. Only as many rows as fit are drawn,
             // and nothing scrolls.
             int visible = Math.Max(1, (int)((viewRect.height - 6f) / 48f));
-            int count = 1;
+            int rank = 1;
             foreach (var row in ranking.Take(visible))
             {
-                float y = (count - 1) * 48f + 6f;
+                float y = (rank - 1) * 48f + 6f;
                 GUI.Box(new Rect(2f, y, viewRect.width - 4f, 42f), GUIContent.none);
                 // The rank is the position in the list as it was received. This page does not sort
                 // it.
-                GUI.Label(new Rect(12f, y + 9f, 36f, 22f), "#" + count);
+                GUI.Label(new Rect(12f, y + 9f, 36f, 22f), "#" + rank);
                 GUI.Label(new Rect(50f, y + 5f, viewRect.width - 160f, 20f), row.PlayerName);
                 GUI.Label(new Rect(50f, y + 23f, viewRect.width - 160f, 18f), row.ParkName);
                 GUI.Label(new Rect(viewRect.width - 112f, y + 10f, 102f, 22f), row.Money.ToString("N0") + " EUR");
-                count++;
+                rank++;
             }
             if (ranking.Count == 0)
             {
@@ -1537,7 +1537,7 @@ namespace JalsaVel.UI
         }
 
         /// <summary>
-        /// These rects are duplicated in HandlePointerInput's topBack, topHome and topClose, and
+        /// These rects are duplicated in HandlePointerInput's navBack, navHome and navClose, and
         /// must stay identical.
         /// </summary>
         private static void DrawNavigationBar(Rect inner)

@@ -340,8 +340,7 @@ namespace JalsaVel.UI
         private static void BuildPanel()
         {
             panel = CreateRect("Statistics_Panel", root!.transform);
-            RectTransform panelRect = panel.GetComponent<RectTransform>();
-            Stretch(panelRect);
+            Stretch(panel.GetComponent<RectTransform>());
             Image overlay = panel.AddComponent<Image>();
             overlay.color = new Color(0f, 0f, 0f, 0.72f);
 
