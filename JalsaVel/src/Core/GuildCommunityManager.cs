@@ -2,7 +2,6 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using UnityEngine;
-using JalsaVel.Data;
 using JalsaVel.UI;
 
 namespace JalsaVel.Core;

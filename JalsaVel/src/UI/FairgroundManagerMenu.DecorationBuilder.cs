@@ -11,10 +11,7 @@ using System.Text.Json.Serialization;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using JalsaVel.Achievements;
-using JalsaVel.Challenges;
 using JalsaVel.Core;
-using JalsaVel.Security;
 using JalsaVel.UI;
 
 namespace JalsaVel.UI;
