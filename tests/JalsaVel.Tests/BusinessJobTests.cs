@@ -3,7 +3,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J23–J27: food stands, gastro sales, game booths, deliveries and construction, visitor demand and the stage.</summary>
+/// <summary>Food stands, gastro sales, game booths, deliveries and construction, visitor demand and the stage.</summary>
 public sealed class BusinessJobTests(Backend backend) : IClassFixture<Backend>
 {
     /// <summary>The corn stand as the game lays it out: the stall under ---Stalls--- with its counter employee.</summary>

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>The rules J23–J32 rest on: stock orders and deliveries, wages, stand and booth sales, construction times,
+/// <summary>The rules the business jobs rest on: stock orders and deliveries, wages, stand and booth sales, construction times,
 /// visitor demand, the AFK block of passive income, founding the company.</summary>
 [Collection("InProcess")]
 public sealed class BusinessRuleTests : IDisposable

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J33–J36: the personal caravan, its home, its needs and its asset pack.</summary>
+/// <summary>The personal caravan, its home, its needs and its asset pack.</summary>
 public sealed class CaravanJobTests
 {
     private const string Park = "scene \"Altwalder_Kirmes 2\"\nspawn Props/caravan_01b MeshRenderer\n";

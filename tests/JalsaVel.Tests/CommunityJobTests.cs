@@ -2,7 +2,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J51 rulebook, J52 season competition, J55 owner moderation, J21 community half: the start against the
+/// <summary>Rulebook, season competition, owner moderation, the community half of the tasks: the start against the
 /// backend stand-in.</summary>
 public sealed class CommunityJobTests(Backend backend) : IClassFixture<Backend>
 {

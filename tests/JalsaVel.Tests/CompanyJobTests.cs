@@ -2,7 +2,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J28–J32: company profile and logos, a new company, the main-menu statistics, menu music, AFK.</summary>
+/// <summary>Company profile and logos, a new company, the main-menu statistics, menu music, AFK.</summary>
 public sealed class CompanyJobTests(Backend backend) : IClassFixture<Backend>
 {
     /// <summary>The game's main menu: a Menu_Manager whose Main_Menu holds the uGUI "Einstellungen" button.</summary>

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J40 decorations: the catalog, unlocking with DP, placing and editing copies of a scene object.</summary>
+/// <summary>Decorations: the catalog, unlocking with DP, placing and editing copies of a scene object.</summary>
 public sealed class DecorationJobTests(Backend backend) : IClassFixture<Backend>
 {
     /// <summary>The park as the game lays it out: a lamp, the ground, the player on a step with the main camera looking along +z.</summary>
@@ -109,7 +109,7 @@ public sealed class DecorationJobTests(Backend backend) : IClassFixture<Backend>
     }
 }
 
-/// <summary>J40, the admin half behind the developer gate (the test begins behind it): its own backend, so its catalog
+/// <summary>Decorations, the admin half behind the developer gate (the test begins behind it): its own backend, so its catalog
 /// rows are the only ones.</summary>
 public sealed class DecorationAdminJobTests(Backend backend) : IClassFixture<Backend>
 {

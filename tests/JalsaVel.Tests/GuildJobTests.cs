@@ -3,7 +3,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J47 guild (Menu > Verbände, phone Guild page) and community tasks against the backend stand-in.</summary>
+/// <summary>Guild (Menu > Verbände, phone Guild page) and community tasks against the backend stand-in.</summary>
 public sealed class GuildJobTests(Backend backend) : IClassFixture<Backend>
 {
     internal const string OpenGuild = "key leftCtrl q\nframes 2\nclick Community\nframes 2\nclick Verbände\nwait 2\n";

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J48 auctions (Menu > Auktion) and J49 authority permits and the DP shop against the backend stand-in.</summary>
+/// <summary>Auctions (Menu > Auktion) and authority permits and the DP shop against the backend stand-in.</summary>
 public sealed class MarketJobTests(Backend backend) : IClassFixture<Backend>
 {
     private const string Otto = "11111111-2222-3333-4444-555555555555";

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J45 sign-in and sync, J46 global chat: the start against the backend stand-in.</summary>
+/// <summary>Sign-in and sync, global chat: the start against the backend stand-in.</summary>
 public sealed class OnlineJobTests(Backend backend) : IClassFixture<Backend>
 {
     /// <summary>Enter until the send is taken: a busy online queue refuses it and keeps the draft, as a player would retry.</summary>

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J43–J44: the phone's pages and its camera and gallery.</summary>
+/// <summary>The phone's pages and its camera and gallery.</summary>
 public sealed class PhoneJobTests
 {
     [Fact]

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>The rules J14–J21 rest on: inspection closing and schedule, repair, services and parts, wages and the
+/// <summary>The rules the ride economy jobs rest on: inspection closing and schedule, repair, services and parts, wages and the
 /// technician, diagnosis training, the daily market, achievement rewards, task periods.</summary>
 [Collection("InProcess")]
 public sealed class RideEconomyRuleTests : IDisposable

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J14–J22: operating costs, inspection, maintenance, market, visual shutdown, the figure tabs,
+/// <summary>Operating costs, inspection, maintenance, market, visual shutdown, the figure tabs,
 /// achievements, level and tasks, developer tools; each run on an owned Break Dance in the park scene.</summary>
 public sealed class RideEconomyTests(Backend backend) : IClassFixture<Backend>
 {

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J07–J13: rides in the park scene, buying, selling, the till, income, RidePay and the ride locks.</summary>
+/// <summary>Rides in the park scene, buying, selling, the till, income, RidePay and the ride locks.</summary>
 public sealed class RideJobTests(Backend backend) : IClassFixture<Backend>
 {
     private const string OpenRides = "wait 6\nkey leftCtrl q\nclick Fahrgeschäfte\n";

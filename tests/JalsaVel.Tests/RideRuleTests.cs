@@ -8,7 +8,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>The rules J11 and J13 rest on: ticket sales and cashier wages behind the game-binary check, the
+/// <summary>The rules ride income and the ride locks rest on: ticket sales and cashier wages behind the game-binary check, the
 /// authority over chip payouts, the ride control maps.</summary>
 [Collection("InProcess")]
 public sealed class RideRuleTests : IDisposable

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J01–J04: the start, saving and reloading, economy mode, the manager menu.</summary>
+/// <summary>The start, saving and reloading, economy mode, the manager menu.</summary>
 public sealed class StartTests
 {
     [Fact]

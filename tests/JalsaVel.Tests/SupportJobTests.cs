@@ -3,7 +3,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J50 support tickets (Menu > Support) and J56 friends (phone) against the backend stand-in.</summary>
+/// <summary>Support tickets (Menu > Support) and friends (phone) against the backend stand-in.</summary>
 public sealed class SupportJobTests(Backend backend) : IClassFixture<Backend>
 {
     private const string OpenSupport = "scene Main_Menu_Scene\nwait 20\nkey leftCtrl q\nframes 2\nclick Community\nframes 2\nclick Support\nframes 2\n";

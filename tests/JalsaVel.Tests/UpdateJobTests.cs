@@ -8,7 +8,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J06: the updates page, and the hand-over of a pending update to the updater when the game quits.</summary>
+/// <summary>The updates page, and the hand-over of a pending update to the updater when the game quits.</summary>
 public sealed class UpdateJobTests
 {
     /// <summary>A mod build of that version (an assembly named JalsaVel), as a release download holds it.</summary>

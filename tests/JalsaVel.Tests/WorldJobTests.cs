@@ -3,7 +3,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J37–J39: dynamic weather, the storm announcement, the ride announcer.</summary>
+/// <summary>Dynamic weather, the storm announcement, the ride announcer.</summary>
 public sealed class WorldJobTests
 {
     [Fact]

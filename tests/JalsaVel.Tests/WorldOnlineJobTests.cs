@@ -3,7 +3,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J41 ad signs, J53 travel and places with the search action (J42 collectibles), J54 world boards: the start
+/// <summary>Ad signs, travel and places with the search action (collectibles), world boards: the start
 /// against the backend stand-in.</summary>
 public sealed class WorldOnlineJobTests(Backend backend) : IClassFixture<Backend>
 {
