@@ -4,7 +4,7 @@ using Xunit;
 
 namespace JalsaVel.Tests;
 
-/// <summary>J33–J36: the personal caravan, its home, its needs and its asset pack.</summary>
+/// <summary>The personal caravan, its home, its needs and its asset pack.</summary>
 public sealed class CaravanJobTests
 {
     private const string Park = "scene \"Altwalder_Kirmes 2\"\nspawn Props/caravan_01b MeshRenderer\n";
@@ -79,6 +79,21 @@ public sealed class CaravanJobTests
         Assert.Contains("Label [624,257,1022,38] Finanzen", StartTests.Between(log, "> click Finanzen", "> key escape"));
         Assert.Contains("Verlassen OHNE SceneEvent", log);
         Assert.Contains("= (0.00, 0.00, 1.35)", log);
+
+        // A scene that loads while the menu is open hands the cursor back.
+        log = game.Run(Park + """
+            spawn Player Camera tag=MainCamera
+            set Player Transform.position=0,0,2
+            set - UnityEngine.Cursor.lockState=Locked
+            wait 2.5
+            key e
+            key e
+            scene Main_Menu_Scene
+            frames 2
+            call - UnityEngine.Cursor.lockState
+            quit
+            """);
+        Assert.EndsWith("= Locked", StartTests.Between(log, "> call - UnityEngine.Cursor.lockState", "> quit").Trim());
     }
 
     [Fact]
