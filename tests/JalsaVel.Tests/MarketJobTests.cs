@@ -59,6 +59,28 @@ public sealed class MarketJobTests(Backend backend) : IClassFixture<Backend>
     }
 
     [Fact]
+    public void AClaimWhoseMarkFailsIsPaidOnceByALaterRefresh()
+    {
+        // The first mark of the claim fails; the economy log sent after the second counts.
+        var (marks, logged) = (0, false);
+        using var proxy = new FlakyProxy(backend, call =>
+        {
+            logged |= marks == 2 && call.StartsWith("POST /rest/v1/economy_transactions");
+            return call.StartsWith("PATCH /rest/v1/auction_claims") && ++marks == 1;
+        });
+        using var game = backend.Connect(new Game().WithCompany("Ole"), "Ole", "Olepark", proxy.Url);
+        string uid = "";
+
+        game.Run("scene Main_Menu_Scene", new Retry("wait 1", output => output.Contains("[Regelwerk] Laden OK")), () =>
+        {
+            uid = game.Read("online_session.json")["UserId"]!.GetValue<string>();
+            backend.Insert("auction_claims", new { user_id = uid, item_name = "Kettenflieger", action = "sold", money_amount = 700 });
+        }, new Retry("wait 1", _ => logged && backend.Rows("economy_transactions", "select=id&source=eq.Auktion&user_id=eq." + uid).Count > 0), "quit");
+
+        Assert.Equal([700m], backend.Rows("economy_transactions", "select=amount&source=eq.Auktion&user_id=eq." + uid).Select(t => t!["amount"]!.GetValue<decimal>()));
+    }
+
+    [Fact]
     public void APermitRaisesTheRideLimitAndAShopTitleIsBoughtAndActivated()
     {
         var (uid, refresh) = OnlineRuleTests.SignUp(backend);

@@ -24,7 +24,8 @@ internal static class Repo
     }
 
     /// <summary>Runs a program (a .dll through dotnet) on the text parts as input; an Action part runs once the start has
-    /// echoed the script before it, as an administrator acts while a player plays. Ends when all sharing the output have.</summary>
+    /// echoed the script before it, as an administrator acts while a player plays; a Retry part plays its script again
+    /// until the output so far passes its check. Ends when all sharing the output have.</summary>
     internal static (int ExitCode, string Output) Run(string program, IEnumerable<string> args, params object[] parts)
     {
         const string Marker = "frames 1";
@@ -42,14 +43,28 @@ internal static class Repo
         process.BeginErrorReadLine();
         try
         {
-            foreach (var part in parts)
+            void Play(string script)
             {
-                process.StandardInput.Write(part is Action ? Marker + "\n" : part + "\n");
+                process.StandardInput.Write(script + Marker + "\n");
                 process.StandardInput.Flush();
-                if (part is not Action step) continue;
                 sent++;
                 Live.Until(() => { lock (log) return echoed == sent; });
-                step();
+            }
+            foreach (var part in parts)
+            {
+                if (part is Retry retry)
+                    for (var tries = 0; tries < 100 && !retry.Done(Output()); tries++)
+                        Play(retry.Script + "\n");
+                else if (part is Action step)
+                {
+                    Play("");
+                    step();
+                }
+                else
+                {
+                    process.StandardInput.Write(part + "\n");
+                    process.StandardInput.Flush();
+                }
             }
             process.StandardInput.Close();
             if (!process.WaitForExit(120_000)) throw new TimeoutException(program);
@@ -60,6 +75,15 @@ internal static class Repo
             throw;
         }
         process.WaitForExit();
-        lock (log) return (process.ExitCode, log.ToString());
+        return (process.ExitCode, Output());
+
+        string Output()
+        {
+            lock (log) return log.ToString();
+        }
     }
 }
+
+/// <summary>A script that a run plays again (at most 100 times) until its output so far passes the check, as a player
+/// waits or tries again.</summary>
+internal sealed record Retry(string Script, Func<string, bool> Done);

@@ -91,10 +91,10 @@ public sealed class Backend : IDisposable
 
     internal string Url { get; }
 
-    /// <summary>Points a game directory at this backend, with a locked online profile that has accepted the rulebook.</summary>
-    internal Game Connect(Game game, string player = "Max", string park = "Testpark")
+    /// <summary>Points a game directory at this backend (or a proxy's url in front of it), with a locked online profile that has accepted the rulebook.</summary>
+    internal Game Connect(Game game, string player = "Max", string park = "Testpark", string? url = null)
     {
-        game.Write("online_config.json", new { Enabled = true, SupabaseUrl = Url, PublishableKey = "test-key", PlayerName = player, ParkName = park, ProfileLocked = true });
+        game.Write("online_config.json", new { Enabled = true, SupabaseUrl = url ?? Url, PublishableKey = "test-key", PlayerName = player, ParkName = park, ProfileLocked = true });
         Insert("rulebook_acceptances", new { user_id = Guid.NewGuid(), rule_version = RulebookVersion, player_name = player, park_name = park, accepted_at = DateTime.UtcNow });
         return game;
     }
@@ -131,6 +131,69 @@ public sealed class Backend : IDisposable
     {
         try { process.Kill(true); } catch (InvalidOperationException) { }
         process.Dispose();
+        http.Dispose();
+    }
+}
+
+/// <summary>Passes each call on to the backend, but answers 503 to one that fails picks ("METHOD /path?query"), as a
+/// network or server error would.</summary>
+internal sealed class FlakyProxy : IDisposable
+{
+    private readonly HttpListener listener = new();
+    private readonly HttpClient http = new();
+
+    internal FlakyProxy(Backend backend, Func<string, bool> fails)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        Url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        listener.Prefixes.Add(Url + "/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                while (true)
+                    _ = Answer(await listener.GetContextAsync(), backend.Url, fails);
+            }
+            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { }
+        });
+    }
+
+    private async Task Answer(HttpListenerContext context, string target, Func<string, bool> fails)
+    {
+        var call = context.Request;
+        // The body is read even for a failed call, so the connection stays in step for the next one.
+        var body = new MemoryStream();
+        await call.InputStream.CopyToAsync(body);
+        bool fail;
+        lock (listener) fail = fails(call.HttpMethod + " " + call.Url!.PathAndQuery);
+        if (fail)
+            context.Response.StatusCode = 503;
+        else
+        {
+            using var request = new HttpRequestMessage(new HttpMethod(call.HttpMethod), target + call.Url!.PathAndQuery);
+            foreach (var name in new[] { "apikey", "Authorization", "Prefer" })
+                if (call.Headers[name] is string value) request.Headers.TryAddWithoutValidation(name, value);
+            if (call.HasEntityBody)
+            {
+                request.Content = new ByteArrayContent(body.ToArray());
+                request.Content.Headers.TryAddWithoutValidation("Content-Type", call.ContentType);
+            }
+            using var response = await http.SendAsync(request);
+            context.Response.StatusCode = (int)response.StatusCode;
+            context.Response.ContentType = response.Content.Headers.ContentType?.ToString();
+            await context.Response.OutputStream.WriteAsync(await response.Content.ReadAsByteArrayAsync());
+        }
+        context.Response.Close();
+    }
+
+    internal string Url { get; }
+
+    public void Dispose()
+    {
+        listener.Close();
         http.Dispose();
     }
 }

@@ -267,8 +267,16 @@ internal static class AuctionManager
             // away.
             bool acquire = string.Equals(claim.Action, "acquire", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(claim.Action, "return", StringComparison.OrdinalIgnoreCase);
-            // Ownership, payout and message are applied on the main thread and awaited before the
-            // claim is marked.
+            // The claim is marked first, so a failed mark leaves it for the next refresh unpaid.
+            // Ownership, payout and message are then applied on the main thread and awaited.
+            await SendAsync(
+                    cfg,
+                    ses,
+                    new HttpMethod("PATCH"),
+                    $"/rest/v1/auction_claims?id=eq.{claim.Id}",
+                    new { claimed_at = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture) },
+                    "return=minimal")
+                .ConfigureAwait(false);
             await RunOnMainThreadAsync(() =>
             {
                 RideOwnershipManager.SetAuctionOwnership(claim.ItemName, acquire);
@@ -281,14 +289,6 @@ internal static class AuctionManager
                         : $"Auktion abgeschlossen: {claim.ItemName} übertragen",
                     6f);
             }).ConfigureAwait(false);
-            await SendAsync(
-                    cfg,
-                    ses,
-                    new HttpMethod("PATCH"),
-                    $"/rest/v1/auction_claims?id=eq.{claim.Id}",
-                    new { claimed_at = DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture) },
-                    "return=minimal")
-                .ConfigureAwait(false);
         }
         // One balance notification after all claims, not one per claim.
         if (claims.Count > 0)
