@@ -63,6 +63,35 @@ public sealed class GuildJobTests(Backend backend) : IClassFixture<Backend>
         Assert.Single(backend.Rows("community_task_claims", "select=id&user_id=eq." + eva.Read("online_session.json")["UserId"]!.GetValue<string>()));
     }
 
+    [Fact]
+    public void StoredPartsStayInTheWarehouseWhenTheRefreshAfterTheDepositFails()
+    {
+        // A backend of its own, as the other case counts the guilds.
+        using var server = new Backend();
+        // The refresh that follows a stored deposit fails.
+        var (stored, failed) = (false, false);
+        using var proxy = new FlakyProxy(server, call =>
+        {
+            if (failed) return false;
+            if (call.EndsWith("/rpc/guild_inventory_change")) stored = true;
+            return failed = stored && call.EndsWith("/rpc/get_my_guild");
+        });
+        using var nina = server.Connect(new Game().WithCompany("Nina"), "Nina", "Ninapark", proxy.Url);
+
+        var log = nina.Run("scene Main_Menu_Scene", new Retry("wait 1", output => output.Contains("[Regelwerk] Laden OK")),
+            OpenGuild + "click Neuen Verband gründen\nframes 2\nclick Verband jetzt gründen",
+            new Retry("wait 1\nscreen", output => Last(output).Contains("] Lager\n")),
+            "click Lager\nframes 2\nclick 910 662\nframes 2",
+            // "Einlagern" is off while an online request runs, so it is clicked until the deposit is sent.
+            new Retry("click 725 704\nwait 1", _ => stored), new Retry("wait 1", _ => failed),
+            "click Aktualisieren", new Retry("wait 1\nscreen", output => Last(output).Contains(" · Verband: 10\n")), "quit");
+
+        Assert.Contains("] Schmierfett · Eigen: 90 kg · Verband: 10", Last(log));
+    }
+
+    /// <summary>The last screen in the output.</summary>
+    private static string Last(string output) => output[Math.Max(0, output.LastIndexOf("> screen", StringComparison.Ordinal))..];
+
     private static decimal Money(string screen) => decimal.Parse(
         System.Text.RegularExpressions.Regex.Match(screen, @"\] ([\d,.]+) €   ·").Groups[1].Value.Replace(",", ""), System.Globalization.CultureInfo.InvariantCulture);
 }

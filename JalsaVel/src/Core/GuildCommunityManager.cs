@@ -511,8 +511,9 @@ internal static class GuildCommunityManager
 
     /// <summary>
     /// Parts are removed locally before the server call so they cannot be used while the deposit is
-    /// in flight. On any failure they are added back and the exception is rethrown, so the
-    /// operation still reports the error.
+    /// in flight. If the deposit call fails they are added back and the exception is rethrown, so
+    /// the operation still reports the error; a failing refresh after a stored deposit keeps them
+    /// in the warehouse.
     /// </summary>
     internal static void DepositRidePart(string itemName, string unit, int quantity)
     {
@@ -526,14 +527,14 @@ internal static class GuildCommunityManager
                 // Math.Abs forces a positive delta, so deposits always add to the warehouse
                 // whatever sign the caller passes.
                 await OnlineManager.RestAsync(HttpMethod.Post, "/rest/v1/rpc/guild_inventory_change", new { p_item_key = key, p_item_name = itemName, p_category = "ride_parts", p_delta = Math.Abs(quantity) });
-                await RefreshAsync();
-                Hud.ShowSuccess("Verbandslager", $"{quantity} {unit} {itemName} eingelagert.", 5f, "guild-deposit-" + key);
             }
             catch
             {
                 RidePartsInventoryManager.AddFromGuild(itemName, quantity, out _);
                 throw;
             }
+            await RefreshAsync();
+            Hud.ShowSuccess("Verbandslager", $"{quantity} {unit} {itemName} eingelagert.", 5f, "guild-deposit-" + key);
         }, "Material wird eingelagert …");
     }
 
