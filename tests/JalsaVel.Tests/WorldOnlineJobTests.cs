@@ -74,6 +74,31 @@ public sealed class WorldOnlineJobTests(Backend backend) : IClassFixture<Backend
     }
 
     [Fact]
+    public void ABoughtSignIsNotRefundedWhenTheRefreshAfterItFails()
+    {
+        // A backend of its own, as the other case names its boards by their ids.
+        using var server = new Backend();
+        // The board list read that follows the purchase fails.
+        var (bought, failed) = (false, false);
+        using var proxy = new FlakyProxy(server, call =>
+        {
+            if (failed) return false;
+            if (call.EndsWith("/rpc/create_my_personal_board")) bought = true;
+            return failed = bought && call.StartsWith("GET /rest/v1/player_personal_boards");
+        });
+        using var game = server.Connect(new Game().WithCompany(), url: proxy.Url);
+        var (uid, refresh) = OnlineRuleTests.SignUp(server);
+        game.Write("online_session.json", new { RefreshToken = refresh, UserId = uid });
+
+        var log = game.Run(Park.Player, new Retry("wait 1", output => output.Contains("[Regelwerk] Laden OK") && output.Contains("Lokaler Spieler erkannt")),
+            "wait 5\nkey leftCtrl q\nclick Geschäfte\nclick \"Meine Deko\"\nclick Werbeschilder\nclick \"Werbeschild kaufen\"",
+            new Retry("wait 1", _ => failed), "wait 5\nscreen\nquit");
+
+        Assert.True(failed);
+        Assert.DoesNotContain("zurückgebucht", log.Split("> screen")[1]);
+    }
+
+    [Fact]
     public void PlacesAreBookedOrRefusedFeesChargedAndSearchFindsClaimed()
     {
         var now = DateTime.UtcNow;

@@ -244,6 +244,7 @@ namespace JalsaVel.Core
             status = "Werbeschild wird gekauft und platziert …";
             OnlineManager.RunOnlineOperation(async () =>
             {
+                long newId = 0;
                 try
                 {
                     // The shop id carries a "sign_" prefix that the stored design name does not.
@@ -263,16 +264,9 @@ namespace JalsaVel.Core
                         p_ride_name = "",
                         p_active = true
                     });
-                    long newId = 0;
                     // The RPC result may arrive as a quoted number. If it does not parse, newId
                     // stays 0 and the previous selection is kept.
                     long.TryParse((createdJson ?? "").Trim().Trim('"'), out newId);
-                    await RefreshAsync();
-                    if (newId > 0) selectedId = newId;
-                    // Bewusst genau einmal bestätigen. Der Refresh kann parallel
-                    // vom Intervall-Timer ausgelöst werden und würde sonst pro
-                    // Refresh erneut vermeintliche Abbuchungen anzeigen.
-                    status = $"Werbeschild gekauft: -{PurchasePrice:N2} €";
                 }
                 catch
                 {
@@ -282,6 +276,12 @@ namespace JalsaVel.Core
                     // failed.
                     throw;
                 }
+                await RefreshAsync();
+                if (newId > 0) selectedId = newId;
+                // Bewusst genau einmal bestätigen. Der Refresh kann parallel
+                // vom Intervall-Timer ausgelöst werden und würde sonst pro
+                // Refresh erneut vermeintliche Abbuchungen anzeigen.
+                status = $"Werbeschild gekauft: -{PurchasePrice:N2} €";
             }, "Werbeschild wird gekauft …");
         }
  
