@@ -8,8 +8,8 @@ namespace JalsaVel.Core
         private const uint WhdrPrepared = 0x00000002u;
 
         /// <summary>
-        /// Unprepares the header, closes the device and frees the buffer. Each step clears its
-        /// field, so a second call does nothing.
+        /// Unprepares the header, closes the device and frees the header and the buffer. Each step
+        /// clears its field, so a second call does nothing.
         /// </summary>
         private void Cleanup()
         {
@@ -20,7 +20,7 @@ namespace JalsaVel.Core
                     // Reset hands a still queued buffer back before it is unprepared and freed.
                     waveInReset(handle);
                     if ((header.dwFlags & WhdrPrepared) != 0)
-                        waveInUnprepareHeader(handle, ref header, (uint)Marshal.SizeOf<WaveHeader>());
+                        waveInUnprepareHeader(handle, headerMemory, (uint)Marshal.SizeOf<WaveHeader>());
                     waveInClose(handle);
                 }
                 catch
@@ -29,7 +29,11 @@ namespace JalsaVel.Core
                 handle = IntPtr.Zero;
             }
 
-            header = default;
+            if (headerMemory != IntPtr.Zero)
+            {
+                Marshal.FreeHGlobal(headerMemory);
+                headerMemory = IntPtr.Zero;
+            }
             if (buffer != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(buffer);

@@ -15,7 +15,14 @@ namespace JalsaVel.Core
 
         private IntPtr handle;
         private IntPtr buffer;
-        private WaveHeader header;
+        // The driver writes status and byte counts into the header for as long as it holds the
+        // buffer, so the header lives in native memory that the garbage collector never moves.
+        private IntPtr headerMemory;
+        private WaveHeader header
+        {
+            get => headerMemory == IntPtr.Zero ? default : Marshal.PtrToStructure<WaveHeader>(headerMemory);
+            set => Marshal.StructureToPtr(value, headerMemory, false);
+        }
         private bool started;
 
         private readonly int sampleRate;
@@ -58,13 +65,13 @@ namespace JalsaVel.Core
         private static extern int waveInOpen(out IntPtr hWaveIn, uint uDeviceID, ref WaveFormatEx format, IntPtr callback, IntPtr instance, uint flags);
 
         [DllImport("winmm.dll", EntryPoint = "waveInPrepareHeader")]
-        private static extern int waveInPrepareHeader(IntPtr hWaveIn, ref WaveHeader header, uint size);
+        private static extern int waveInPrepareHeader(IntPtr hWaveIn, IntPtr header, uint size);
 
         [DllImport("winmm.dll", EntryPoint = "waveInUnprepareHeader")]
-        private static extern int waveInUnprepareHeader(IntPtr hWaveIn, ref WaveHeader header, uint size);
+        private static extern int waveInUnprepareHeader(IntPtr hWaveIn, IntPtr header, uint size);
 
         [DllImport("winmm.dll", EntryPoint = "waveInAddBuffer")]
-        private static extern int waveInAddBuffer(IntPtr hWaveIn, ref WaveHeader header, uint size);
+        private static extern int waveInAddBuffer(IntPtr hWaveIn, IntPtr header, uint size);
 
         [DllImport("winmm.dll", EntryPoint = "waveInStart")]
         private static extern int waveInStart(IntPtr hWaveIn);
@@ -122,6 +129,7 @@ namespace JalsaVel.Core
             // is 441000 bytes. checked throws on overflow rather than allocating a wrong size.
             int bufferSize = checked(sampleRate * seconds * 2);
             buffer = Marshal.AllocHGlobal(bufferSize);
+            headerMemory = Marshal.AllocHGlobal(Marshal.SizeOf<WaveHeader>());
             header = new WaveHeader
             {
                 lpData = buffer,
@@ -129,11 +137,11 @@ namespace JalsaVel.Core
             };
 
             uint headerSize = (uint)Marshal.SizeOf<WaveHeader>();
-            result = waveInPrepareHeader(handle, ref header, headerSize);
+            result = waveInPrepareHeader(handle, headerMemory, headerSize);
             if (result != 0)
                 throw new InvalidOperationException($"Mikrofonpuffer konnte nicht vorbereitet werden (WinMM {result}).");
 
-            result = waveInAddBuffer(handle, ref header, headerSize);
+            result = waveInAddBuffer(handle, headerMemory, headerSize);
             if (result != 0)
                 throw new InvalidOperationException($"Mikrofonpuffer konnte nicht aktiviert werden (WinMM {result}).");
 
