@@ -193,8 +193,14 @@ namespace MelonLoader
                     EngineHost.QueueKeyPress(words.ToArray());
                     Frames(2, FrameSeconds);
                     break;
+                case "hold" when Word(words, 0) == "mouse":
+                    EngineHost.HoldMouse(new Vector2(float.Parse(Word(words, 1), Invariant), float.Parse(Word(words, 2), Invariant)));
+                    break;
                 case "hold":
                     EngineHost.HoldKey(Word(words, 0));
+                    break;
+                case "release" when Word(words, 0) == "mouse":
+                    EngineHost.ReleaseMouse();
                     break;
                 case "release":
                     EngineHost.ReleaseKey(Word(words, 0));

@@ -85,7 +85,12 @@ public sealed class PhoneJobTests
             click "WEITER >"
             screen
             click "< ZURÜCK"
-            click "AKTUELLES BILD LÖSCHEN"
+            frames 1
+            # "AKTUELLES BILD LÖSCHEN", held for some frames as a hand clicks it
+            hold mouse 1685 659
+            frames 3
+            release mouse
+            frames 1
             screen
             quit
             """);

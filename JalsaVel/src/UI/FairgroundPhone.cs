@@ -30,6 +30,7 @@ namespace JalsaVel.UI
         private static float toastUntil;
         private static bool cameraBusy;
         private static int imguiClickFrame = -2;
+        private static int pointerPressFrame;
         private static string lastScreenshot = string.Empty;
         private static readonly List<string> galleryFiles = new List<string>();
         private static int galleryIndex;
@@ -244,7 +245,10 @@ namespace JalsaVel.UI
         private static void HandlePointerInput()
         {
             var mouse = Mouse.current;
-            if (mouse == null || !mouse.leftButton.wasReleasedThisFrame || imguiClickFrame >= Time.frameCount - 1)
+            // A release is skipped when an IMGUI button of the phone took its press, however long
+            // the button was held, or took a click in the frame before.
+            if (mouse != null && mouse.leftButton.wasPressedThisFrame) pointerPressFrame = Time.frameCount;
+            if (mouse == null || !mouse.leftButton.wasReleasedThisFrame || imguiClickFrame >= Math.Min(pointerPressFrame, Time.frameCount - 1))
             {
                 return;
             }

@@ -11,6 +11,8 @@ namespace UnityEngine
         private static readonly List<string[]> queuedPresses = new();
         private static readonly List<(string Control, bool Down)> queuedHolds = new();
         private static Vector2? queuedClick;
+        private static Vector2? queuedMouseHold;
+        private static bool queuedMouseRelease;
         /// <summary>The IMGUI events queued for the next frame, then this frame's.</summary>
         private static readonly List<Event> queuedEvents = new();
         private static readonly List<Event> frameEvents = new();
@@ -60,6 +62,20 @@ namespace UnityEngine
             queuedClick = screenPointTopLeft;
             queuedEvents.Add(new Event { type = EventType.MouseDown, screenMouse = screenPointTopLeft });
             queuedEvents.Add(new Event { type = EventType.MouseUp, screenMouse = screenPointTopLeft });
+        }
+
+        /// <summary>From the next frame the left button is down at the point, with IMGUI's MouseDown there, until ReleaseMouse.</summary>
+        internal static void HoldMouse(Vector2 screenPointTopLeft)
+        {
+            queuedMouseHold = screenPointTopLeft;
+            queuedEvents.Add(new Event { type = EventType.MouseDown, screenMouse = screenPointTopLeft });
+        }
+
+        /// <summary>In the next frame the held left button goes up, with IMGUI's MouseUp where it is.</summary>
+        internal static void ReleaseMouse()
+        {
+            queuedMouseRelease = true;
+            queuedEvents.Add(new Event { type = EventType.MouseUp, screenMouse = mouse });
         }
 
         /// <summary>Runs onGui for Layout, for each input event of this frame, then for Repaint (which LastScreen records).</summary>
@@ -126,7 +142,17 @@ namespace UnityEngine
                 Mouse.current.leftButton.Press();
                 tapped.Add(Mouse.current.leftButton);
             }
+            if (queuedMouseHold is Vector2 point)
+            {
+                mouse = point;
+                Mouse.current.position.value = new Vector2(point.x, Screen.height - point.y);
+                Mouse.current.leftButton.Press();
+            }
+            if (queuedMouseRelease)
+                Mouse.current.leftButton.Release();
             frameEvents.AddRange(queuedEvents);
+            queuedMouseHold = null;
+            queuedMouseRelease = false;
             queuedHolds.Clear();
             queuedPresses.Clear();
             queuedClick = null;
